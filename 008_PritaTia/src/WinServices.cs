@@ -1,0 +1,54 @@
+using System.ServiceProcess;
+
+namespace PritaTia
+{
+  public class WinServices
+  {
+    public static ServiceController? GetService(string serviceName)
+    {
+      var services = ServiceController.GetServices();
+      var service = services.FirstOrDefault(s => s.ServiceName.Equals(serviceName));
+      return service;
+    }
+
+    public static bool IsServiceRunning(string serviceName)
+    {
+      ServiceControllerStatus serviceControllerStatus;
+      uint i = 0;
+      do
+      {
+        var service = GetService(serviceName);
+        if (service == null) return false;
+        Thread.Sleep(100);
+        serviceControllerStatus = service.Status;
+        if (serviceControllerStatus == ServiceControllerStatus.Running || serviceControllerStatus == ServiceControllerStatus.Stopped)
+        {
+          break;
+        }
+      } while (++i < 30);
+      return serviceControllerStatus == ServiceControllerStatus.Running;
+    }
+
+    public static bool IsServiceInstalled(string serviceName)
+    {
+      var serviceController = GetService(serviceName);
+      return serviceController != null; ;
+    }
+
+    public static void StartService(string serviceName)
+    {
+      var service = GetService(serviceName);
+      if (service == null) return;
+      service.Start();
+      service.WaitForStatus(ServiceControllerStatus.Running);
+    }
+
+    public static void StopService(string serviceName)
+    {
+      var service = GetService(serviceName);
+      if (service == null) return;
+      service.Stop();
+      service.WaitForStatus(ServiceControllerStatus.Stopped);
+    }
+  }
+}

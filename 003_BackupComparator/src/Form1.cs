@@ -132,9 +132,9 @@ namespace BackupComparator
 
                 // Only the certificate and network-range kinds of policy key are compared; keys of
                 // any other kind are not reported.
-                List<PolicyKey> ClientCerts1 = SoaBrowser.AllPolicyKeys.FindAll(c => c.Kind == ApiUseInfo.RestrictionType.AllowedCertificates);
+                List<PolicyKey> ClientCerts1 = SoaBrowser.AllPolicyKeys.FindAll(c => c.Kind == ApiUseInfo.RestrictionType.Certificate);
 
-                List<PolicyKey> ClientIP1 = SoaBrowser.AllPolicyKeys.FindAll(c => c.Kind == ApiUseInfo.RestrictionType.AllowedNetworkRanges);
+                List<PolicyKey> ClientIP1 = SoaBrowser.AllPolicyKeys.FindAll(c => c.Kind == ApiUseInfo.RestrictionType.IpRange);
 
                 IEnumerable<OrgEntity> Orgs = SoaBrowser.AllOrganizations;
                 IEnumerable<AdministratorEntity> Admins = SoaBrowser.AllAdministrators;
@@ -186,9 +186,9 @@ namespace BackupComparator
                 List<EndpointDB> epDB2 = SoaBrowser.AllMediatedEndpointsDB;
                 epDB2.Sort((a, b) => a.Intermediary.Name.CompareTo(b.Intermediary.Name));
                 allTheSame &= compareEntities(epDB1, epDB2, "Endpoints");
-                List<PolicyKey> ClientCerts2 = SoaBrowser.AllPolicyKeys.FindAll(new Predicate<PolicyKey>(c => c.Kind == ApiUseInfo.RestrictionType.AllowedCertificates));
+                List<PolicyKey> ClientCerts2 = SoaBrowser.AllPolicyKeys.FindAll(new Predicate<PolicyKey>(c => c.Kind == ApiUseInfo.RestrictionType.Certificate));
                 allTheSame &= compareKeys(ClientCerts1, ClientCerts2, "Client Certificates");
-                List<PolicyKey> ClientIP2 = SoaBrowser.AllPolicyKeys.FindAll(new Predicate<PolicyKey>(c => c.Kind == ApiUseInfo.RestrictionType.AllowedNetworkRanges));
+                List<PolicyKey> ClientIP2 = SoaBrowser.AllPolicyKeys.FindAll(new Predicate<PolicyKey>(c => c.Kind == ApiUseInfo.RestrictionType.IpRange));
 
                 // Domains are read from the second DB, which is the one loaded now. Network ranges
                 // are compared one domain at a time, matched by domain name.

@@ -881,19 +881,19 @@ namespace SelroRel
                 statements.Add(AccessRestriction.DefPresetAlgorithm(m_accessInfo.AccessAlgorithmIdx));
             }
 
-            if ((m_accessInfo.ExtAssertions & RestrictionType.IpCheck) > 0)
+            if ((m_accessInfo.ExtAssertions & RestrictionType.Ip) > 0)
             {
-                statements.Add(AccessRestriction.RestrictionNames[RestrictionType.IpCheck]);
+                statements.Add(AccessRestriction.RestrictionNames[RestrictionType.Ip]);
             }
 
-            if ((m_accessInfo.ExtAssertions & RestrictionType.RangeCheck) > 0)
+            if ((m_accessInfo.ExtAssertions & RestrictionType.IpRange) > 0)
             {
-                statements.Add(AccessRestriction.RestrictionNames[RestrictionType.RangeCheck]);
+                statements.Add(AccessRestriction.RestrictionNames[RestrictionType.IpRange]);
             }
 
-            if ((m_accessInfo.ExtAssertions & RestrictionType.CertCheck) > 0)
+            if ((m_accessInfo.ExtAssertions & RestrictionType.Certificate) > 0)
             {
-                statements.Add(AccessRestriction.RestrictionNames[RestrictionType.CertCheck]);
+                statements.Add(AccessRestriction.RestrictionNames[RestrictionType.Certificate]);
             }
 
             return String.Join(" | ", statements);

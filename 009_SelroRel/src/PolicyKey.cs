@@ -52,7 +52,7 @@ namespace SelroRel
 		e_name = "",
 		e_restrictionTypeName = "None",
 		m_description;
-		private RestrictionType e_restrictionType = RestrictionType.Empty; // Credential Type
+		private RestrictionType e_restrictionType = RestrictionType.None; // Credential Type
 		internal ServiceDomainEntity m_serviceDomain;
 		internal Dictionary<string, int> m_DBlinks = new Dictionary<string, int>(); // To accumulate URL references from the input
 
@@ -106,11 +106,11 @@ namespace SelroRel
 		{
 			switch (e_restrictionType)
 			{
-				case (RestrictionType.CertDn):
+				case (RestrictionType.Certificate):
 					return "cert";
 				case (RestrictionType.IpRange):
 					return "ip-range";
-				case (RestrictionType.IpNumber):
+				case (RestrictionType.Ip):
 					return "ip";
 				default:
 					return "key";
@@ -134,19 +134,19 @@ namespace SelroRel
 
 		/// <summary>
 		/// Client ids, certificate names and development keys belong to the Outline realm and must
-		/// not carry a service domain; IP ranges belong to Deployment and require one. Empty and
-		/// IpNumber always throw.
+		/// not carry a service domain; IP ranges belong to Deployment and require one. None and
+		/// Ip always throw.
 		/// </summary>
 		public PolicyKey(AccessRestriction res, ServiceDomainEntity dom = null)
 		{
 			switch (res.Type)
 			{
-				case RestrictionType.Empty:
-				case RestrictionType.IpNumber:
+				case RestrictionType.None:
+				case RestrictionType.Ip:
 					throw new NotImplementedException("Access Restriction " + res.Type.ToString());
-				case RestrictionType.ClientId:
-				case RestrictionType.CertDn:
-				case RestrictionType.DevelopmentKey:
+				case RestrictionType.OAuthClientId:
+				case RestrictionType.Certificate:
+				case RestrictionType.ApiKey:
 					e_realm = Realm.Outline;
 					m_serviceDomain = null;
 					if (dom != null) { throw new Exception("Service Domain not allowed for " + res.Type.ToString()); }
@@ -404,7 +404,7 @@ namespace SelroRel
 			Dictionary<ApplEntity, string> matches = new Dictionary<ApplEntity, string>();
 
 			if (m_sources.Count == 0) { return matches; }
-			if (this.Kind != RestrictionType.CertDn) { return matches; } // For now only applies to CertDn
+			if (this.Kind != RestrictionType.Certificate) { return matches; } // For now only applies to CertDn
 
 			Dictionary<ApplEntity, List<string>> findings = new Dictionary<ApplEntity, List<string>>();
 

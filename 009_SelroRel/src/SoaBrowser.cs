@@ -894,14 +894,14 @@ namespace SelroRel
         {
             PolicyKey pk = null;
 
-            if (res.Type == RestrictionType.network)
+            if (res.Type == RestrictionType.IpRange)
                 pk = AllPolicyKeys.Find(delegate(PolicyKey k) { return k.Kind == res.Type && k.Identification.Equals(res.Key, StringComparison.OrdinalIgnoreCase) && k.ServiceDomain == dom; });
             else
                 pk = AllPolicyKeys.Find(delegate(PolicyKey k) { return k.Kind == res.Type && k.Identification.Equals(res.Key, StringComparison.OrdinalIgnoreCase); });
 
             if (pk == null)
             {
-                pk = new PolicyKey(res, res.Type == RestrictionType.network ? dom : null);
+                pk = new PolicyKey(res, res.Type == RestrictionType.IpRange ? dom : null);
                 c_policyKeys.Add(pk);
             }
 
@@ -2309,8 +2309,8 @@ namespace SelroRel
         {
             List<string> result = new List<string>();
 
-            List<PolicyKey> certificates = c_policyKeys.FindAll(delegate (PolicyKey c) { return c.Kind == RestrictionType.certificate; });
-            List<PolicyKey> networks = c_policyKeys.FindAll(delegate (PolicyKey c) { return c.Kind == RestrictionType.network; });
+            List<PolicyKey> certificates = c_policyKeys.FindAll(delegate (PolicyKey c) { return c.Kind == RestrictionType.Certificate; });
+            List<PolicyKey> networks = c_policyKeys.FindAll(delegate (PolicyKey c) { return c.Kind == RestrictionType.IpRange; });
 
             List<string> certDupes = getDuplicateVerboseNames(certificates.Cast<Entity>());
             if (certDupes.Count > 0) result.Add("Certificate name(s) not unique: " + String.Join(", ", certDupes));

@@ -12,6 +12,7 @@ using System.Runtime.Serialization.Json;
 using System.Runtime.Versioning;
 using System.Text;
 using System.Text.Json;
+using System.Windows.Forms;
 
 
 namespace SyraRa
@@ -576,6 +577,58 @@ namespace SyraRa
 		/// <param name="context"></param>
 		/// <param name="ex"></param>
 		/// <returns></returns>
+		public static void LOG_NET_STATUS(string context, AsyncStatus status)
+		{
+			LOG((DateTime.Now.ToString() + "  " + context + " FAILED "), LOG_TYPE.ERROR);
+
+			// The response body is cut to 50 characters to keep the log line short.
+			if (!String.IsNullOrWhiteSpace(status.Response))
+				LOG("     Response: " + (status.Response.Length < 55 ? status.Response : status.Response.Substring(0, 50) + "..."), LOG_TYPE.ERROR);
+
+			// HttpStatusCode.Unused marks "no status received", so that line is left out.
+			if (status.StatusCode != HttpStatusCode.Unused)
+				LOG("     HTTP status: " + status.StatusCode.ToString(), LOG_TYPE.ERROR);
+
+			if (!String.IsNullOrWhiteSpace(status.Error))
+				LOG("     Error: " + status.Error, LOG_TYPE.ERROR);
+
+			if (!String.IsNullOrWhiteSpace(status.Exception))
+				LOG("     Exception: " + status.Exception, LOG_TYPE.ERROR);
+		}
+
+		public static void LOG_NET_STATUS_NOTIFY(string context, AsyncStatus status, LOG_TYPE type = LOG_TYPE.ERROR, object? owner = null)
+		{
+			LOG_NET_STATUS(context, status);
+
+			// A CRITICAL status is shown even when message boxes are disabled. Other levels need
+			// AllowMessageBox.
+			if (c_textBoxOutput != null && (type == LOG_TYPE.CRITICAL || c_allowMessageBox))
+				c_textBoxOutput.Show(context, "Notification", owner, 0);
+		}
+
+		/// <summary>
+		/// Asks the user; with message boxes disabled, the most cautious answer is returned
+		/// without asking: Cancel where offered, else No, else OK.
+		/// </summary>
+		public static DialogResult PROMPT(string message, MessageBoxButtons buttons, string? caption = null, Form? parent = null)
+		{
+			if (!c_allowMessageBox)
+			{
+				if (buttons == MessageBoxButtons.OKCancel || buttons == MessageBoxButtons.YesNoCancel || buttons == MessageBoxButtons.RetryCancel)
+					return DialogResult.Cancel;
+				else if (buttons == MessageBoxButtons.YesNo)
+					return DialogResult.No;
+				return DialogResult.OK;
+			}
+
+			string head = caption == null ? "SoaScape" : caption;
+			Form? ownerForm = parent ?? Form.ActiveForm;
+			if (ownerForm == null)
+				return MessageBox.Show(message, head, buttons, MessageBoxIcon.Information);
+
+			return MessageBox.Show(ownerForm, message, head, buttons, MessageBoxIcon.Question);
+		}
+
 		public static string ASYNC_EXCEPTION_VERBOSE(string context, Exception ex)
 		{
 			StringBuilder sb = new StringBuilder();

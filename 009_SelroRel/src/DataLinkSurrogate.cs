@@ -33,18 +33,18 @@ namespace SelroRel {
       bool fromCache;
 
       // Column definitions are cached per realm in c_gridFields; fromCache tells each setter
-      // whether the entry already exists and only needs its value updated.
+      // whether the entry already exists and only needs its value updated, else it is added.
       retVal = getGridFieldsForRealm(this.EntityRealm, c_gridFields, out fromCache);
 
       // Columns are set in a fixed order, each call returning the next index, so the grid's column
       // order follows these calls; reordering them reorders the grid.
       int col = 0;
-      col = Entity.SetTextGridField(fromCache, retVal, col, c_gridAgentDef, this.AgentName, false);
-      col = Entity.SetTextGridField(fromCache, retVal, col, c_gridRoleDef, this.Role, false);
-      col = Entity.SetTextGridField(fromCache, retVal, col, c_gridConnDef, this.ConnectorName, false);
-      col = Entity.SetTextGridField(fromCache, retVal, col, c_gridConnTypeDef, this.ConnectorType, false);
-      col = Entity.SetTextGridField(fromCache, retVal, col, c_gridOtherDef, this.OtherApplication, false);
-      col = Entity.SetTextGridField(fromCache, retVal, col, c_gridOtherRoleDef, this.OtherRole, false);
+      col = Entity.SetTextGridField(!fromCache, retVal, col, c_gridAgentDef, this.AgentName, false);
+      col = Entity.SetTextGridField(!fromCache, retVal, col, c_gridRoleDef, this.Role, false);
+      col = Entity.SetTextGridField(!fromCache, retVal, col, c_gridConnDef, this.ConnectorName, false);
+      col = Entity.SetTextGridField(!fromCache, retVal, col, c_gridConnTypeDef, this.ConnectorType, false);
+      col = Entity.SetTextGridField(!fromCache, retVal, col, c_gridOtherDef, this.OtherApplication, false);
+      col = Entity.SetTextGridField(!fromCache, retVal, col, c_gridOtherRoleDef, this.OtherRole, false);
 
       return retVal;
     }

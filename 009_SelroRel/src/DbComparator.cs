@@ -3,16 +3,12 @@ using System.Linq;
 using System.IO;
 using System.Text;
 using System.Xml.Serialization;
-using ApiUseReport;
 
 using System.Net;
 using System.Net.Http;
 using BRIVANIX;
 using System.Net.Http.Headers;
 using System.Text.Json;
-using SoaScapeSecurity;
-using DocumentGcn;
-using Common;
 
 namespace SelroRel
 {

@@ -1,5 +1,6 @@
 using System.Buffers;
 using System.IO.Compression;
+using BrotliSharpLib;
 
 namespace SelroRel
 {
@@ -14,9 +15,9 @@ namespace SelroRel
 			using MemoryStream outputStream = new();
 			// Disposing the decompression stream also disposes inputStream, so callers must not
 			// reuse it afterwards.
-			await using GZipStream compressionStream = new(inputStream, CompressionMode.Decompress);
+			using GZipStream compressionStream = new(inputStream, CompressionMode.Decompress);
 
-			await compressionStream.CopyToAsync(outputStream, cancel);
+			await compressionStream.CopyToAsync(outputStream, 81920, cancel);
 			return outputStream.ToArray();
 		}
 
@@ -29,9 +30,9 @@ namespace SelroRel
 			inputStream.Position = 0;
 
 			using MemoryStream outputStream = new();
-			await using BrotliStream compressionStream = new(inputStream, CompressionMode.Decompress);
+			using BrotliStream compressionStream = new(inputStream, CompressionMode.Decompress);
 
-			await compressionStream.CopyToAsync(outputStream, cancel);
+			await compressionStream.CopyToAsync(outputStream, 81920, cancel);
 			return outputStream.ToArray();
 		}
 
@@ -43,9 +44,9 @@ namespace SelroRel
 			inputStream.Position = 0;
 
 			using MemoryStream outputStream = new();
-			await using DeflateStream compressionStream = new(inputStream, CompressionMode.Decompress);
+			using DeflateStream compressionStream = new(inputStream, CompressionMode.Decompress);
 
-			await compressionStream.CopyToAsync(outputStream, cancel);
+			await compressionStream.CopyToAsync(outputStream, 81920, cancel);
 			return outputStream.ToArray();
 		}
     }

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms.VisualStyles;
-using SQLite;
-using Common;
 using System.Configuration;
 using static System.Net.Mime.MediaTypeNames;
 using System.Xml.Linq;

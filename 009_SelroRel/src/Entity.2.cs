@@ -6,7 +6,6 @@ using System.Linq;
 
 using System.Reflection;
 using System.Windows.Forms;
-using SoaScapeSecurity;
 
 
 namespace SelroRel
@@ -125,6 +124,8 @@ namespace SelroRel
 			get { return ToString(); }
 		}
 
+		public virtual string DisplayName2 => DisplayName;
+
 		/// <summary>
 		/// return string to use in the indicator column of the Own property grid to inditace editabililty
 		/// </summary>
@@ -144,6 +145,46 @@ namespace SelroRel
 		public static GridDefinition TypeGridDefinition(Realm realm) => TypeGridDef;
 		public virtual GridDefinition EntityGridDef => TypeGridDef;
 		public virtual GridDefinition EntityGridDefinition() => TypeGridDef;
+
+		/// <summary>
+		/// The grid fields of the entity, one GridEntry a column; the base has none.
+		/// </summary>
+		public virtual List<GridEntry> GetGridFields(bool allowEdit = false, bool newLineInFields = true) => new List<GridEntry>();
+
+		public virtual List<GridEntry> GetGridFieldsVerbose(bool allowEdit, out int baseCount, bool newLineInFields = true)
+		{
+			List<GridEntry> fields = GetGridFields(allowEdit, newLineInFields);
+			baseCount = fields.Count;
+			return fields;
+		}
+
+		/// <summary>
+		/// The cached column list of the realm; fromCache is false when it was created now.
+		/// </summary>
+		protected static List<GridEntry> getGridFieldsForRealm(Realm realm, Dictionary<Realm, List<GridEntry>> cache, out bool fromCache)
+		{
+			fromCache = cache.TryGetValue(realm, out List<GridEntry> fields);
+			if (!fromCache)
+			{
+				fields = new List<GridEntry>();
+				cache[realm] = fields;
+			}
+			return fields;
+		}
+
+		/// <summary>
+		/// Sets the text of column col, adding its entry first when addEntry is true; returns the
+		/// next column.
+		/// </summary>
+		public static int SetTextGridField(bool addEntry, List<GridEntry> fields, int col, (string fieldCode, string defaultTitle, GridCellCode gridCell) def, string value, bool writable = false)
+		{
+			if (addEntry)
+			{
+				fields.Add(new GridEntry() { FieldName = def.fieldCode, FieldTitle = def.defaultTitle, Writable = writable, ValueDef = new GridValueText(def.gridCell) });
+			}
+			fields[col].ValueDef.Value = value;
+			return col + 1;
+		}
 
 		/// <summary>
 		/// fill the OWN property grid parts with data from the entity with the given grid cooridinates
@@ -238,7 +279,7 @@ namespace SelroRel
 		/// and setting Value throws. Editability is shown through the style of the indicator cell
 		/// in column 0.
 		/// </summary>
-		protected void SetTextOwnGrid(DataGridView grid, int idx, string textValue, bool allowEdit, bool highlightCell = false)
+		protected void SetTextOwnGrid(DataGridView grid, int idx, string textValue, bool allowEdit = false, bool highlightCell = false)
 		{
 			grid.Rows[idx].Cells[1].ReadOnly = !allowEdit;
 			grid.Rows[idx].Cells[0].Style = allowEdit ? GridEditableStyle : GridReadOnlyStyle;

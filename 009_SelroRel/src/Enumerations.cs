@@ -18,7 +18,8 @@ namespace SelroRel
         Link,
         Check,
         Num,
-        Boolean
+        Boolean,
+        DropDownList
     };
 
     /// <summary>

@@ -52,7 +52,9 @@ namespace SelroRel
         private void addExceptionForEndpoint(EndpointRegistry ep, Tuple<string, string, string, string, string> tp, Dictionary<EndpointRegistry, Tuple<string, string, string, string, string>> dict, string dictName)
         {
             // Duplicates replace the older entry, logged as an error so the overwrite is visible.
-            if (!dict.TryAdd(ep, tp))
+            if (!dict.ContainsKey(ep))
+                dict.Add(ep, tp);
+            else
             {
                 dict[ep] = tp;
                 OutputLog.LOG(dictName + " overwritten for the endpoint id=" + ep.IntermediaryGivenId, OutputLog.LOG_TYPE.ERROR);

@@ -32,7 +32,7 @@ namespace SelroRel
         #region Constructors
         public HostEntity() : base()
         {
-            m_realm = GlobalData.Realm.Deployment;
+            m_realm = Realm.Deployment;
         }
 
         /// <summary>
@@ -42,7 +42,7 @@ namespace SelroRel
         public HostEntity(ServiceDomainEntity serviceDomain)
             : base()
         {
-            m_realm = GlobalData.Realm.Deployment;
+            m_realm = Realm.Deployment;
             m_serviceDomain = serviceDomain;
             // Without an explicit environment, the host is placed under the default hosting
             // environment but is not flagged IsHostingDefault.
@@ -52,7 +52,7 @@ namespace SelroRel
         public HostEntity(ServiceDomainEntity serviceDomain, HostingEntity environment)
             : base()
         {
-            m_realm = GlobalData.Realm.Deployment;
+            m_realm = Realm.Deployment;
             m_serviceDomain = serviceDomain;
             IsHostingDefault = true;
             e_name = "Default Host for \"" + environment.Name + "\"";
@@ -94,7 +94,7 @@ namespace SelroRel
             get
             {
 
-                if (m_realm == GlobalData.Realm.Deployment)
+                if (m_realm == Realm.Deployment)
                     return EntityClassName + " {" + ServiceDomain.Name + "}";
                 else
                     return EntityClassName;
@@ -846,7 +846,7 @@ namespace SelroRel
             // does not duplicate the entry.
             if (m_deployedApplications.Contains(app))
                 return app.SetHost(this, app.Infrastructure);
-            if (app.EntityRealm != GlobalData.Realm.Deployment)
+            if (app.EntityRealm != Realm.Deployment)
             {
                 m_lastError = "Attmpt to add application" + app.VerboseName + " from the realm '" + app.EntityRealm.ToString() + "'";
                 return false;

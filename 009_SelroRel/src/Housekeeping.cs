@@ -178,8 +178,8 @@ namespace SelroRel
             {
                 if(VersionDB[i]>vnum[i])
                 {
-                    string ourVer = string.Join('.', vnum);
-                    string dbVer = string.Join('.', VersionDB);
+                    string ourVer = string.Join(".", vnum);
+                    string dbVer = string.Join(".", VersionDB);
                     err = "The version of Reconciler you are using (" + ourVer + ") is lower than the version found in the database (" + dbVer + ").";
                     return false;
                 }

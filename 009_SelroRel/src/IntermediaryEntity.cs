@@ -119,12 +119,12 @@ namespace SelroRel
         }
 
         private static Dictionary<string, List<string>> c_allowedTypes =
-            new Dictionary<string, List<string>>(new KeyValuePair<string, List<string>>[]
+            new KeyValuePair<string, List<string>>[]
             {
                 new KeyValuePair<string,List<string>>(API_GATEWAY, new List<string>(new string[]{SpecialEndpointsKey1, SpecialConsumersKey1 })),
                 new KeyValuePair<string,List<string>>(MSG_BROKER, new List<string>()),
                 new KeyValuePair<string,List<string>>(FTP_SERVER, new List<string>())
-           });
+           }.ToDictionary(p => p.Key, p => p.Value);
 
         public static string InitialTypeXmlString(string type, string dirName = "")
         {

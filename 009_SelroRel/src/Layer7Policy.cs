@@ -137,7 +137,7 @@ namespace SelroRel
         if (!string.IsNullOrWhiteSpace(m_ipSources[j]))
         {
           var h = SoaBrowser.GetOrCreateHost(m_serviceDomain,
-            m_ipSources[j], " new ip address on the 'white list' policy",m_ipComments[j]);
+            m_ipSources[j], " new ip address on the 'white list' policy", out _, m_ipComments[j]);
           h.IsRequiredByPolicy = true;
           // Two lines that resolve to the same host count once. This keeps that host's
           // applications from being classified twice.
@@ -234,7 +234,7 @@ namespace SelroRel
       foreach (var rec in records)
       {
         var h = SoaBrowser.GetOrCreateHost(m_serviceDomain,
-          rec.InvokerAddress, " new ip address in LogDB",null);
+          rec.InvokerAddress, " new ip address in LogDB", out _, null);
         h.IsRequiredByPolicy = true;
         if (!ipSources.Contains(h))
         {
@@ -288,7 +288,7 @@ namespace SelroRel
     /// </summary>
     public bool NotifyApplicationDeleted(ApplEntity deployedAppl)
     {
-      if (deployedAppl.EntityRealm != SoaEntity.Realm.Deployment)
+      if (deployedAppl.EntityRealm != Realm.Deployment)
       {
         throw new Exception("Not the Deployment realm in Layer7Policy: NotifyApplicationDeleted");
       }
@@ -318,7 +318,7 @@ namespace SelroRel
     /// </summary>
     public bool NotifyRuntimeUseDeleted(LinkEntity link)
     {
-      if (link.EntityRealm != SoaEntity.Realm.Deployment)
+      if (link.EntityRealm != Realm.Deployment)
       {
         throw new Exception("Not the Deployment realm in Layer7Policy: NotifyRuntimeUseDeleted");
       }

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 
-using ScapeSecurity.Utils;
 using ApiUseInfo;
 
 namespace SelroRel
@@ -171,7 +170,7 @@ namespace SelroRel
 
 			// Comments are trimmed, whitespace-normalized and compared case-insensitively, so "Foo
 			// bar" and "foo bar" are stored once.
-			string toAdd = newComment.Trim().NormalizeWhiteSpace();
+			string toAdd = UtilString.NormalizeWhiteSpace(newComment.Trim());
 			if (null != m_comments.Find(new Predicate<string> (s => s.Equals(toAdd, StringComparison.OrdinalIgnoreCase) )))
 			{
 				return;

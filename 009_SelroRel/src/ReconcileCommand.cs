@@ -117,7 +117,7 @@ namespace SelroRel {
                     return result;
                 case Type.DeleteUse:
                     appDis = shortDisp ? m_argApplication.Name : m_argApplication.VerboseName;
-                    result = (m_argLink.RelationSourcePolicy != SourcePolicy.Unknown ? " Source: " + m_argLink.SourcesString : "");
+                    result = (m_argLink.RelationSourcePolicy != SourcePolicy.None ? " Source: " + m_argLink.SourcesString : "");
                     return appDis + result;
                 case Type.NewUse:
                     if (shortDisp) return m_argApplication.Name;
@@ -167,7 +167,7 @@ namespace SelroRel {
                         m_argServiceName = srvName; m_argServiceVersion = srvVersion;
                         break;
                     case Type.AddToService:
-                        if (srv.EntityRealm != Realm.Application || appl.EntityRealm != Realm.Deployment) {
+                        if (srv.EntityRealm != Realm.Outline || appl.EntityRealm != Realm.Deployment) {
                             throw new Exception("Wrong realm for 'AddToService', svc: " + srv.EntityRealm.ToString() + " appl: " + appl.EntityRealm.ToString());
                         }
                         m_argService = srv; m_argApplication = appl; m_argServiceName = "";

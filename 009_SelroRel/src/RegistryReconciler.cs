@@ -44,7 +44,7 @@ namespace SelroRel
                     // order as each command's delimited line.
                     colNames.AddRange(EndpointEntity.TypeGridDef.ColHeaders);
 
-                    var colNamesline = string.Join(separator, colNames);
+                    var colNamesline = string.Join(separator.ToString(), colNames);
                     sw.WriteLine(colNamesline);
 
                     sw.WriteLine("Log Created " + DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss, dddd"));
@@ -203,7 +203,7 @@ namespace SelroRel
                 // One delete command per endpoint and link; a repeat returns null.
                 if (command.Endpoint == epdb && command.ArgLink == link)
                 {
-                    OutputLog.LOG_NOTIFY("Command for the deleted Runtime Use already exist: " + link.NameInContext(), OutputLog.LOG_TYPE.LOG);
+                    OutputLog.LOG_NOTIFY("Command for the deleted Runtime Use already exist: " + link.NameInContext(link, false), OutputLog.LOG_TYPE.LOG);
                     return null;
                 }
             }
@@ -212,7 +212,7 @@ namespace SelroRel
             // either way.
             string message = link.IsAccessWithdrawn ? " (access withdrawn: " + link.SourcesString + ")" : " (access not withdrawn?? " + link.SourcesString + ")";
 
-            OutputLog.LOG( "Delete command queued for the runtime use " + message + " >> " + link.NameInContext(), OutputLog.LOG_TYPE.LOG);
+            OutputLog.LOG( "Delete command queued for the runtime use " + message + " >> " + link.NameInContext(link, false), OutputLog.LOG_TYPE.LOG);
 
             ReconcileCommand command4DeletedUse = new ReconcileCommand(ReconcileCommand.Type.DeleteUse, epdb, link.RelationSourcePolicy);
             command4DeletedUse.ArgLink = link;
@@ -541,7 +541,7 @@ namespace SelroRel
             // Consumers are listed only for information; they do not change the outcome.
             string sConsumedBy = (ep.AttachedEndpointDB.ConsumedBy.Count > 0) ? (" with consumer(s): " + String.Join(", ", ep.AttachedEndpointDB.ConsumedByApplications.ConvertAll(a => a.Name))) : String.Empty; 
 
-            OutputLog.LOG("Routing changed: " + ep.NameInContext(appl) + sConsumedBy + sAddresses, OutputLog.LOG_TYPE.ERROR);
+            OutputLog.LOG("Routing changed: " + ep.NameInContext(appl, false) + sConsumedBy + sAddresses, OutputLog.LOG_TYPE.ERROR);
 
             return true;
         }

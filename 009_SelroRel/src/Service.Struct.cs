@@ -4,7 +4,6 @@ using System.Data;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
-using static SelroRel.UtilApplGrid;
 
 namespace SelroRel
 {

@@ -224,7 +224,9 @@ namespace SelroRel
                 if (this != endpoint.ServiceDomain || endpoint.IntermediaryGivenName.Equals("direct_endpoint"))
                     continue;
 
-                if (!m_allMediatedEndpointsDB.TryAdd(endpoint.IntermediaryGivenId, endpoint))
+                if (!m_allMediatedEndpointsDB.ContainsKey(endpoint.IntermediaryGivenId))
+                    m_allMediatedEndpointsDB.Add(endpoint.IntermediaryGivenId, endpoint);
+                else
                 {
                     EndpointDB dup = m_allMediatedEndpointsDB[endpoint.IntermediaryGivenId];
 

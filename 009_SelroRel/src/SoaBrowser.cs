@@ -2077,7 +2077,7 @@ namespace SelroRel
         {
             int result = 0;
 
-            OutputLog.OPEN_LOG("Verify_all", null);
+            OutputLog.OPEN_LOG("Verify_all");
             OutputLog.LOG_TIME("", OutputLog.LOG_TYPE.ERROR);
             OutputLog.LOG_TIME("Database Verify Start", OutputLog.LOG_TYPE.ERROR);
             
@@ -2116,7 +2116,7 @@ namespace SelroRel
         {
             int result = 0;
 
-            OutputLog.OPEN_LOG("Verify_runtime", null);
+            OutputLog.OPEN_LOG("Verify_runtime");
             OutputLog.LOG_TIME("", OutputLog.LOG_TYPE.ERROR);
             OutputLog.LOG_TIME("Database Verify Start", OutputLog.LOG_TYPE.ERROR);
 

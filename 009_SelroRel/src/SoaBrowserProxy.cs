@@ -7,9 +7,7 @@ using System.Linq;
 using System.Runtime.Versioning;
 using System.Windows.Forms;
 using System.Xml.Serialization;
-using NetSdef;
 using BRIVANIX;
-using SoaScapeSecurity;
 
 namespace SelroRel
 {

@@ -291,6 +291,12 @@ namespace SelroRel
             return columnName;
         }
 
+        // The Excel stand-in (stubs/Excel) hands out plain objects, which ReleaseComObject refuses.
+        private static void releaseCom(object o)
+        {
+            if (Marshal.IsComObject(o)) Marshal.ReleaseComObject(o);
+        }
+
         public void CloseExcel()
         {
             // Marked as saved so that closing does not prompt. Each sheet and the workbook are
@@ -298,14 +304,14 @@ namespace SelroRel
             m_Book.Saved = true;
             foreach (_Excel.Worksheet sheet in m_Book.Sheets)
             {
-                Marshal.ReleaseComObject(sheet);
+                releaseCom(sheet);
             }
 
-            Marshal.ReleaseComObject(m_Book.Sheets);
-            Marshal.ReleaseComObject(m_Book);
-            Marshal.ReleaseComObject(m_excelApp.Workbooks);
+            releaseCom(m_Book.Sheets);
+            releaseCom(m_Book);
+            releaseCom(m_excelApp.Workbooks);
             m_excelApp.Quit();
-            Marshal.ReleaseComObject(m_excelApp);
+            releaseCom(m_excelApp);
 
         }
 

@@ -268,7 +268,7 @@ namespace SelroRel
         private static bool isInsideFolder(string folder, string path)
         {
             string baseDir = Path.GetFullPath(string.IsNullOrEmpty(folder) ? "." : folder);
-            if (!Path.EndsInDirectorySeparator(baseDir))
+            if (!baseDir.EndsWith(Path.DirectorySeparatorChar.ToString()))
                 baseDir += Path.DirectorySeparatorChar;
             string fullPath = Path.GetFullPath(path);
             return fullPath.StartsWith(baseDir, StringComparison.OrdinalIgnoreCase);

@@ -255,17 +255,17 @@ namespace ArchiMateExchange
         /// <summary>
         /// All columns are text except the last, documentation, which fills the remaining width.
         /// </summary>
-        private static readonly List<GridCellCode> c_gridColTypes = Enumerable.Repeat(GridCellCode.text, c_gridColNames.Count - 1).Concat(new[] { GridCellCode.fillWidth }).ToList();
+        private static readonly List<GridCellCode> c_gridColTypes = Enumerable.Repeat(GridCellCode.Text, c_gridColNames.Count - 1).Concat(new[] { GridCellCode.LargeText }).ToList();
 
         static public GridDefinition TypeGridDef = new(c_gridColNames, c_gridHeaders, c_gridColWritable, c_gridColTypes);
         
         private static readonly (string id, string shName, GridCellCode type) 
-            c_gridIdDef = (c_gridColNames[0], c_gridHeaders[0], GridCellCode.text),
-            c_gridTypeDef = (c_gridColNames[1], c_gridHeaders[1], GridCellCode.text),
-            c_gridEntityDef = (c_gridColNames[2], c_gridHeaders[2], GridCellCode.text),
-            c_gridNameDef = (c_gridColNames[3], c_gridHeaders[3], GridCellCode.text),
-            c_gridWarnDef = (c_gridColNames[4], c_gridHeaders[4], GridCellCode.text),
-            c_gridDocDef = (c_gridColNames[5], c_gridHeaders[5], GridCellCode.text);
+            c_gridIdDef = (c_gridColNames[0], c_gridHeaders[0], GridCellCode.Text),
+            c_gridTypeDef = (c_gridColNames[1], c_gridHeaders[1], GridCellCode.Text),
+            c_gridEntityDef = (c_gridColNames[2], c_gridHeaders[2], GridCellCode.Text),
+            c_gridNameDef = (c_gridColNames[3], c_gridHeaders[3], GridCellCode.Text),
+            c_gridWarnDef = (c_gridColNames[4], c_gridHeaders[4], GridCellCode.Text),
+            c_gridDocDef = (c_gridColNames[5], c_gridHeaders[5], GridCellCode.Text);
 
         /// <summary>
         /// Shared by all instances, so each call overwrites the entries returned to earlier

@@ -86,10 +86,10 @@ namespace ArchiMateExchange
         /// Every column but the last is IntVal and the last is TextVal; with two columns that gives
         /// ID as IntVal and name as TextVal.
         /// </summary>
-        static readonly List<GridCellCode> c_gridColTypes = (Enumerable.Repeat(GridCellCode.IntVal, c_gridColNames.Count-1).Append(GridCellCode.TextVal)).ToList();
+        static readonly List<GridCellCode> c_gridColTypes = (Enumerable.Repeat(GridCellCode.Num, c_gridColNames.Count-1).Append(GridCellCode.Text)).ToList();
         public static GridDefinition EntityGridDef = new GridDefinition(c_gridColNames, c_gridHeaders, c_gridColWritable, c_gridColTypes);
-        private static readonly (string, string, GridCellCode) c_gridIdDef = ("id", "ID", GridCellCode.IntVal);
-        private static readonly (string, string, GridCellCode) c_gridNameDef = ("name", "Name", GridCellCode.IntVal);
+        private static readonly (string, string, GridCellCode) c_gridIdDef = ("id", "ID", GridCellCode.Num);
+        private static readonly (string, string, GridCellCode) c_gridNameDef = ("name", "Name", GridCellCode.Num);
         /// <summary>
         /// Return a List of GridEntry objects, one List member for each grid's display field for this Archi Property.
         /// </summary>

@@ -192,7 +192,7 @@ namespace ArchiMateExchange
                 c_serviceDomain = null;
             }
 
-            c_exchangeRealm = ActiveChoices.Runtime ? Realm.Runtime : Realm.Outline;
+            c_exchangeRealm = ActiveChoices.Runtime ? Realm.Deployment : Realm.Outline;
 
             // Build element type names
             //
@@ -214,7 +214,7 @@ namespace ArchiMateExchange
             {
                 // Each connector type gets its own element representation. Dictionary.Add throws
                 // if ConnRepList names a type twice or repeats a fixed entry.
-                EltTypesNames.Add(choice.ConnectorType, ArchiRepresentation.ELTNAMES[choice.RepresentationType]);
+                EltTypesNames.Add((EntityType)choice.ConnectorType, ArchiRepresentation.ELTNAMES[choice.RepresentationType]);
             }
             //
             // build dictionary for runtime use
@@ -222,7 +222,7 @@ namespace ArchiMateExchange
             c_connRepresentations.Clear();
             foreach (var choice in ActiveChoices.ConnRepList)
             {
-                c_connRepresentations.Add(choice.ConnectorType, choice);
+                c_connRepresentations.Add((EntityType)choice.ConnectorType, choice);
             }
 
 
@@ -263,7 +263,7 @@ namespace ArchiMateExchange
             //
             if (c_subsetDef.Selection != ExportSubset.None)
             {
-                if (c_subsetDef.Realm == Realm.MainRealization)
+                if (c_subsetDef.Realm == Realm.Realization)
                 {
                     findings =  "Your subset selection contains components in the 'Realization' realm. Only 'Runtime' (Deploynent) and 'Functional' (Outline) are allowed.";
                     canRemerge = false;
@@ -271,7 +271,7 @@ namespace ArchiMateExchange
                 }
                 // The export realm must match the subset's realm. A realization-realm subset is
                 // already rejected above.
-                if ((expChoices.Runtime ? Realm.Runtime : Realm.Outline) != c_subsetDef.Realm)
+                if ((expChoices.Runtime ? Realm.Deployment : Realm.Outline) != c_subsetDef.Realm)
                 {
                     findings = "Export definition realm (Runtime/Functional) is different from the realm of the subset you have defined";
                     canRemerge =false;
@@ -577,7 +577,7 @@ namespace ArchiMateExchange
                     // holds the same entity.
                     if (c_matchedConnectors.Find(ac => ac.Entity == conn) == null && c_newConnectors.Find(ac => ac.Entity == conn) == null)
                     {
-                        var newConn = new ArchiConnector("", conn.ArchiName, conn.Description, conn.Type);
+                        var newConn = new ArchiConnector("", conn.ArchiName, conn.Description, (EntityType)conn.Type);
                         newConn.Attach(conn);
                         newConn.Flags = MergeFlags.Added_By_Remerge;
                         c_newConnectors.Add(newConn);
@@ -602,7 +602,7 @@ namespace ArchiMateExchange
             {
                 if (rematchedSoascapeEntities.Find(c => c.Connector == conn.Connector) == null && c_newConnectors.Find(ac => ac.Entity == conn) == null)
                 {
-                    var newConn = new ArchiConnector("", conn.ArchiName, conn.Description, conn.Type);
+                    var newConn = new ArchiConnector("", conn.ArchiName, conn.Description, (EntityType)conn.Type);
                     newConn.Attach(conn);
                     newConn.Flags = MergeFlags.Added_By_Remerge;
                     c_newConnectors.Add(newConn);
@@ -2061,7 +2061,7 @@ namespace ArchiMateExchange
                             }
                             else
                             {
-                                if (!c_mergedProperties.TryAdd(onePropsSameName.ID, onePropsSameName))
+                                if (c_mergedProperties.ContainsKey(onePropsSameName.ID))
                                 {
                                     OutputLog.LOG("--Internal property  merge error - already found when adding to c_mergedProperties! >> " + onePropsSameName.ToString(), OutputLog.LOG_TYPE.APPEND);
                                     if (c_mergedProperties[onePropsSameName.ID] != onePropsSameName)
@@ -2072,6 +2072,7 @@ namespace ArchiMateExchange
                                 }
                                 else
                                 {
+                                    c_mergedProperties.Add(onePropsSameName.ID, onePropsSameName);
                                     OutputLog.LOG("Internal property NOT found and added to c_mergedProperties! >> " + onePropsSameName.ToString(), OutputLog.LOG_TYPE.APPEND); 
                                 }
                                 
@@ -2108,9 +2109,9 @@ namespace ArchiMateExchange
                 {
                     concepts[i] = null;
                 }
-                concepts[(int)EntityType.Endpoint] = Entity.GetExportableProperties(typeof(EndpointEntity), Exportable.Properties);
-                concepts[(int)EntityType.Application] = Entity.GetExportableProperties(typeof(ApplEntity), Exportable.Properties);
-                concepts[(int)EntityType.API] = Entity.GetExportableProperties(typeof(ServiceEntity), Exportable.Properties);
+                concepts[(int)EntityType.Endpoint] = Entity.GetExportableProperties(typeof(EndpointEntity), Exportable.ArchiMate);
+                concepts[(int)EntityType.Application] = Entity.GetExportableProperties(typeof(ApplEntity), Exportable.ArchiMate);
+                concepts[(int)EntityType.API] = Entity.GetExportableProperties(typeof(ServiceEntity), Exportable.ArchiMate);
 
                 ExportablePropertiesInfo = concepts.ToArray();
             }
@@ -2248,7 +2249,7 @@ namespace ArchiMateExchange
             added = new List<ArchiElement>();
             noOwner = new List<ArchiElement>();
             
-            var flags = useUuid ? MergeFlags.Unmatched_UUID : MergeFlags.Unmatched_Name;
+            var flags = useUuid ? MergeFlags.Not_Matched_By_Uuid : MergeFlags.Not_Matched_By_Name;
             var matchedInSoaScape = new List<ComponentEntity>();
 
             foreach (var archiComp in imported)
@@ -2452,9 +2453,9 @@ namespace ArchiMateExchange
                             break;
                         // All connector kinds map to a connector element. An entity type not
                         // listed leaves the element null, and it is skipped.
-                        case EntityType.Process or EntityType.Queue or EntityType.Topic or EntityType.FileConnector or EntityType.DbConnector or EntityType.OtherConnector or EntityType.AnyConnector:
+                        case EntityType.Queue or EntityType.Topic or EntityType.FileConnector or EntityType.DbConnector or EntityType.OtherConnector or EntityType.AnyConnector:
                             var conn = (entity as ConnectorEntity)!;
-                            archiElt = new ArchiConnector("", entity.ArchiName, entity.Description, conn.Type);
+                            archiElt = new ArchiConnector("", entity.ArchiName, entity.Description, (EntityType)conn.Type);
                             break;
                     }
                     if (archiElt != null)
@@ -2582,7 +2583,7 @@ namespace ArchiMateExchange
                 {
                     // With infrastructure included, the relevant apps must be runtime deployments,
                     // because only those carry the hosts collected here.
-                    if (appl.EntityRealm != Realm.Runtime)
+                    if (appl.EntityRealm != Realm.Deployment)
                     {
                         throw new Exception("c_soascapeApps incorrect!");
                     }
@@ -2614,7 +2615,7 @@ namespace ArchiMateExchange
             {
                 if (OUTLINE_RESTRICTED)
                 {
-                    return bu.DeployedAppsInDomain(c_serviceDomain!, Realm.Runtime);
+                    return bu.DeployedAppsInDomain(c_serviceDomain!, Realm.Deployment);
                 }
                 //
                 return bu.Applications;
@@ -2631,7 +2632,7 @@ namespace ArchiMateExchange
             {
                 if (OUTLINE_RESTRICTED)
                 {
-                    apps = bu.DeployedAppsInDomain(c_serviceDomain!, Realm.Functional);   // DEP LEVEL/DOMAIN
+                    apps = bu.DeployedAppsInDomain(c_serviceDomain!, Realm.Outline);   // DEP LEVEL/DOMAIN
                 }
                 else
                 {
@@ -2640,7 +2641,7 @@ namespace ArchiMateExchange
             }
             else
             {
-                apps = bu.DeployedAppsInDomain(c_serviceDomain!, Realm.Runtime);
+                apps = bu.DeployedAppsInDomain(c_serviceDomain!, Realm.Deployment);
             }
             comps = apps.ConvertAll(a => a.Composite).Where(c => c != null).Distinct().ToList();
             return true;

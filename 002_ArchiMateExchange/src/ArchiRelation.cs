@@ -42,7 +42,7 @@ namespace ArchiMateExchange
         /// grid column data types
         /// </summary>
         private static readonly List<GridCellCode> c_gridColTypes = Enumerable.Repeat(GridCellCode.Text, c_gridColNames.Count - 1).Concat(
-            new GridCellCode[] { GridCellCode.Image }).ToList();
+            new GridCellCode[] { GridCellCode.Text }).ToList();
         /// <summary>
         /// generic grid definition for relation objects
         /// </summary>
@@ -291,7 +291,7 @@ namespace ArchiMateExchange
             idx = Entity.SetTextGridField(allocate, c_gridFields, idx, c_gridConcept2Def, Target.Concept.ToString(), false);
             // The Warning column stays empty for a normal relation. Otherwise it shows the merge
             // flags as text.
-            idx = Entity.SetTextGridField(allocate, c_gridFields, idx, c_gridWarnDef, Flags == MergeFlags.Normal ? "" : Flags.ToString(), false);
+            idx = Entity.SetTextGridField(allocate, c_gridFields, idx, c_gridWarnDef, Flags == MergeFlags.None ? "" : Flags.ToString(), false);
             return c_gridFields;
         }
         #endregion Reconciliation support

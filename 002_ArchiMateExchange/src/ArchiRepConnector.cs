@@ -21,7 +21,7 @@ namespace ArchiMateExchange
         {
             string mValue;
             // technology service type depends on connector type
-            if (ConnectorType == ConnType.Auto || ConnectorType == ConnType.File)
+            if (ConnectorType == ConnType.Auto || ConnectorType == ConnType.FILE)
             {
                 // Only Auto and File connectors are looked up in ConnectorNamesDict. Every other
                 // type gets the fixed prefix "Data".
@@ -57,8 +57,8 @@ namespace ArchiMateExchange
             ConnectorType = type;
             // Other has its own fixed label. Every other connector type must have an entry in
             // ConnectorNamesDict, or this lookup throws.
-            Model = (type == ConnType.Other ? "Other Connector" : ConnectorEntity.ConnectorNamesDict[type]);
-            ModelType = (type == ConnType.Auto || type == ConnType.File) ? ArchiModelType.TechService : ArchiModelType.DataObject;
+            Model = (type == ConnType.OTHER ? "Other Connector" : ConnectorEntity.ConnectorNamesDict[type]);
+            ModelType = (type == ConnType.Auto || type == ConnType.FILE) ? ArchiModelType.Q_T_Model : ArchiModelType.DataModel;
             RepresentationType = ArchiEltType.Artifact;
         }
 

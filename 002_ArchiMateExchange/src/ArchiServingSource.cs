@@ -1,5 +1,4 @@
 #region SOAScheme extension
-using SEx = SEE.SoaScheme_Extension;
 
 
 #endregion

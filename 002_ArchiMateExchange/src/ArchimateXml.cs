@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Xml;
-using SoaScape;
 using SyraRa;
 
 namespace ArchiMateExchange
@@ -802,10 +801,10 @@ namespace ArchiMateExchange
                                     m_endpoints.Add(archiElm as ArchiEndpoint);
                                     break;
                                 case EntityType.Queue:
-                                case EntityType.StreamTopic:
-                                case EntityType.PubSubTopic:
-                                case EntityType.EventTopic:
-                                case EntityType.Channel:
+                                case EntityType.Topic:
+                                case EntityType.FileConnector:
+                                case EntityType.DbConnector:
+                                case EntityType.OtherConnector:
                                     archiElm = new ArchiConnector(type, id, child, nsMgr, entity);
                                     archiElm.SetExchangeValues(tagIsSoaScape, eltProperties, entity, uuIdElt);
                                     // A connector is kept only if a connector definition exists

@@ -30,13 +30,13 @@ namespace ArchiMateExchange
         /// The domain is kept only for the RUNTIME realm. In any other realm it is dropped, so
         /// m_runtimeDomain is null there.
         /// </summary>
-        public DisplayModel(Realm realm = Realm.SOA, ServiceDomainEntity domain = null)
+        public DisplayModel(Realm realm = Realm.Outline, ServiceDomainEntity domain = null)
         {
             // This must run before the realm is assigned, because it rebuilds every list and
             // resets the id counters to -1.
             resetAll();
             m_realm = realm;
-            m_runtimeDomain = m_realm == Realm.RUNTIME ? domain : null;
+            m_runtimeDomain = m_realm == Realm.Deployment ? domain : null;
         }
         public void SetSubnodeDistances(float subnodeF, float subnodeConnF)
         {
@@ -599,7 +599,7 @@ namespace ArchiMateExchange
                     // inside an aggregate node, using the runtime domain in the RUNTIME realm.
                     if (node == null)
                     {   // Includes RUN-TIME, Application Groups (returned by ApplEntity as providers)
-                        if (m_realm == Realm.RUNTIME)
+                        if (m_realm == Realm.Deployment)
                         {
                             node = applicationNodes.Find(a => a.GetAgent().ApplicationsInDomain(m_runtimeDomain).Contains(service.Parent));
                         }

@@ -9,15 +9,6 @@ namespace ArchiMateExchange
     }
 
 
-    public enum DISPLAY_STYLE
-    {
-        /// <summary>
-        /// Values are character codes, so each member's underlying number is the code of its
-        /// letter.
-        /// </summary>
-        SoaScape = 'O', ArchiColored = 'S', ArchiMate = 'A', Node = 'N', SoaScapeInverted = 'M'
-    }
-
     public enum EntityType
     {
         BusinessUnit = 1, Application, Intermediary, Endpoint, Host, Product, CompositeApplication,

@@ -42,7 +42,7 @@ namespace ArchiMateExchange
         }
         public static bool MeasurePerformance = false;
 
-        public ModelBuilder(List<AgentEntity> anchors, Realm realm = Realm.REALM_AM, ServiceDomainEntity domain = null)
+        public ModelBuilder(List<AgentEntity> anchors, Realm realm = Realm.Outline, ServiceDomainEntity domain = null)
         {
             if (anchors.Count == 0)
             {
@@ -51,7 +51,7 @@ namespace ArchiMateExchange
             // In the runtime realm only ApplEntity anchors are checked for realm and service
             // domain; other anchor types pass unchecked. In every other realm all anchors must
             // match the realm.
-            if (realm == Realm.REALM_RT)
+            if (realm == Realm.Deployment)
             {
                 if (domain == null)
                 {
@@ -351,7 +351,7 @@ namespace ArchiMateExchange
                 var connectorsUp = new List<ConnectorEntity>();
                 var bypassedModelAggregateApplications = new List<AgentEntity>();
 
-                if (Realm == Realm.REALM_RT)
+                if (Realm == Realm.Deployment)
                 {
                     dependentServices = anchor.ServicesConsumedInDomain(ServiceDomain);
                     connectorsUp = anchor.ConnectorsInDomain(ServiceDomain);
@@ -391,13 +391,13 @@ namespace ArchiMateExchange
                         foreach (var aggregate in applAnchors)
                         {
 
-                            if (Realm == Realm.REALM_RT)
+                            if (Realm == Realm.Deployment)
                             {
                                 applsToShow.RemoveAll((a) => aggregate.ApplicationsInDomain(ServiceDomain).Contains(a));
                                 continue;
 
                             }
-                            if (Realm == Realm.REALM_EA)
+                            if (Realm == Realm.Realization)
                             {
                                 applsToShow.RemoveAll((a) => aggregate.Applications.Contains(a.Application));
                                 continue;
@@ -423,7 +423,7 @@ namespace ArchiMateExchange
                 if (anchor.ConsumedBy.Count > 0 || connectorsUp.Count > 0)
                 {
                     var dependOn = new List<AgentEntity>() { anchor };
-                    var svcs = (Realm == Realm.REALM_RT) ? anchor.ServicesInDomain(ServiceDomain) : anchor.Services;
+                    var svcs = (Realm == Realm.Deployment) ? anchor.ServicesInDomain(ServiceDomain) : anchor.Services;
                     foreach (var svc in svcs)
                     {
                         if (svc.ConsumedBy.Count > 0)

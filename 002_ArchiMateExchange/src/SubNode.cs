@@ -45,7 +45,7 @@ namespace ArchiMateExchange
             // Only the provider side of a connector shows the connector's name; any other role is
             // shown by the role's name.
             Name = (role == ApplRole.RoleProvider) ? toDisplay.Name : role.ToString();
-            Kind = role;
+            Kind = DisplayModel.ApplRole2SubnodeType(role);
             m_type = "s";
             initializeNode();
         }

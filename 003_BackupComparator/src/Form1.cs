@@ -128,7 +128,7 @@ namespace BackupComparator
                 IEnumerable<ServiceEntity> SE = SoaBrowser.AllServices;
                 List<HostEntity> Hosts = SoaBrowser.AllHosts;
 
-                HashSet<ConnectorEntity> BC1 = SoaBrowser.AllDeployedConnectors;
+                HashSet<ConnectorEntity> BC1 = new HashSet<ConnectorEntity>(SoaBrowser.AllDeployedConnectors);
 
                 // Only the certificate and network-range kinds of policy key are compared; keys of
                 // any other kind are not reported.

@@ -104,9 +104,13 @@ out List<string> different, out int commonCnt)
             {
                 // TryAdd keeps the first administrator seen for an email and records later ones as
                 // duplicates instead of throwing.
-                if (!workingDictionary.TryAdd(dev.Email, dev))
+                if (workingDictionary.ContainsKey(dev.Email))
                 {
                     duplicates.Add(dev.Email);
+                }
+                else
+                {
+                    workingDictionary.Add(dev.Email, dev);
                 }
             }
             foreach (AdministratorEntity dev in common)

@@ -23,7 +23,7 @@ namespace BackupComparator
 			var tlc = tbox.TopLevelControl;
 			// A box not yet placed on a form clears both fields but still returns true, so later
 			// appends return false.
-			if (tlc != null && tlc.GetType().IsAssignableTo(typeof(System.Windows.Forms.Form)))
+			if (tlc != null && typeof(System.Windows.Forms.Form).IsAssignableFrom(tlc.GetType()))
 			{
 				m_owningForm = (System.Windows.Forms.Form)tlc;
 				m_textBox    = tbox;

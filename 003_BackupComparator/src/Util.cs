@@ -49,7 +49,6 @@ namespace BackupComparator
 				{
 					fbd.ShowNewFolderButton = allowNew;
 					fbd.Description = description;
-					fbd.UseDescriptionForTitle = true;
 					if (fbd.ShowDialog() != System.Windows.Forms.DialogResult.OK)
 					{
 						return "";

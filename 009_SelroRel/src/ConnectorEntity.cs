@@ -27,7 +27,12 @@ namespace SelroRel
                                                                                                 { ConnType.FILE, "File Exchange" },
                                                                                                 { ConnType.SHARED, "Shared Database" },
                                                                                                 { ConnType.OTHER, "Other" },
-                                                                                                { ConnType.NONE, "<error>" }
+                                                                                                { ConnType.NONE, "<error>" },
+                                                                                                { ConnType.ClientInterface, "Client Interface" },
+                                                                                                { ConnType.L7Intermediation, "L7 Intermediation" },
+                                                                                                { ConnType.L4Intermediation, "L4 Intermediation" },
+                                                                                                { ConnType.CallPath, "Call Path" },
+                                                                                                { ConnType.L3Connection, "L3 Connection" }
                                                                                             };
         private const string
             NOT_RUNTIME = "Cannot apply changes if not in runtime mode (a deployment realm).",

@@ -20,14 +20,12 @@ public class RegistryExporter : ReportUtilCommon
         {
             throw new Exception($"Data folder path: \"{outputRoot}\" does not exist!");
         }
-        // The trailing backslash lets paths be built by plain concatenation, as in
-        // GetDcatOutputDir.
-        m_dataRoot = outputRoot.EndsWith('\\') ? outputRoot : outputRoot + "\\";
+        m_dataRoot = outputRoot;
     }
     public bool GetSeralizedApiRegistry(ServiceDomainEntity dom, string dbPath)
     {
         DirectoryInfo? catalogDir;
-        DirectoryInfo? loggingDir = GetLoggingDirectory();
+        DirectoryInfo? loggingDir = getLoggingDirectory();
 
         OutputLog.OPEN_LOG("reportApiCatalogLog", loggingDir);
 
@@ -39,7 +37,7 @@ public class RegistryExporter : ReportUtilCommon
 
         OutputLog.LOG($"Writing API Catalog", OutputLog.LOG_TYPE.INFO);
 
-        string jsonFilePath = $"{catalogDir}\\{DCAT_FILE}";
+        string jsonFilePath = Path.Combine(catalogDir.FullName, DCAT_FILE);
         List<ServiceEntity> apis = dom.DeployedServices;
         ApiSurrogate apiSurrogate = new ApiSurrogate();
 
@@ -70,7 +68,7 @@ public class RegistryExporter : ReportUtilCommon
 
     public DirectoryInfo? GetDcatOutputDir(string domainName)
     {
-        return GetOrCreateDirectory($"{m_dataRoot}{DCAT_DIR}\\{domainName}", "Could not get output directory for DCAT");
+        return getOrCreateDirectory(Path.Combine(m_dataRoot, DCAT_DIR, domainName), "Could not get output directory for DCAT");
     }
 
     /// <summary>
@@ -79,7 +77,7 @@ public class RegistryExporter : ReportUtilCommon
     /// </summary>
     public static string GetDcatFile(string dataRoot, string domainName)
     {
-        return $"{dataRoot}{DCAT_DIR}\\{domainName}\\{DCAT_FILE}";
+        return Path.Combine(dataRoot, DCAT_DIR, domainName, DCAT_FILE);
     }
 }
 

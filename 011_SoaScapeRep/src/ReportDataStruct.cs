@@ -63,7 +63,7 @@ namespace SoaScapeRep
                 }
                 else
                 {
-                    OutputLog.LOG("Writing Applications dependencies (OUTLINE level)", OutputLog.LOG_TYPE.Info);
+                    OutputLog.LOG("Writing Applications dependencies (OUTLINE level)", OutputLog.LOG_TYPE.INFO);
                     List<AgentEntity> agents = SoaBrowser.AllApplications.Cast<AgentEntity>().ToList();
                     writeAllDependencies(agents, dirInfo, Realm.Outline);
 
@@ -82,9 +82,9 @@ namespace SoaScapeRep
                         return false;
                     }
 
-                    OutputLog.LOG("Writing Applications dependencies for the Service Domain '" + sd.Name + "'", OutputLog.LOG_TYPE.Info);
+                    OutputLog.LOG("Writing Applications dependencies for the Service Domain '" + sd.Name + "'", OutputLog.LOG_TYPE.INFO);
                     List<AgentEntity> agents = sd.DeployedApplications.Cast<AgentEntity>().ToList();
-                    writeAllDependencies(agents, dirInfo, Realm.Domain, domain: sd);
+                    writeAllDependencies(agents, dirInfo, Realm.Deployment, domain: sd);
 
                     writeEntitiesTree(sd, dirInfo);
                 }
@@ -115,10 +115,10 @@ namespace SoaScapeRep
             {
                 foreach (OrgEntity org in SoaBrowser.AllOrganizations)
                 {
-                    var orgob = addExchangeObject(org, root, WebExchangeObject.ChildRelation.ROOT);
+                    var orgob = addExchangeObject(org, root, WebExchangeObject.ChildRelation.Composition);
                     foreach (BusinessUnitEntity bu in org.BusinessUnits)
                     {
-                        var bunit = addExchangeObject(bu, orgob, WebExchangeObject.ChildRelation.ROOT);
+                        var bunit = addExchangeObject(bu, orgob, WebExchangeObject.ChildRelation.Composition);
                         List<AgentEntity> agents = new List<AgentEntity>();
                         foreach (var appl in bu.Applications) {
                             // A member of a composite that is not marked redundant is listed
@@ -150,7 +150,7 @@ namespace SoaScapeRep
                             if (agent.GetType() == typeof(CompositeApplEntity))
                             {
                                 var comp = agent as CompositeApplEntity;
-                                var cob = addExchangeObject(comp, bunit, WebExchangeObject.ChildRelation.ROOT);
+                                var cob = addExchangeObject(comp, bunit, WebExchangeObject.ChildRelation.Composition);
                                 foreach (var appl in comp.Applications)
                                 {
                                     if (dom == null)
@@ -170,13 +170,13 @@ namespace SoaScapeRep
             }
 
             string path = dirInfo.FullName;
-            // Paths are built with a backslash separator, so a trailing one is added only when
+            // Paths are built with the platform separator, so a trailing one is added only when
             // missing, to avoid a doubled separator.
-            if (!path.EndsWith(@"\"))
-                path += @"\";
+            if (!path.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                path += Path.DirectorySeparatorChar;
             path += "SoaEntitiesHierarchy.JSON";
             File.WriteAllText(path, root.SerializeJSON());
-            OutputLog.LOG("JSON file written: " + path, OutputLog.LOG_TYPE.Info);
+            OutputLog.LOG("JSON file written: " + path, OutputLog.LOG_TYPE.INFO);
 
             return true;
         }
@@ -192,7 +192,7 @@ namespace SoaScapeRep
         }
         private void addApplBranch(AgentEntity agent, WebExchangeObject parent, ServiceDomainEntity dom)
         {
-            var appobj = addExchangeObject(agent, parent, WebExchangeObject.ChildRelation.ROOT);
+            var appobj = addExchangeObject(agent, parent, WebExchangeObject.ChildRelation.Composition);
             providersBranch(appobj, agent, dom);
             consumersBranch(appobj, agent, dom);
             connectorsBranch(appobj, agent, dom);
@@ -204,10 +204,10 @@ namespace SoaScapeRep
             var services = dom == null ? agent.Services : agent.ServicesInDomain(dom);
             foreach (var service in services)
             {
-                var sobj = addExchangeObject(service, parent, WebExchangeObject.ChildRelation.PROVIDER);
+                var sobj = addExchangeObject(service, parent, WebExchangeObject.ChildRelation.Realization);
                 foreach (var appl in service.ConsumedByApplications)
                 {
-                    addExchangeObject(appl, sobj, WebExchangeObject.ChildRelation.CONSUMER);
+                    addExchangeObject(appl, sobj, WebExchangeObject.ChildRelation.Serving);
                 }
             }
         }
@@ -218,7 +218,7 @@ namespace SoaScapeRep
             {
                 // The label names the service and, in braces, the application that provides it.
                 string txt = service.Name + " --{" + ((SoaEntity)service).Application.VerboseName2InDomain + '}';
-                addExchangeObject(service, parent, WebExchangeObject.ChildRelation.ENDPOINT, textToShow: txt);
+                addExchangeObject(service, parent, WebExchangeObject.ChildRelation.ServedBy, textToShow: txt);
             }
         }
         private void connectorsBranch(WebExchangeObject parent, AgentEntity agent, ServiceDomainEntity dom = null)
@@ -232,7 +232,7 @@ namespace SoaScapeRep
                 List<ApplRole> roles;
                 // The realm follows the domain argument: no domain means the organisation-wide
                 // outline view.
-                Realm realm = (dom == null) ? Realm.Outline : Realm.Domain;
+                Realm realm = (dom == null) ? Realm.Outline : Realm.Deployment;
                 var opCon = agent.GetAllNonApiConnected(con, out roles, realm, dom);
                 // A connector with no roles for this agent adds nothing to the tree.
                 if (roles.Count == 0)
@@ -246,7 +246,7 @@ namespace SoaScapeRep
                     string txt = composite
                         ? roles[0].ToString() + " of '" + con.Name + "'"
                         : "'" + con.Name + "'";
-                    branch = addExchangeObject(con, parent, WebExchangeObject.ChildRelation.CONSUMER, txt);
+                    branch = addExchangeObject(con, parent, WebExchangeObject.ChildRelation.Serving, txt);
                 }
                 else
                 {
@@ -257,7 +257,7 @@ namespace SoaScapeRep
                     }
                     else
                         txt = "(count=" + roles.Count.ToString() + ")";
-                    branch = addExchangeObject(agent, parent, WebExchangeObject.ChildRelation.CONSUMER, txt);
+                    branch = addExchangeObject(agent, parent, WebExchangeObject.ChildRelation.Serving, txt);
                 }
 
                 foreach (var pair in opCon)
@@ -265,7 +265,7 @@ namespace SoaScapeRep
                     // For composite connectors each connected application carries its role in
                     // front, for example "(role) name".
                     string txt = composite ? '(' + pair.Item2.ToString() + ") " + pair.Item1.VerboseName2InDomain : pair.Item1.VerboseName2InDomain;
-                    addExchangeObject(pair.Item1, branch, WebExchangeObject.ChildRelation.CONSUMER, txt);
+                    addExchangeObject(pair.Item1, branch, WebExchangeObject.ChildRelation.Serving, txt);
                 }
             }
         }
@@ -317,7 +317,7 @@ namespace SoaScapeRep
                     return false;
                 }
                 else {
-                    OutputLog.LOG("Writing Applications properties (OUTLINE level)", OutputLog.LOG_TYPE.Info);
+                    OutputLog.LOG("Writing Applications properties (OUTLINE level)", OutputLog.LOG_TYPE.INFO);
                     List<AgentEntity> agents = SoaBrowser.AllApplications.Cast<AgentEntity>().ToList();
 
                     // As a PropertyTable
@@ -335,7 +335,7 @@ namespace SoaScapeRep
                             return false;
                         }
 
-                        OutputLog.LOG("Writing Applications properties for the Service Domain '" + sd.Name + "'", OutputLog.LOG_TYPE.Info);
+                        OutputLog.LOG("Writing Applications properties for the Service Domain '" + sd.Name + "'", OutputLog.LOG_TYPE.INFO);
                         List<AgentEntity> agents = sd.DeployedApplications.Cast<AgentEntity>().ToList();
                         writeAllProperties(agents, dirInfo);
                         
@@ -360,21 +360,21 @@ namespace SoaScapeRep
         private bool writeAllDependencies(List<AgentEntity> agents, DirectoryInfo dirInfo, Realm realm, ServiceDomainEntity domain=null)
         {
             string path = dirInfo.FullName;
-            if (!path.EndsWith(@"\"))
-                path += @"\";
+            if (!path.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                path += Path.DirectorySeparatorChar;
 
             foreach (AgentEntity agent in agents)
             {
-                ModelBuilder mb = new ModelBuilder(new List<AgentEntity>() { agent }, realm, dom: domain);
+                ModelBuilder mb = new ModelBuilder(new List<AgentEntity>() { agent }, realm, domain: domain);
                 if (mb.CreateModelsForAnchors(true, true, null, true)) {
-                    // Only the DETAIL form of the built model JSON is written.
-                    var text = mb.ModelJSON[(int)ModelBuilder.ExchangeType.DETAIL];
+                    // Only the combined (DETAIL) form of the built model JSON is written.
+                    var text = mb.ModelJSON[(int)DEP_DIRECTION.DEP_COMBINED];
                     string fpath = path + agent.UniqueFileName + @".JSON";
                     File.WriteAllText(fpath, text);
                     if (DEBUG)
-                        OutputLog.LOG("JSON file written: " + fpath, OutputLog.LOG_TYPE.Info);
+                        OutputLog.LOG("JSON file written: " + fpath, OutputLog.LOG_TYPE.INFO);
                 } else
-                    OutputLog.LOG("-- " + agent.VerboseName2 + " >> JSON dependencies file not written. " + mb.LastError, OutputLog.LOG_TYPE.Info);
+                    OutputLog.LOG("-- " + agent.VerboseName2 + " >> JSON dependencies file not written. " + mb.LastError, OutputLog.LOG_TYPE.INFO);
             }
             return true;
         }
@@ -385,8 +385,8 @@ namespace SoaScapeRep
             // read.
             if (agents.Count == 0)
                 return true;
-            if (!path.EndsWith(@"\"))
-                path += @"\";
+            if (!path.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                path += Path.DirectorySeparatorChar;
 
             // The first agent's property names are used as the headers for all agents, so every
             // agent's property list is assumed to match them in count and order.
@@ -398,7 +398,7 @@ namespace SoaScapeRep
                 string fpath = path + agent.UniqueFileName + @".JSON";
                 File.WriteAllText(fpath, text);
                 if (DEBUG)
-                    OutputLog.LOG("JSON file written: " + fpath, OutputLog.LOG_TYPE.Info);
+                    OutputLog.LOG("JSON file written: " + fpath, OutputLog.LOG_TYPE.INFO);
             }
             return true;
         }
@@ -411,8 +411,8 @@ namespace SoaScapeRep
             string path = dirInfo.FullName;
             if (agents.Count == 0)
                 return true;
-            if (!path.EndsWith(@"\"))
-                path += @"\";
+            if (!path.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                path += Path.DirectorySeparatorChar;
 
             List<string> headers = agents[0].PropertyNamesExt();
 
@@ -434,7 +434,7 @@ namespace SoaScapeRep
                 }
                 writer.WriteLine("]");
                 if (DEBUG)
-                    OutputLog.LOG("JSON file written: " + fpath, OutputLog.LOG_TYPE.Info);
+                    OutputLog.LOG("JSON file written: " + fpath, OutputLog.LOG_TYPE.INFO);
             }
             return true;
         }
@@ -481,7 +481,7 @@ namespace SoaScapeRep
                 }
                 else
                 {
-                    OutputLog.LOG("Writing Applications descriptions (OUTLINE level)", OutputLog.LOG_TYPE.Info);
+                    OutputLog.LOG("Writing Applications descriptions (OUTLINE level)", OutputLog.LOG_TYPE.INFO);
                     List<AgentEntity> agents = SoaBrowser.AllApplications.Cast<AgentEntity>().ToList();
                     writeAllDescriptions(agents, dirInfo);
                 }
@@ -494,7 +494,7 @@ namespace SoaScapeRep
                             return false;
                         }
 
-                        OutputLog.LOG("Writing Applications descriptions for the Service Domain '" + sd.Name + "'", OutputLog.LOG_TYPE.Info);
+                        OutputLog.LOG("Writing Applications descriptions for the Service Domain '" + sd.Name + "'", OutputLog.LOG_TYPE.INFO);
                         List<AgentEntity> agents = sd.DeployedApplications.Cast<AgentEntity>().ToList();
                         writeAllDescriptions(agents, dirInfo);
                     }
@@ -512,8 +512,8 @@ namespace SoaScapeRep
             string path = dirInfo.FullName;
             if (agents.Count == 0)
                 return true;
-            if (!path.EndsWith(@"\"))
-                path += @"\";
+            if (!path.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                path += Path.DirectorySeparatorChar;
 
             foreach (AgentEntity agent in agents)
             {
@@ -522,7 +522,7 @@ namespace SoaScapeRep
                 // UniqueFileName.
                 File.WriteAllText(fpath, agent.Description);
                 if (DEBUG)
-                    OutputLog.LOG("Text file written: " + fpath, OutputLog.LOG_TYPE.Info);
+                    OutputLog.LOG("Text file written: " + fpath, OutputLog.LOG_TYPE.INFO);
             }
             return true;
         }
@@ -534,13 +534,13 @@ namespace SoaScapeRep
         {
             // Creates the folder when missing; a null result means it could not be obtained, and
             // every caller then stops its export.
-            return getOrCreateDirectory(m_dataRoot + @"\" + dataDir + @"\" + OUTLINE_DIR,
+            return getOrCreateDirectory(Path.Combine(m_dataRoot, dataDir, OUTLINE_DIR),
                     "Could not get output directory for public reports");
         }
 
         public DirectoryInfo getDomainOutputDir(string dataDir, string serviceDomainName)
         {
-            return getOrCreateDirectory(m_dataRoot + @"\" + dataDir + @"\" + serviceDomainName,
+            return getOrCreateDirectory(Path.Combine(m_dataRoot, dataDir, serviceDomainName),
                     "Could not get output directory for public reports");
         }
         #endregion SubDirs

@@ -57,14 +57,13 @@ namespace SoaScapeRep
 
         protected System.IO.DirectoryInfo getLoggingDirectory()
         {
-            // The path is built with a backslash separator, so an empty m_dataRoot gives a path
-            // starting at "\log".
-            return getOrCreateDirectory(m_dataRoot + @"\log", "Could not get Log directory: ");
+            // An empty m_dataRoot gives the relative path "log".
+            return getOrCreateDirectory(System.IO.Path.Combine(m_dataRoot, "log"), "Could not get Log directory: ");
         }
 
         protected System.IO.DirectoryInfo getMiscDataDirectory()
         {
-            return getOrCreateDirectory(m_dataRoot + @"\miscData", "Could not get miscData directory: ");
+            return getOrCreateDirectory(System.IO.Path.Combine(m_dataRoot, "miscData"), "Could not get miscData directory: ");
         }
 
         protected System.IO.DirectoryInfo getOrCreateDirectory(string path, string errorText)

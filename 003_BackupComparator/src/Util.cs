@@ -125,7 +125,7 @@ namespace BackupComparator
 			}
 			catch (Exception e)
 			{
-				SelroRel.OutputLog.PROCESS_EXCEPTION_NOTIFY("Error while getting the Backup Directory contents", e);
+				OutputLog.PROCESS_EXCEPTION_NOTIFY("Error while getting the Backup Directory contents", e);
 			}
 			return false;
 		}

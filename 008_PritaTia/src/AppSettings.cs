@@ -1,9 +1,9 @@
-using SyraRa.Model;
+using SoaScapeUtil;
 using System.ComponentModel.DataAnnotations;
 
 namespace PritaTia {
 	public class AppSettings {
-		public TalbeToSettings TalbeTo { get; init; } = new();
+		public TalbeToSettings SoaScape { get; init; } = new();
 		public LoggingSettings Logging { get; init; } = new();
 		public AuthenticationSettings Authentication { get; init; } = new();
 		[Required]
@@ -80,16 +80,16 @@ namespace PritaTia {
 	}
 
 
-	/** Collected my TalbeToUser instances and sorted them into dictionaries for Api use.
-	 * Used statically as 'TalbeToUsers.Current' 
+	/** Collected my SoaScapeUser instances and sorted them into dictionaries for Api use.
+	 * Used statically as 'SoaScapeUsers.Current' 
 	 */
-	public class TalbeToUsers {
-		public List<TalbeToUtil.TalbeToUser> AllUsers { get; init; } = [];
-		public Dictionary<string, TalbeToUtil.TalbeToUser> UserListOidc { get; set; } = [];
-		public Dictionary<string, TalbeToUtil.TalbeToUser> UserListOther { get; set; } = [];
-		public static TalbeToUsers Current { get; set; } = new();
+	public class SoaScapeUsers {
+		public List<SoaScapeUser> AllUsers { get; init; } = [];
+		public Dictionary<string, SoaScapeUser> UserListOidc { get; set; } = [];
+		public Dictionary<string, SoaScapeUser> UserListOther { get; set; } = [];
+		public static SoaScapeUsers Current { get; set; } = new();
 
-		public TalbeToUsers() {
+		public SoaScapeUsers() {
 			Current = this;
 		}
 

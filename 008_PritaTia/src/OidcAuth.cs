@@ -280,7 +280,7 @@ public static class OidcAuth
                         Log.Error("Audience claim(s): " + string.Join(", ", jwtToken.Audiences));
                         // The full unvalidated token is written only when InternalDebug is on, and
                         // then at debug level.
-                        if (AppSettings.Current.TalbeTo.InternalDebug) Log.Debug("Debug OIDC { JWT }", jwtToken.ToString());
+                        if (AppSettings.Current.SoaScape.InternalDebug) Log.Debug("Debug OIDC { JWT }", jwtToken.ToString());
                     }
                     else
                     {

@@ -38,12 +38,12 @@ public static class WebMain
 
   public static string GetGwPath(string registryRoot, string gatewayDir)
   {
-    return registryRoot + "data\\" + gatewayDir + "\\web\\";
+    return Path.Combine(registryRoot, "data", gatewayDir, "web") + Path.DirectorySeparatorChar;
   }
 
   public static string GetGwZipName(string registryRoot, string gatewayDir)
   {
-    return registryRoot + "data\\" + gatewayDir + ".zip";
+    return Path.Combine(registryRoot, "data", gatewayDir + ".zip");
   }
 
   public static bool TryGetRegistryRoot(ServerSideInfo sInfo, out string registryRoot)
@@ -61,7 +61,7 @@ public static class WebMain
         registryRoot = "";
       }
 
-      if (registryRoot.Last() != '\\') { registryRoot = registryRoot + '\\'; }
+      if (registryRoot.Last() != Path.DirectorySeparatorChar) { registryRoot = registryRoot + Path.DirectorySeparatorChar; }
       return true;
     }
     catch (Exception ex)
@@ -88,7 +88,7 @@ public static class WebMain
     try
     {
       // 1. Get all folders in <datafiles>\data
-      string dataDir = registryRoot + "data\\";
+      string dataDir = Path.Combine(registryRoot, "data");
       if (!Directory.Exists(dataDir)) { return null; }
 
       DirectoryInfo datainfo = new DirectoryInfo(dataDir);
@@ -266,7 +266,7 @@ public static class WebMain
         sInfo.ServerErrors.Add("The database directory not configured of does not exist: " + dbFolder);
         return false;
       }
-      if (dbFolder.Last() != '\\') { dbFolder = dbFolder + '\\'; }
+      if (dbFolder.Last() != Path.DirectorySeparatorChar) { dbFolder = dbFolder + Path.DirectorySeparatorChar; }
 
       ok = sInfo.Config.TryGetValue("DbFileName", out string dbName);
       if (!ok || !File.Exists(dbFolder + dbName))
@@ -350,7 +350,7 @@ public static class WebMain
       found = sInfo.Config.TryGetValue("ReportsSubfolders", out string? tryReportsSubdirs);
       if (found) { subfolders = tryReportsSubdirs!; }
 
-      if (reportsFolder.Last() != '\\') { reportsFolder = reportsFolder + '\\'; }
+      if (reportsFolder.Last() != Path.DirectorySeparatorChar) { reportsFolder = reportsFolder + Path.DirectorySeparatorChar; }
 
       dbFilePath = sInfo.DatabasePath!;
 
@@ -553,7 +553,7 @@ public static class WebMain
           sInfo.Status = false; sInfo.ServerErrors.Add("Database path in the server application config is missing"); return false;
         }
 
-        bool retdb = SelroRel.SoaBrowser.LoadDB(dbFilePath, true);
+        bool retdb = SelroRel.SoaBrowser.LoadDB(dbFilePath);
         if (!retdb)
         {
           sInfo.Status = false; sInfo.ServerErrors.Add(SelroRel.SoaBrowser.LastError); return false;

@@ -85,7 +85,8 @@ namespace SelroRel
         {
             if (string.IsNullOrWhiteSpace(schemaString)) return false;
             try {
-                return ProcessPropertySchema(ExcelReconciler.LoadXmlSchema(schemaString));
+                // the text saved by Housekeeping starts with a byte-order mark
+                return ProcessPropertySchema(ExcelReconciler.LoadXMLSchema(schemaString.TrimStart('\uFEFF')));
             }
             catch (Exception ex) {
                 OutputLog.PROCESS_EXCEPTION("--Error reading the portfolio (add-on properties) schema", ex, false);

@@ -74,6 +74,7 @@ namespace SelroRel
         public Dictionary<string, string> Config { get; set; } = new();
         public string DatabasePath { get; set; } = string.Empty;
         public HousekeepingInfo DbHousekeeping { get; set; } = new();
+        public SoaScapeUtil.SoaScapeUser User { get; set; } = new();
     }
     public class HousekeepingInfo
     {
@@ -86,5 +87,41 @@ namespace SelroRel
         public string LastSaveTimeDate { get; set; } = "";
         public string User { get; set; } = "";
         public string Machine { get; set; } = "";
+    }
+}
+
+namespace SoaScapeUtil
+{
+    /// <summary>
+    /// Ordered from most to least privileged, so "ActiveRole &lt;= RoleType.Reader" means any known role.
+    /// </summary>
+    public enum RoleType
+    {
+        Admin,
+        Editor,
+        Contributor,
+        Approver,
+        Reader,
+        None
+    }
+
+    /// <summary>
+    /// A user of the web API as listed in users.json (Aliases for Basic/Windows sign-in,
+    /// PreferredNames for OIDC) and as reported back in ServerSideInfo.
+    /// </summary>
+    public class SoaScapeUser
+    {
+        public string Name { get; set; } = "";
+        public List<string> Aliases { get; set; } = new();
+        public List<string> PreferredNames { get; set; } = new();
+        public List<string> Roles { get; set; } = new();
+
+        /// <summary>
+        /// The most privileged of Roles; None when no role is known.
+        /// </summary>
+        public RoleType ActiveRole
+        {
+            get { return Roles.Select(r => Enum.TryParse(r, true, out RoleType t) ? t : RoleType.None).DefaultIfEmpty(RoleType.None).Min(); }
+        }
     }
 }

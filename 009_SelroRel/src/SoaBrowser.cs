@@ -1316,7 +1316,7 @@ namespace SelroRel
 
             foreach (DataRow dataRow in dbUtil.DataSet.Tables[0].Rows)
             {
-                ConnectorEntity entity = new ConnectorEntity(Realm.Realization);
+                ConnectorEntity entity = new ConnectorEntity(ConnType.NONE, "");
                 c_connectors.Add(entity);
                 entity.LoadFromDB(dataRow);
                 i++;

@@ -21,12 +21,17 @@ public class SampleModel
     public LinkEntity DesignUse, RuntimeUse;
     public ConnectorEntity Queue;
 
-    public SampleModel()
+    /// <summary>
+    /// Without a loaded database the model starts empty; with one, it is added to the home
+    /// organization that CreateNewDB made.
+    /// </summary>
+    public SampleModel(bool onLoadedDb = false)
     {
-        SoaBrowser.InitializeModel();
-        Org = SoaBrowser.AddOrganization("Org");
+        if (!onLoadedDb) SoaBrowser.InitializeModel();
+        Org = onLoadedDb ? SoaBrowser.HomeOrganization : SoaBrowser.AddOrganization("Org");
         Bu = SoaBrowser.AddBusinessUnit(Org, "Sales");
         Dom = SoaBrowser.AddServiceDomain("PROD");
+        SoaBrowser.AddHostingEnv("Data Center", HostingEntity.Env.OnPremises, true);
         Provider = SoaBrowser.AddApplication(Bu, "Billing");
         ProviderVer = SoaBrowser.AddApplicationVersion(Provider, "1.0");
         ProviderDep = SoaBrowser.AddDeployedApplication(ProviderVer, Dom, "billing-prod");

@@ -7,6 +7,7 @@ using Microsoft.Extensions.Logging;
 using Serilog;
 using PritaTia.Controllers;
 using SoaScapeRep;
+using SelroRel;
 using SoaScapeUtil;
 
 namespace PritaTia.Controllers;

@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using PritaTia.Controllers;
+using SelroRel;
 using SoaScapeUtil;
 using System.IO;
 

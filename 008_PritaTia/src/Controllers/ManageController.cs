@@ -142,16 +142,16 @@ public class ManageController : ControllerBase
 
 			switch ( comm.Command )
 				{
-				case ApiCommandManage.Password:
+				case ApiCommandManage.GetZipPassword:
 					bool encRes = false;
-					string password = UtilSecurity.EncryptToString( WebMain.RegistryPassword, ref encRes );
+					string password = SoaBrowser.Secure.EncryptToString( WebMain.RegistryPassword, out encRes );
 					if ( !encRes )
 						{
 						return BadRequest( sInfo );
 						}
 					return Ok( password );
 
-				case ApiCommandManage.GzipPacking:
+				case ApiCommandManage.CompressRegistry:
 
 					res = compressRegistry( regRoot, comm.Lists["gateways"], sInfo );
 					if ( !res )
@@ -160,7 +160,7 @@ public class ManageController : ControllerBase
 						}
 					break;
 
-				case ApiCommandManage.RegistryState:
+				case ApiCommandManage.GetRegistryState:
 
 					var registries = WebMain.GetRegistryState( sInfo, comm.Lists["gateways"] );
 					if ( registries == null )

@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using SoaScapeRep;
+using SelroRel;
 using SoaScapeUtil;
 using System.IO;
 

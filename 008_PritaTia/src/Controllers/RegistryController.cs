@@ -6,6 +6,7 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using PritaTia.Controllers;
 using SoaScapeRep;
+using SelroRel;
 using SoaScapeUtil;
 using System.IO;
 

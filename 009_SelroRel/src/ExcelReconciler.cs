@@ -689,7 +689,7 @@ namespace SelroRel
             string byteOrderMarkUtf8 = Encoding.UTF8.GetString(Encoding.UTF8.GetPreamble());
             // The BOM shows up as a leading character when text is decoded with it included;
             // XmlSchema.Read on a string reader would reject it before the XML declaration.
-            if (schemaString.StartsWith(byteOrderMarkUtf8))
+            if (schemaString.StartsWith(byteOrderMarkUtf8, StringComparison.Ordinal))
             {
                 schemaString = schemaString.Remove(0, byteOrderMarkUtf8.Length);
             }

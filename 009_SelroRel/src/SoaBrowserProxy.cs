@@ -506,7 +506,7 @@ namespace SelroRel
       var dbUtil = new UtilDB(SoaBrowser.ConnectionString);
       try
       {
-        var query = @"SELECT * FROM Housekeeping WHERE name = ""Lock""";
+        var query = @"SELECT * FROM Housekeeping WHERE name = 'Lock'";
 
         if (!dbUtil.Load(query, "id"))
           throw new Exception("SQL ERROR IN: " + query + " -->" + dbUtil.LastError);

@@ -159,7 +159,7 @@ namespace SoaScapeRep
                         applications.Add(new string[] { bu.VerboseName, appl.Name, appl.Description });
                         foreach (ServiceEntity service in appl.Services)
                         {
-                            services.Add(new string[] { appl.Name, service.Name, service.Version, service.Description,
+                            services.Add(new string[] { appl.Name, service.Name, service.Description,
                                 string.Join(" | ", service.ConsumedByApplications.ConvertAll(a => a.Name)) });
                         }
                     }
@@ -170,7 +170,7 @@ namespace SoaScapeRep
             if (!ok && m_stopOnError)
                 return false;
             return writeTable(serverInfo, dirInfo, SERVICES_FILE,
-                    new string[] { "Application", "Service", "Version", "Description", "Consumers" }, services) && ok;
+                    new string[] { "Application", "Service", "Description", "Consumers" }, services) && ok;
         }
 
         private bool writeDomainReports(ServerSideInfo serverInfo, ServiceDomainEntity dom, bool includeExternal)

@@ -151,7 +151,7 @@ public static class WebMain
       List<string> roles = principal.getCleanRoles();
       serverInfo.User.Roles = roles;
 
-      var name = principal.FindFirst("name");
+      var name = principal.FindFirst("name") ?? principal.FindFirst(ClaimTypes.Name);
       var prefName = principal.FindFirst("preferred_username");
       if (prefName != null) { serverInfo.User.PreferredNames = new List<string> { prefName.Value }; }
       if (name == null) { name = prefName; }

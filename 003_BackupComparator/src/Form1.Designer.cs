@@ -489,7 +489,7 @@ namespace BackupComparator
             listBoxForeign.FormattingEnabled = true;
             listBoxForeign.ItemHeight = 15;
             listBoxForeign.Items.AddRange(new object[] { "123" });
-            listBoxForeign.Location = new Point(220, 119);
+            listBoxForeign.Location = new Point(730, 119);
             listBoxForeign.Margin = new Padding(2);
             listBoxForeign.Name = "listBoxForeign";
             listBoxForeign.Size = new Size(477, 62);

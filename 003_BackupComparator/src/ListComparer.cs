@@ -102,7 +102,7 @@ out List<string> different, out int commonCnt)
             Dictionary<string, AdministratorEntity> workingDictionary = new Dictionary<string, AdministratorEntity>();
             foreach (AdministratorEntity dev in list1)
             {
-                // TryAdd keeps the first administrator seen for an email and records later ones as
+                // This keeps the first administrator seen for an email and records later ones as
                 // duplicates instead of throwing.
                 if (workingDictionary.ContainsKey(dev.Email))
                 {

@@ -28,14 +28,14 @@ namespace SyraRa
 		{
 			TEST = 0,
 			LOG = 1,
-			RESULT_FILE_ONLY = 2,
 			INFO = 3,
 			WARNING = 4,
 			ERROR = 5,
 			CRITICAL = 6,
 			FATAL_ERROR = 7,
-			APPEND = 8,
-			DETAIL = 9,
+			RESULT_FILE_ONLY = 8,
+			APPEND = 9,
+			DETAIL = 11,
 			DEBUG = 10
 		}
 

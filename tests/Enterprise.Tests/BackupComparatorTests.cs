@@ -1,0 +1,68 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using BackupComparator;
+using SelroRel;
+using Xunit;
+
+public class BackupComparatorTests
+{
+    static object call(Form1 form, string method, params object[] args) =>
+        typeof(Form1).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, args);
+
+    [Fact]
+    public void CompareReportsWhatDiffers()
+    {
+        string dir = SavedSampleDb.Load();
+        string first = SavedSampleDb.DbFile(dir), second = Path.Combine(dir, "second.db");
+        File.Copy(first, second);
+        // the second database: one application more, one renamed
+        Assert.True(SoaBrowser.LoadDB(second));
+        SoaBrowser.AddApplication(SoaBrowser.AllBusinessUnits.First(b => b.Name == "Sales"), "Extra");
+        Assert.True(SoaBrowser.AllApplications.Single(a => a.Name == "Shop").Rename("WebShop"));
+        var dbUtil = new UtilDB(SoaBrowser.ConnectionString);
+        Assert.True(SoaBrowserProxy.SaveEntireDB(dbUtil, out string err, true), err);
+        dbUtil.Dispose();
+        SyraRa.OutputLog.SetLogDirectoryPath(dir);
+
+        string report;
+        using (var form = new Form1())
+        {
+            call(form, "trySetFirstFile", first);
+            call(form, "trySetSecondFile", second);
+            call(form, "buttonCompare_Click", null, EventArgs.Empty);
+            report = ((TextBox)typeof(Form1).GetField("textOut", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form)).Text;
+            // the compare hands OutputLog the form's text box: take it back for the other tests
+            SyraRa.OutputLog.Initialize(null);
+        }
+        Assert.Contains("found only in the second DB (1)", report);
+        Assert.Contains("Extra", report);
+        Assert.Contains(">> Names different: Shop != WebShop", report);
+        Assert.Contains("Hosts not different", report);
+        string log = Directory.GetFiles(dir, "DbComparison*").Single();
+        Assert.Contains("Extra", File.ReadAllText(log));
+    }
+
+    [Fact]
+    public void BackupsAreGroupedByDay()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "backups-" + Path.GetRandomFileName()) + Path.DirectorySeparatorChar;
+        Directory.CreateDirectory(dir);
+        foreach (string name in new[] { "backup_20240101_10-00-00.db", "backup_20240102_11-30-00.db", "other.db", "backup_short.db" })
+            File.WriteAllText(dir + name, "x");
+        File.SetCreationTime(dir + "backup_20240101_10-00-00.db", new DateTime(2024, 1, 1, 10, 0, 0));
+        File.SetLastWriteTime(dir + "backup_20240101_10-00-00.db", new DateTime(2024, 1, 1, 10, 0, 0));
+        BackupComparator.Properties.Settings.Default.BackupDirectory = dir;
+
+        Assert.True(Util.GetBackupContents(out var days, out var foreign));
+        var day = days[new DateTime(2024, 1, 1).ToString("yyyy-MM-dd, dddd")];
+        Assert.Equal("backup_20240101_10:00:00.db", day.Single().DateAndTime);
+        Assert.Equal(2, days.Values.Sum(l => l.Count));
+        Assert.Equal(new[] { "backup_short.db", "other.db" }, foreign.Select(f => f.DateAndTime));
+
+        BackupComparator.Properties.Settings.Default.BackupDirectory = dir + "missing";
+        Assert.False(Util.GetBackupContents(out _, out _));
+    }
+}

@@ -673,7 +673,7 @@ namespace ArchiMateExchange
         /// This list decides which connectors every definition holds, which ones are backfilled on
         /// load, and which ones are reported when all connectors differ.
         /// </summary>
-        public static readonly List<BRIVANIX.ConnType> RequiredConnTypes = new List<BRIVANIX.ConnType>() { ConnType.ClientInterface, ConnType.L7Intermediation, ConnType.L4Intermediation, ConnType.CallPath, ConnType.L3Connection };
+        public static readonly List<BRIVANIX.ConnType> RequiredConnTypes = new List<BRIVANIX.ConnType>() { ConnType.QUEUE, ConnType.TOPIC, ConnType.FILE, ConnType.SHARED, ConnType.OTHER };
     }
 
     public class ArchiElt

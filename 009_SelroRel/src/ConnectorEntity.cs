@@ -27,12 +27,7 @@ namespace SelroRel
                                                                                                 { ConnType.FILE, "File Exchange" },
                                                                                                 { ConnType.SHARED, "Shared Database" },
                                                                                                 { ConnType.OTHER, "Other" },
-                                                                                                { ConnType.NONE, "<error>" },
-                                                                                                { ConnType.ClientInterface, "Client Interface" },
-                                                                                                { ConnType.L7Intermediation, "L7 Intermediation" },
-                                                                                                { ConnType.L4Intermediation, "L4 Intermediation" },
-                                                                                                { ConnType.CallPath, "Call Path" },
-                                                                                                { ConnType.L3Connection, "L3 Connection" }
+                                                                                                { ConnType.NONE, "<error>" }
                                                                                             };
         private const string
             NOT_RUNTIME = "Cannot apply changes if not in runtime mode (a deployment realm).",
@@ -658,7 +653,7 @@ namespace SelroRel
             if (EntityRealm == Realm.Deployment && realm != Realm.Deployment)
                 throw new Exception(REALM_MISMATCH);
             var ownApps = GetAppsInRole(role);
-            if (Realm.Realization == realm) {
+            if (Realm.Outline == realm) {
                 ownApps = ownApps.ConvertAll(a => a.Application);
             }
 
@@ -692,7 +687,7 @@ namespace SelroRel
                 case ConnType.QUEUE:
                 case ConnType.TOPIC:
                     ownApps = m_sources.Concat(m_sinks).ToList();
-                    if (Realm.Realization == realm) {
+                    if (Realm.Outline == realm) {
                         ownApps = ownApps.ConvertAll(a => a.Application);
                     }
                     break;
@@ -703,7 +698,7 @@ namespace SelroRel
                     ownApps.AddRange(m_sources);
                     ownApps.AddRange(m_sinks);
                     ownApps.AddRange(m_sourceAndSinks);
-                    if (Realm.Realization == realm) {
+                    if (Realm.Outline == realm) {
                         // Several roles can resolve to the same base application, so duplicates
                         // are removed after mapping.
                         ownApps = ownApps.ConvertAll(a => a.Application).Distinct().ToList(); // remove duplicates

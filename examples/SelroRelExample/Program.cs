@@ -4,7 +4,8 @@ using SyraRa;
 
 /// <summary>
 /// SelroRel's example: creates a database, builds a small model, saves it, loads it back and
-/// prints what it loaded. Usage: SelroRelExample.exe [database file]
+/// prints what it loaded; then reconciles one registry list and prints the gateway's endpoints.
+/// Usage: SelroRelExample.exe [database file]
 /// </summary>
 static class Program
 {
@@ -28,6 +29,7 @@ static class Program
         SoaBrowser.AddHostingEnv("Data Center", HostingEntity.Env.OnPremises, true);
         SoaBrowser.AddRegistryEntity("Registry", "SoaScape1", "registry", "", "", "");
         var gateway = SoaBrowser.AddIntermediary("Gateway", prod, "WSGateway", "gw1");
+        gateway.SetHost(SoaBrowser.GetOrCreateHost(prod, "10.0.0.2", "example", out _));
 
         ApplEntity deploy(BusinessUnitEntity bu, string name, string address)
         {
@@ -63,14 +65,16 @@ static class Program
         orders.ConnectApplication(shop, ApplRole.PUBLISHER, out _);
         orders.ConnectApplication(billing, ApplRole.SUBSCRIBER, out _);
 
-        var dbUtil = new UtilDB(SoaBrowser.ConnectionString);
-        bool saved = SoaBrowserProxy.SaveEntireDB(dbUtil, out string err, true);
-        dbUtil.Dispose();
-        if (!saved || !SoaBrowser.LoadDB(file))
+        bool saveAndLoad()
         {
+            var dbUtil = new UtilDB(SoaBrowser.ConnectionString);
+            bool saved = SoaBrowserProxy.SaveEntireDB(dbUtil, out string err, true);
+            dbUtil.Dispose();
+            if (saved && SoaBrowser.LoadDB(file)) return true;
             Console.Error.WriteLine("Save or load failed: " + err + SoaBrowser.LastError);
-            return 1;
+            return false;
         }
+        if (!saveAndLoad()) return 1;
 
         Console.WriteLine("Loaded " + file + " (organisation " + SoaBrowser.HomeOrganization.Name + ")");
         foreach (var appl in SoaBrowser.AllApplications)
@@ -82,6 +86,26 @@ static class Program
         foreach (var connector in SoaBrowser.AllConnectors)
             Console.WriteLine("Connector " + connector.Name + " (" + connector.TypeName + "): " + string.Join(", ", connector.SourceApps.Select(a => a.Name)) + " -> " + string.Join(", ", connector.SinkApps.Select(a => a.Name)));
         Console.WriteLine(SoaBrowser.AllRuntimeLinks.Count + " runtime uses, " + SoaBrowser.AllHosts.Count + " hosts");
+
+        // A reconcile run: the gateway's registry reports a new endpoint of Billing's Invoice. Registry
+        // endpoints are attached to the database endpoints with the same id, merged, and the add
+        // command is pointed at the deployed service and executed.
+        prod = SoaBrowser.AllServiceDomains.Single(d => d.Name == "PROD");
+        var registry = new List<EndpointRegistry> { new EndpointRegistry(SoaBrowser.AllIntermediaries.Single(i => i.Name == "Gateway"), prod,
+            "Invoice", "inv-1", "1", "1", "/invoice", "http://10.0.0.10:8080/invoice") };
+        foreach (var ep in registry)
+            if (prod.EndpointWithId(ep.IntermediaryGivenId) is EndpointDB db) ep.AttachToEndpointDB(db);
+        var reconciler = prod.Reconciler;
+        reconciler.RetrieveAllDbEndpoints();
+        reconciler.Merge(registry);
+        foreach (var add in reconciler.AddCommands)
+            add.FinalizeAddCommand(ReconcileCommand.Type.AddToDeployedService, null, SoaBrowser.AllDeployedServices.Single(s => s.Name == add.Endpoint.ServiceName), "", "");
+        Console.WriteLine("Reconcile: " + string.Join(", ", reconciler.AddCommands.Select(c => c.CommandName + " " + c.Endpoint.IntermediaryGivenName + " (" + c.Endpoint.IntermediaryGivenId + ")")));
+        reconciler.AddToPendingCommands(reconciler.AddCommands.ToList());
+        SoaBrowserProxy.ProcessCommands(reconciler);
+        if (!saveAndLoad()) return 1;
+        foreach (var endpoint in SoaBrowser.AllMediatedEndpointsDB)
+            Console.WriteLine("Endpoint " + endpoint.IntermediaryGivenId + " " + endpoint.ProtectedEndpoint + " via " + endpoint.Intermediary.Name + " of " + endpoint.Parent.Name + " (" + endpoint.ProvidingApplication.Name + ")");
         return 0;
     }
 }

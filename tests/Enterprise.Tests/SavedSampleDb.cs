@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using SelroRel;
 using SyraRa;
@@ -9,8 +10,11 @@ using Xunit;
 /// </summary>
 static class SavedSampleDb
 {
-    /// <summary>Returns the folder, which holds the database file model.db.</summary>
-    public static string Load()
+    /// <summary>
+    /// Returns the folder, which holds the database file model.db; extra adds to the sample model
+    /// before the save.
+    /// </summary>
+    public static string Load(Action<SampleModel> extra = null)
     {
         string dir = Path.Combine(Path.GetTempPath(), "soarep-" + Path.GetRandomFileName());
         Directory.CreateDirectory(dir);
@@ -18,7 +22,8 @@ static class SavedSampleDb
         OutputLog.CLOSE_LOG();
         Assert.True(SoaBrowserProxy.CreateNewDB(file, "Acme"));
         Assert.True(SoaBrowser.LoadDB(file), SoaBrowser.LastError);
-        new SampleModel(true);
+        var m = new SampleModel(true);
+        extra?.Invoke(m);
         var dbUtil = new UtilDB(SoaBrowser.ConnectionString);
         Assert.True(SoaBrowserProxy.SaveEntireDB(dbUtil, out string err, true), err);
         dbUtil.Dispose();

@@ -82,9 +82,9 @@ public class DirectoryController : ControllerBase
 		foreach ( var file in files )
 			{
 			Dictionary<string, string> entry = new Dictionary<string, string>();
-			entry.Add( "LastAccessTime", file.LastAccessTime.ToString( "yyyy-MM-dd hh:mm:ss" ) );
-			entry.Add( "LastWriteTime", file.LastWriteTime.ToString( "yyyy-MM-dd hh:mm:ss" ) );
-			entry.Add( "CreationTime", file.CreationTime.ToString( "yyyy-MM-dd hh:mm:ss" ) );
+			entry.Add( "LastAccessTime", file.LastAccessTime.ToString( "yyyy-MM-dd HH:mm:ss" ) );
+			entry.Add( "LastWriteTime", file.LastWriteTime.ToString( "yyyy-MM-dd HH:mm:ss" ) );
+			entry.Add( "CreationTime", file.CreationTime.ToString( "yyyy-MM-dd HH:mm:ss" ) );
 			entry.Add( "Length", file.Length.ToString() );
 			fileInfos.Add( file.Name, entry );
 			}

@@ -1,0 +1,45 @@
+using System.Collections.Generic;
+using System.Linq;
+using ArchiMateExchange;
+using BRIVANIX;
+using Newtonsoft.Json.Linq;
+using SelroRel;
+using Xunit;
+
+public class DisplayModelTests
+{
+    [Fact]
+    public void DependencyModelAroundShopIsSolvedAndSerialized()
+    {
+        SavedSampleDb.Load();
+        DisplayModel.UsingBuiltInEngine = true;
+        var shop = SoaBrowser.AllApplications.Single(a => a.Name == "Shop");
+        var mb = new ModelBuilder(new List<AgentEntity> { shop });
+        Assert.True(mb.CreateModelsForAnchors(true, true, null), mb.LastError);
+
+        // Shop consumes Billing's Invoice and shares the Orders queue with Billing; none consumes Shop
+        var json = JObject.Parse(mb.ModelJSON[(int)DEP_DIRECTION.DEP_COMBINED]);
+        Assert.Equal("Shop", (string)json["Title"]);
+        var model = json["Models"].Single();
+        var nodes = model["Nodes"].ToDictionary(n => (string)n["Name"]);
+        Assert.Equal(new[] { "Billing", "Orders", "Shop" }, nodes.Keys.OrderBy(k => k));
+        Assert.Equal((int)NODE_TYPE.APPL, (int)nodes["Shop"]["Kind"]);
+        Assert.Equal((int)ConnType.QUEUE, (int)nodes["Orders"]["Kind"]);
+        var invoice = model["Subnodes"].Single(s => (string)s["Name"] == "Invoice");
+        Assert.Equal((int)nodes["Billing"]["Id"], (int)invoice["ProviderId"]);
+        var links = model["ConsumingRelations"].Select(l => ((int)l["ConsumerId"], (int)l["ProviderId"])).ToList();
+        Assert.Contains(((int)nodes["Shop"]["Id"], (int)nodes["Billing"]["Id"]), links);
+        Assert.Contains(((int)nodes["Shop"]["Id"], (int)nodes["Orders"]["Id"]), links);
+        Assert.Contains(((int)nodes["Billing"]["Id"], (int)nodes["Orders"]["Id"]), links);
+        Assert.Null(mb.ModelJSON[(int)DEP_DIRECTION.DEP_UPSTREAM]);
+
+        // solved: the consumer sits above its provider, every position a number
+        Assert.True((float)nodes["Shop"]["Y"] > (float)nodes["Billing"]["Y"]);
+        Assert.All(nodes.Values, n => Assert.False(float.IsNaN((float)n["X"]) || float.IsNaN((float)n["Z"])));
+
+        var ledger = SoaBrowser.AddApplication(shop.BusinessUnit, "Ledger");
+        var lone = new ModelBuilder(new List<AgentEntity> { ledger });
+        Assert.False(lone.CreateModelsForAnchors(true, true, null));
+        Assert.Equal("Nothing to show", lone.LastError);
+    }
+}

@@ -68,16 +68,7 @@ public class SelroRelDbTests
         raw.Dispose();
     }
 
-    /// <summary>A saved sample model; returns its file.</summary>
-    static string savedModel()
-    {
-        string file = newDbFile("model.db");
-        SoaBrowserProxy.CreateNewDB(file, "Acme");
-        SoaBrowser.LoadDB(file);
-        new SampleModel(true);
-        save();
-        return file;
-    }
+    static string savedModel() => SavedSampleDb.DbFile(SavedSampleDb.Load());
 
     static DataTable table(string file, string sql)
     {

@@ -79,10 +79,10 @@ namespace SelroRel
           if (info != null && info.Status)
           {
             WebAppUrl = baseApiUrl;
-            // Throws KeyNotFoundException if the portal config lacks either key; the catch below
+            // Throws KeyNotFoundException if the portal config lacks DbFileName; the catch below
             // turns that into a false result.
             ServerDbName = info.Config["DbFileName"];
-            ServerDbVirtualDir = info.Config["dbVirtualDir"];
+            ServerDbVirtualDir = info.Config.TryGetValue("dbVirtualDir", out string virtualDir) ? virtualDir : "";
             return true;
           }
         }
@@ -139,7 +139,7 @@ namespace SelroRel
       bool statusReady = true;
 
       ServerDbName = info.Config["DbFileName"];
-      ServerDbVirtualDir = info.Config["dbVirtualDir"];
+      ServerDbVirtualDir = info.Config.TryGetValue("dbVirtualDir", out string virtualDir) ? virtualDir : "";
       ServerDbDate = info.DbHousekeeping.LastSaveTimeDate;
       // Only the ".db" extension is accepted here, although local cleanup also recognises
       // ".sqlite" and ".sqlite3".
@@ -197,8 +197,8 @@ namespace SelroRel
     {
       try
       {
-        // The upload marker is "#db" in Base64 ("I2Ri").
-        string dom = Convert.ToBase64String(Encoding.UTF8.GetBytes("#db"));
+        // The upload marker is "#dbPublish" in Base64: the web API then replaces its database.
+        string dom = Convert.ToBase64String(Encoding.UTF8.GetBytes("#dbPublish"));
         AsyncStatus status = new AsyncStatus();
         if (!NetUtil.UploadFileAPI(Path.Combine(soaScapeWebUrl, "control/Manage"), sourceFilePath, auth,  status, dom))
         {

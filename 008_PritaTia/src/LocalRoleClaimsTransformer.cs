@@ -41,6 +41,13 @@ public class LocalRoleClaimsTransformer : IClaimsTransformation
 
     if (identity == null) { return Task.FromResult(principal); }
 
+    // 1b. Provider roles to local roles (Oidc: UseRolesMapping, RolesMapping { provider role: local role })
+    var oidc = AppSettings.Current.Authentication.Oidc;
+    if (AppSettings.Current.ActiveAuthType == AuthType.OIDC && oidc.UseRolesMapping)
+      foreach (var claim in identity.FindAll(ClaimTypes.Role).ToList())
+        if (oidc.RolesMapping.TryGetValue(claim.Value, out var localRole) && !identity.HasClaim(ClaimTypes.Role, localRole))
+          identity.AddClaim(new Claim(ClaimTypes.Role, localRole));
+
     SoaScapeUser? foundUser;
     bool ok;
     // 2. Match Local Roles (users.json)

@@ -603,7 +603,12 @@ namespace BackupComparator
 
         private void menuBackupTree_Opening(object sender, System.ComponentModel.CancelEventArgs e)
         {
-
+            // The menu acts on the node under the mouse, not on the one last left-clicked.
+            TreeNode node = treeBackups.GetNodeAt(treeBackups.PointToClient(Cursor.Position));
+            if (node != null)
+            {
+                treeBackups.SelectedNode = node;
+            }
         }
 
         private void menuBackupFile2_Click(object sender, EventArgs e)

@@ -88,6 +88,8 @@ namespace BackupComparator
 			try
 			{
 				var flist = System.IO.Directory.GetFiles(bdir, "*.db");
+				// Sorted by name, so each day's backups are listed in time order.
+				Array.Sort(flist, StringComparer.OrdinalIgnoreCase);
 				// Example: 17 format characters + 7 prefix + 3 gives 27, as in
 				// "backup_20240101_12-30-00.db".
 				var fnamelen = BackupFormat.Length + BackupPrefix.Length + 3;     // 3 = length of the file export extension ".db"
@@ -119,7 +121,7 @@ namespace BackupComparator
 					var s = fname.Replace('-', ':');
 					list.Add(new BackupFile(ff, s, finfo.Length));
 				}
-				// Only foreign files are sorted; daily lists keep directory enumeration order.
+				// Daily lists keep the name order above; foreign files are sorted by the name they show.
 				foreignFiles.Sort((x, y) => string.Compare(x.DateAndTime, y.DateAndTime, StringComparison.OrdinalIgnoreCase));
 				return true;
 			}

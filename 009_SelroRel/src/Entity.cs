@@ -72,17 +72,15 @@ namespace SelroRel
     {
         public bool Equals(LinkEntity x, LinkEntity y)
         {
-            // Direction matters: a link with Consumed and Consumer swapped is a different link.
-            return String.Equals(x.Consumed.Uuid, y.Consumed.Uuid, StringComparison.OrdinalIgnoreCase) &&
-                String.Equals(x.Consumer.Uuid, y.Consumer.Uuid, StringComparison.OrdinalIgnoreCase);
+            // Direction matters: the link's Uuid joins the consumed Uuid (its parent's for a direct
+            // endpoint without one) and then the consumer Uuid.
+            return String.Equals(x.Uuid, y.Uuid, StringComparison.OrdinalIgnoreCase);
         }
 
         public int GetHashCode(LinkEntity obj)
         {
-            // Concatenation keeps equal links on equal hashes because Equals compares both Uuids
-            // ignoring case. Unequal pairs may share a hash, as ids "ab","c" and "a","bc" do,
-            // which costs only speed. A null Uuid joins as empty text here.
-            return StringComparer.OrdinalIgnoreCase.GetHashCode(obj.Consumed.Uuid + obj.Consumer.Uuid);
+            // Equals compares the link's Uuid ignoring case, so its hash ignores case too.
+            return StringComparer.OrdinalIgnoreCase.GetHashCode(obj.Uuid);
         }
     }
 

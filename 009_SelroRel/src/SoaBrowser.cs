@@ -642,7 +642,10 @@ namespace SelroRel
                 return false;
 
             if (!File.Exists(c_dbFileName)) 
+            {
+                c_lastError = "Database file does not exist: " + c_dbFileName;
                 return false;
+            }
             
             OutputLog.LOG("Loading database from: " + c_dbFileName, OutputLog.LOG_TYPE.INFO);
 

@@ -15,12 +15,18 @@ public class BackupComparatorTests
     [Fact]
     public void CompareReportsWhatDiffers()
     {
-        string dir = SavedSampleDb.Load();
+        // Shop also uses Customer: its direct endpoint, like Invoice's, has no uuid of its own
+        string dir = SavedSampleDb.Load(m =>
+        {
+            var customer = SoaBrowser.AddServiceVersion(SoaBrowser.AddService(m.Provider, "Customer"), m.ProviderVer, "1");
+            SoaBrowser.AddRuntimeUse(m.ConsumerDep, SoaBrowser.AllDirectEndpointsDB.Single(e => e.Parent.OriginService == customer), SourcePolicy.User, SourceLog.None);
+        });
         string first = SavedSampleDb.DbFile(dir), second = Path.Combine(dir, "second.db");
         File.Copy(first, second);
-        // the second database: one application more, one renamed
+        // the second database: one application more, one renamed, one runtime use less
         Assert.True(SoaBrowser.LoadDB(second));
         SoaBrowser.AddApplication(SoaBrowser.AllBusinessUnits.First(b => b.Name == "Sales"), "Extra");
+        SoaBrowser.AllRuntimeLinks.Single(l => l.Consumed.Parent.Name == "Customer").Delete();
         Assert.True(SoaBrowser.AllApplications.Single(a => a.Name == "Shop").Rename("WebShop"));
         var dbUtil = new UtilDB(SoaBrowser.ConnectionString);
         Assert.True(SoaBrowserProxy.SaveEntireDB(dbUtil, out string err, true), err);
@@ -41,6 +47,7 @@ public class BackupComparatorTests
         Assert.Contains("Extra", report);
         Assert.Contains(">> Names different: Shop != WebShop", report);
         Assert.Contains("Hosts not different", report);
+        Assert.Contains("Runtime API use -- found only in the first DB (1)", report);
         string log = Directory.GetFiles(dir, "DbComparison*").Single();
         Assert.Contains("Extra", File.ReadAllText(log));
     }
@@ -50,16 +57,21 @@ public class BackupComparatorTests
     {
         string dir = Path.Combine(Path.GetTempPath(), "backups-" + Path.GetRandomFileName()) + Path.DirectorySeparatorChar;
         Directory.CreateDirectory(dir);
-        foreach (string name in new[] { "backup_20240101_10-00-00.db", "backup_20240102_11-30-00.db", "other.db", "backup_short.db" })
+        // names of one day, in an order that is not the directory's here
+        string[] firstDay = { "backup_20240101_12-00-00.db", "backup_20240101_09-00-00.db", "backup_20240101_10-00-00.db" };
+        foreach (string name in firstDay.Concat(new[] { "backup_20240102_11-30-00.db", "other.db", "backup_short.db" }))
             File.WriteAllText(dir + name, "x");
-        File.SetCreationTime(dir + "backup_20240101_10-00-00.db", new DateTime(2024, 1, 1, 10, 0, 0));
-        File.SetLastWriteTime(dir + "backup_20240101_10-00-00.db", new DateTime(2024, 1, 1, 10, 0, 0));
+        foreach (string name in firstDay)
+        {
+            File.SetCreationTime(dir + name, new DateTime(2024, 1, 1, 10, 0, 0));
+            File.SetLastWriteTime(dir + name, new DateTime(2024, 1, 1, 10, 0, 0));
+        }
         BackupComparator.Properties.Settings.Default.BackupDirectory = dir;
 
         Assert.True(Util.GetBackupContents(out var days, out var foreign));
         var day = days[new DateTime(2024, 1, 1).ToString("yyyy-MM-dd, dddd")];
-        Assert.Equal("backup_20240101_10:00:00.db", day.Single().DateAndTime);
-        Assert.Equal(2, days.Values.Sum(l => l.Count));
+        Assert.Equal(new[] { "backup_20240101_09:00:00.db", "backup_20240101_10:00:00.db", "backup_20240101_12:00:00.db" }, day.Select(b => b.DateAndTime));
+        Assert.Equal(4, days.Values.Sum(l => l.Count));
         Assert.Equal(new[] { "backup_short.db", "other.db" }, foreign.Select(f => f.DateAndTime));
 
         BackupComparator.Properties.Settings.Default.BackupDirectory = dir + "missing";

@@ -3,6 +3,7 @@ using Microsoft.AspNetCore.Authentication.Negotiate;
 using Microsoft.AspNetCore.Authorization;
 using PritaTia;
 using Serilog;
+using System.Security.Claims;
 
 var builder = WebApplication.CreateBuilder(args);
 builder.Configuration.AddJsonFile("users.json", optional: true);
@@ -46,6 +47,9 @@ app.UseSerilogRequestLogging();
 app.UseSwagger();
 app.UseSwaggerUI();
 app.UseAuthentication();
+// Anonymous mode: every caller, without credentials, acts as "anonymous" with the Admin role
+if (settings.ActiveAuthType == AuthType.Anonymous)
+  app.Use((context, next) => { context.User = new ClaimsPrincipal(new ClaimsIdentity([new Claim("name", "anonymous"), new Claim(ClaimTypes.Role, "Admin")], "Anonymous")); return next(context); });
 app.UseAuthorization();
 app.MapControllers();
 app.Run();

@@ -93,6 +93,8 @@ public class ManageController : ControllerBase
 				// Phase 2: Atomic Swap
 				// The 'true' flag forces overwrite if the file already exists.
 				System.IO.File.Move( tempDbPath, finalTargetFilePath, overwrite: true );
+				// the next reports come from the published database
+				SoaBrowser.LoadDB( finalTargetFilePath );
 				}
 			else
 				{

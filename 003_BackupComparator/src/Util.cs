@@ -88,7 +88,8 @@ namespace BackupComparator
 			try
 			{
 				var flist = System.IO.Directory.GetFiles(bdir, "*.db");
-				// Sorted by name, so each day's backups are listed in time order.
+				// Sorted by name once, here: each day's backups follow in time order, the foreign
+				// files in name order.
 				Array.Sort(flist, StringComparer.OrdinalIgnoreCase);
 				// Example: 17 format characters + 7 prefix + 3 gives 27, as in
 				// "backup_20240101_12-30-00.db".
@@ -121,8 +122,6 @@ namespace BackupComparator
 					var s = fname.Replace('-', ':');
 					list.Add(new BackupFile(ff, s, finfo.Length));
 				}
-				// Daily lists keep the name order above; foreign files are sorted by the name they show.
-				foreignFiles.Sort((x, y) => string.Compare(x.DateAndTime, y.DateAndTime, StringComparison.OrdinalIgnoreCase));
 				return true;
 			}
 			catch (Exception e)

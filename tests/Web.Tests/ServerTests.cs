@@ -91,11 +91,7 @@ public class ServerTests(WebFixture fx) : IClassFixture<WebFixture>
 	[Fact]
 	public async Task Anonymous_NoCredentialsReachEndpointsThatNeedARole()
 	{
-		var anonymous = Client(fx.Server(new()
-		{
-			["SoaScape:DbDir"] = fx.DbDir, ["SoaScape:DbFileName"] = "soascape.db", ["SoaScape:RegistryRoot"] = fx.RegistryRoot,
-			["SoaScape:ReportsDir"] = fx.ReportsDir, ["Authentication:Basic:Enabled"] = "false",
-		}), null);
+		var anonymous = Client(fx.Server(new(fx.Settings) { ["Authentication:Basic:Enabled"] = "false" }), null);
 		Assert.Equal(HttpStatusCode.OK, (await anonymous.GetAsync("api/Info")).StatusCode);
 		var reports = await anonymous.GetAsync("api/control/CreateReports?idx=1");
 		Assert.Equal(HttpStatusCode.OK, reports.StatusCode);

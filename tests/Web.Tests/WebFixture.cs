@@ -26,6 +26,8 @@ public class WebFixture : IDisposable
 	public string RegistryRoot { get; }
 	public string ReportsDir { get; }
 	public string Translations { get; }
+	/// <summary>The keys that point Factory's server at the folders above.</summary>
+	public Dictionary<string, string> Settings { get; }
 	public WebApplicationFactory<Program> Factory { get; }
 	private readonly List<IDisposable> m_factories = [];
 
@@ -45,7 +47,7 @@ public class WebFixture : IDisposable
 			File.WriteAllText(Path.Combine(api, "openapi.json"), "{ \"gateway\": \"" + gw + "\" }");
 		}
 		Directory.CreateDirectory(Path.Combine(RegistryRoot, "data", "unlisted"));
-		Factory = Server(new()
+		Settings = new()
 		{
 			["SoaScape:DbDir"] = DbDir,
 			["SoaScape:DbFileName"] = "soascape.db",
@@ -53,7 +55,8 @@ public class WebFixture : IDisposable
 			["SoaScape:ReportsDir"] = ReportsDir,
 			["SoaScape:ReportsSubfolders"] = "reports",
 			["SoaScape:Translations"] = Translations,
-		});
+		};
+		Factory = Server(Settings);
 	}
 
 	/// <summary>008 with its appsettings.json and users.json, the given keys overridden.</summary>

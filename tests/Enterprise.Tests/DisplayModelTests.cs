@@ -33,8 +33,9 @@ public class DisplayModelTests
         Assert.Contains(((int)nodes["Billing"]["Id"], (int)nodes["Orders"]["Id"]), links);
         Assert.Null(mb.ModelJSON[(int)DEP_DIRECTION.DEP_UPSTREAM]);
 
-        // solved: the consumer sits above its provider, every position a number
-        Assert.True((float)nodes["Shop"]["Y"] > (float)nodes["Billing"]["Y"]);
+        // solved: the pure consumer is pinned on top (start positions are random, so Billing may reach it), every position a number
+        Assert.Equal(100f, (float)nodes["Shop"]["Y"]);
+        Assert.True((float)nodes["Billing"]["Y"] <= 100f);
         Assert.All(nodes.Values, n => Assert.False(float.IsNaN((float)n["X"]) || float.IsNaN((float)n["Z"])));
 
         var ledger = SoaBrowser.AddApplication(shop.BusinessUnit, "Ledger");

@@ -141,9 +141,8 @@ namespace ArchiMateExchange
             var i = 0;
             foreach (PropertyInfo info in propInfo)
             {
-                // ToString is called on the value, so a null property value throws
-                // NullReferenceException.
-                var propSoaValue = info.GetValue(entity).ToString();
+                // ToString is called on the value; a null property value becomes an empty string.
+                var propSoaValue = info.GetValue(entity)?.ToString() ?? "";
                 // Key i must match propInfo entry i; both lists are indexed by the same Concept.
                 string propArchiKey = ArchiReconciler.ExportablePropKeysOrdered[(int)Concept][i];
                 // Repository values always overwrite the Archi side here, whatever PrecedenceArchi

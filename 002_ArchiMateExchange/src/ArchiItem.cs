@@ -152,8 +152,8 @@ namespace ArchiMateExchange
                     TagSoaScape = true;
                     continue;
                 }
-                // Add throws if a property reference repeats within one element.
-                if (propDict.TryGetValue(propId, out ArchiProperty propLink)) m_archiProperties.Add(propId, valueNode.InnerText);
+                // A property reference that repeats within one element keeps the last value.
+                if (propDict.TryGetValue(propId, out ArchiProperty propLink)) m_archiProperties[propId] = valueNode.InnerText;
                 else OutputLog.LOG("Error in XML - Invalid property reference " + propId + " for " + ToString(), OutputLog.LOG_TYPE.ERROR);
             }
             return true;

@@ -546,6 +546,11 @@ namespace ArchiMateExchange
             // change of connector type drops only the connectors of the changed types.
             if (diff.Realm || diff.Domain)
             {
+                c_invalidatedConnectors.AddRange(c_matchedConnectors);
+                foreach (var invalidated in c_matchedConnectors)
+                {
+                    invalidated.Flags = invalidated.Flags | MergeFlags.Representation_Change;
+                }
                 c_newConnectors = new List<ArchiElement>();
                 c_matchedConnectors = new List<ArchiElement>();
             }
@@ -1034,7 +1039,11 @@ namespace ArchiMateExchange
             {
                 // signal that we need a remerge, but clean out previous info and lasttime flag...
                 //
-                reMergeAndSubset(diff);
+                if (!reMergeAndSubset(diff))
+                {
+                    c_lastError = "Cannot export: re-merge or subsetting failed";
+                    return false;
+                }
             }
             bool success = true;
             try
@@ -1068,6 +1077,7 @@ namespace ArchiMateExchange
 
                 // IDs must be given to new elements and relations before serialization, because
                 // AsXmlNode writes the ID. New items are created with an empty ID.
+                removeWrittenNewItems();
                 addGeneratedIds();
 
                 if (c_mergedProperties.Count > 0)
@@ -1409,6 +1419,28 @@ namespace ArchiMateExchange
             c_Xml!.RemoveElementsFromXML(toDelete.Distinct().ToList());
         }
 
+        /// <summary>
+        /// New elements and relations that already carry an ID were written by an earlier export;
+        /// their nodes are taken out so they are not written twice.
+        /// </summary>
+        private static void removeWrittenNewItems()
+        {
+            var written = new List<ArchiElement>();
+            foreach (var newElts in new[] { c_newBusinessUnits, c_newApplications, c_newComposites, c_newServices, c_newEndpoints, c_newIntermediaries, c_newConnectors, c_newHosts })
+            {
+                written.AddRange(newElts.FindAll(e => !string.IsNullOrEmpty(e.ID)));
+            }
+            if (written.Count > 0)
+            {
+                c_Xml!.RemoveElementsFromXML(written);
+            }
+            var writtenRelations = c_newRelations.FindAll(r => !string.IsNullOrEmpty(r.ID));
+            if (writtenRelations.Count > 0)
+            {
+                c_Xml!.RemoveRelationsFromXML(writtenRelations);
+            }
+        }
+
         
         /// <summary>
         /// Ensures that we have properties, identified by name, with a given value. Called at export
@@ -1421,15 +1453,16 @@ namespace ArchiMateExchange
         {
             var nameNode = root.SelectSingleNode("ns:" + NameNode, nsMgr);
             //
-            //  root properties come last
+            //  root properties come after the name and documentation nodes
             //
             XmlElement? eltPropNode = root.SelectSingleNode("ns:properties", nsMgr) as XmlElement;
             if (eltPropNode == null)
             {
-                // With no properties node yet, one is created just after the name node and the
-                // indicator is placed in it.
+                // With no properties node yet, one is created just after the name and documentation
+                // nodes and the indicator is placed in it.
                 eltPropNode = doc.CreateElement("", "properties", doc.DocumentElement!.NamespaceURI);
-                root!.InsertAfter(eltPropNode, nameNode);
+                var docNodes = root.SelectNodes("ns:documentation", nsMgr);
+                root!.InsertAfter(eltPropNode, docNodes != null && docNodes.Count > 0 ? docNodes[docNodes.Count - 1] : nameNode);
                 ArchimateXml.AppendPropertyToXml(doc, eltPropNode, indicatorProperty!.ID, propValue);
             }
             else
@@ -3620,6 +3653,7 @@ namespace ArchiMateExchange
         {
             setCsvMode();
             StreamWriter? strmWriter = null;
+            bool success = true;
             
 
             ArchiProperty? indicatorProperty = null;
@@ -3765,6 +3799,7 @@ namespace ArchiMateExchange
             }
             catch (Exception e)
             {
+                success = false;
                 OutputLog.PROCESS_EXCEPTION_NOTIFY("Error while saving elements", e);
             }
             finally
@@ -3797,6 +3832,7 @@ namespace ArchiMateExchange
             }
             catch (Exception e)
             {
+                success = false;
                 OutputLog.PROCESS_EXCEPTION_NOTIFY("Error while saving relations", e);
             }
             finally
@@ -3908,6 +3944,7 @@ namespace ArchiMateExchange
             }
             catch (Exception e)
             {
+                success = false;
                 OutputLog.PROCESS_EXCEPTION("Error while saving relations", e);
             }
             finally
@@ -3918,7 +3955,7 @@ namespace ArchiMateExchange
                 }
             }
             
-            return true;
+            return success;
         }
 
 

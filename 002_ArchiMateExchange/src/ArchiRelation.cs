@@ -306,7 +306,7 @@ namespace ArchiMateExchange
             // 'first' refers to source side, second to target side of relation (-> --> +->)
             string strType = Enum.GetName(typeof(ArchiRelType), m_relationType) + "Relationship";
             // (id) <type> name source-id(first) target-id(second) doc
-            return qStr + dqStr + qStr + delim +
+            return qStr + qStr + delim +
                 qStr + strType + qStr + delim +
                 qStr + m_archiName + qStr + delim +
                 qStr + EncodedDoc + qStr + delim +

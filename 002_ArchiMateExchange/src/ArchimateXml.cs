@@ -101,9 +101,13 @@ namespace ArchiMateExchange
                 // The namespace decides the ArchiMate version. If it differs from the current
                 // global version, processNamespace switches the version and calls reinitialize,
                 // which sets m_modelXml and m_nsMgr to null. This is why the document and
-                // namespace manager are used only through locals captured above, and why "ns" is
-                // added only after this call.
+                // namespace manager are captured in locals and restored after this call, and why
+                // "ns" is added only after it.
+                var modelXml = m_modelXml;
+                var nsMgr = m_nsMgr;
                 processNamespace(defaultNameSpace);
+                m_modelXml = modelXml;
+                m_nsMgr = nsMgr;
                 m_nsMgr.AddNamespace("ns", defaultNameSpace);
 
                 // The model identifier is expected to carry a three-character prefix before the
@@ -218,7 +222,8 @@ namespace ArchiMateExchange
                 var viewsNode = docNode.SelectSingleNode(viewsPath, m_nsMgr);
 
                 // register the ids of all view nodes and their child nodes
-                var viewNodes = viewsNode.SelectNodes("ns:view", m_nsMgr);
+                var viewNodes = viewsNode?.SelectNodes("ns:view", m_nsMgr);
+                if (viewNodes != null)
                 foreach (XmlNode viewNode in viewNodes)
                 {
                     // These calls are made only for their side effect: getGuidIdString registers
@@ -594,6 +599,7 @@ namespace ArchiMateExchange
             m_endpoints = new List<ArchiElement>();
             m_intermediaries = new List<ArchiElement>();
             m_connectors = new List<ArchiElement>();
+            m_relations = new List<ArchiRelation>();
         }
 
 

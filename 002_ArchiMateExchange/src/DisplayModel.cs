@@ -422,6 +422,7 @@ namespace ArchiMateExchange
         }
         private bool solveExternal(bool swapYZ)
         {
+            resetForPositioning();
             if (!verifyAndGenerate())
             {
                 return false;
@@ -436,6 +437,10 @@ namespace ArchiMateExchange
             {
                 solver_add_node(m_agentNodes[i].X, m_agentNodes[i].Y, m_agentNodes[i].Z);
             }
+            for (int i = 0; i < m_connectorNodes.Count; i++)
+            {
+                solver_add_node(m_connectorNodes[i].X, m_connectorNodes[i].Y, m_connectorNodes[i].Z);
+            }
             for (int i = 0; i < m_serviceSubnodes.Count; i++)
             {
                 solver_add_sub_node(m_serviceSubnodes[i].ProviderId);
@@ -449,9 +454,9 @@ namespace ArchiMateExchange
 
             solver_run();
 
-            // minY is seeded from a pre-solve coordinate and then lowered to the smallest vertical
+            // minY is seeded with the largest float and then lowered to the smallest vertical
             // value among solved agents. This lowest value is stored as the boundary's H.
-            float minY = swapYZ ? m_agentNodes[0].Z : m_agentNodes[0].Y;
+            float minY = float.MaxValue;
             for (int i = 0; i < m_agentNodes.Count; i++)
             {
                 NodePosition nodePos = solver_get_node_position(i);
@@ -485,6 +490,21 @@ namespace ArchiMateExchange
                 {
                     m_serviceSubnodes[i].Y = nodePos.y;
                     m_serviceSubnodes[i].Z = nodePos.z;
+                }
+            }
+            for (int i = 0; i < m_connectorNodes.Count; i++)
+            {
+                NodePosition nodePos = solver_get_node_position(m_agentNodes.Count + i);
+                m_connectorNodes[i].X = nodePos.x;
+                if (swapYZ)
+                {
+                    m_connectorNodes[i].Y = nodePos.z;
+                    m_connectorNodes[i].Z = nodePos.y;
+                }
+                else
+                {
+                    m_connectorNodes[i].Y = nodePos.y;
+                    m_connectorNodes[i].Z = nodePos.z;
                 }
             }
             SoaRectangle rectangle = solver_get_walls();

@@ -441,10 +441,11 @@ namespace ArchiMateExchange
                     }
                     else
                     {
-                        // In deep mode this out parameter replaces AllServices[1] outright,
-                        // dropping what earlier anchors added; the services found here are
-                        // appended afterwards.
-                        anchor.BuildDependOnThisLists(applAnchors, out dependOn, out AllServices[1], hideCircular, doNotPropagate);
+                        // In deep mode the services from this out parameter are appended to
+                        // AllServices[1]; the services found here are appended afterwards.
+                        List<ServiceEntity> upstreamServices;
+                        anchor.BuildDependOnThisLists(applAnchors, out dependOn, out upstreamServices, hideCircular, doNotPropagate);
+                        AllServices[1].AddRange(upstreamServices);
                     }
 
                     dependsOnAgents = (from e in dependOn.Concat(bypassedModelAggregateApplications) select e).Distinct().ToList();

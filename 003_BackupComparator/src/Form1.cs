@@ -24,6 +24,10 @@ namespace BackupComparator
         /// </summary>
         private HousekeepingCopy? m_housekeeping1 = null;
         private HousekeepingCopy? m_housekeeping2 = null;
+        /// <summary>
+        /// Start page that is waiting for the WebView2 environment to be ready.
+        /// </summary>
+        private Uri? m_pendingStartPage = null;
 
 
         public Form1()
@@ -190,14 +194,16 @@ namespace BackupComparator
                 allTheSame &= compareKeys(ClientCerts1, ClientCerts2, "Client Certificates");
                 List<PolicyKey> ClientIP2 = SoaBrowser.AllPolicyKeys.FindAll(new Predicate<PolicyKey>(c => c.Kind == ApiUseInfo.RestrictionType.IpRange));
 
-                // Domains are read from the second DB, which is the one loaded now. Network ranges
-                // are compared one domain at a time, matched by domain name.
+                // Domains are read from the second DB, which is the one loaded now, plus any domain
+                // named only by the first DB's ranges. Network ranges are compared one domain at a
+                // time, matched by domain name.
                 List<ServiceDomainEntity> Doms = SoaBrowser.AllServiceDomains;
-                foreach (ServiceDomainEntity dom in Doms)
+                IEnumerable<string> domNames = Doms.Select(d => d.Name).Union(ClientIP1.Select(r => r.ServiceDomain.Name));
+                foreach (string domName in domNames)
                 {
-                    List<PolicyKey> ip1InDomain = ClientIP1.FindAll(r => r.ServiceDomain.Name.Equals(dom.Name));
-                    List<PolicyKey> ip2InDomain = ClientIP2.FindAll(r => r.ServiceDomain.Name.Equals(dom.Name));
-                     allTheSame &= compareKeys(ip1InDomain, ip2InDomain, "Ip Address Ranges in \"" + dom.Name + "\"");
+                    List<PolicyKey> ip1InDomain = ClientIP1.FindAll(r => r.ServiceDomain.Name.Equals(domName));
+                    List<PolicyKey> ip2InDomain = ClientIP2.FindAll(r => r.ServiceDomain.Name.Equals(domName));
+                     allTheSame &= compareKeys(ip1InDomain, ip2InDomain, "Ip Address Ranges in \"" + domName + "\"");
                 }
                 allTheSame &= compareLinks(Links1, SoaBrowser.AllRuntimeLinks, "Runtime API use");
                 #endregion
@@ -421,6 +427,11 @@ namespace BackupComparator
             CoreWebView2EnvironmentOptions options = new CoreWebView2EnvironmentOptions("--allow-file-access-from-files");
             CoreWebView2Environment env = await CoreWebView2Environment.CreateAsync(null, null, options);
             await browser.EnsureCoreWebView2Async(env);
+            if (m_pendingStartPage != null)
+            {
+                browser.Source = m_pendingStartPage;
+                m_pendingStartPage = null;
+            }
         }
 
 
@@ -503,7 +514,14 @@ namespace BackupComparator
                     string startfile = pathDoc + @"SoaScapeDiff.html";
                     if (File.Exists(startfile))
                     {
-                        browser.Source = new Uri(startfile);
+                        if (browser.CoreWebView2 != null)
+                        {
+                            browser.Source = new Uri(startfile);
+                        }
+                        else
+                        {
+                            m_pendingStartPage = new Uri(startfile);
+                        }
                     }
                 }
                 else

@@ -26,6 +26,10 @@ namespace Microsoft.Web.WebView2.Core
 		}
 	}
 
+	public class CoreWebView2
+	{
+	}
+
 	public class CoreWebView2NavigationCompletedEventArgs : EventArgs
 	{
 	}
@@ -78,8 +82,11 @@ namespace Microsoft.Web.WebView2.WinForms
 			}
 		}
 
+		public CoreWebView2 CoreWebView2 { get; private set; }
+
 		public Task EnsureCoreWebView2Async(CoreWebView2Environment environment = null)
 		{
+			CoreWebView2 = new CoreWebView2();
 			return Task.CompletedTask;
 		}
 

@@ -209,8 +209,7 @@ namespace SoaScape3D
             int maxIterations = 1000;
             int iterations = 0;
 
-            // Stops after 1000 iterations or once the mean signed force falls below the threshold.
-            // Opposing signs can cancel in that mean.
+            // Stops after 1000 iterations or once the mean absolute force falls below the threshold.
             while (iterations < maxIterations && Math.Abs(averageForce) > stopProcessingThreshold)
             {
                 iterations++;
@@ -383,7 +382,7 @@ namespace SoaScape3D
         }
 
         /// <summary>
-        /// Returns the largest positive force component and the mean signed component over all
+        /// Returns the largest positive force component and the mean absolute component over all
         /// nodes times three axes.
         /// </summary>
         private Tuple<float, float> calculateTotals()
@@ -392,7 +391,7 @@ namespace SoaScape3D
             float maxForce = 0;
             for (var i = 0; i < m_nodesCount; i++)
             {
-                totalForce += m_nodes[i].ForceX + m_nodes[i].ForceY + m_nodes[i].ForceZ;
+                totalForce += Math.Abs(m_nodes[i].ForceX) + Math.Abs(m_nodes[i].ForceY) + Math.Abs(m_nodes[i].ForceZ);
                 if (m_nodes[i].ForceX > maxForce)
                 {
                     maxForce = m_nodes[i].ForceX;

@@ -153,8 +153,8 @@ namespace SoaScape3D
 
         /// <summary>
         /// Sums the repulsion from all siblings, itself included, and projects the sum's direction
-        /// onto the sphere. The sum is treated as a position, so the direction is taken from the
-        /// provider.
+        /// onto the sphere. The sum is added to the current position, and the direction is taken
+        /// from the provider.
         /// </summary>
         internal void RepelFromPeers(float radius, Force3D force)
         {
@@ -170,7 +170,7 @@ namespace SoaScape3D
                 Y += repel * (this.P.Y - sn.P.Y);
                 Z += repel * (this.P.Z - sn.P.Z);
             }
-            var sphere = ProjectOntoSphere(X, Y, Z, radius);
+            var sphere = ProjectOntoSphere(this.P.X + X, this.P.Y + Y, this.P.Z + Z, radius);
             this.P.X = sphere.X;
             this.P.Y = sphere.Y;
             this.P.Z = sphere.Z;

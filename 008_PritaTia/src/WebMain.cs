@@ -108,8 +108,8 @@ public static class WebMain
           {
             var ss = webDir.EnumerateDirectories();
             var ss2 = ss.OrderByDescending(d => d.LastWriteTime);
-            var newest = ss2.First();
-            retInfo.LatestServiceUpdate[regDir.Name] = newest.LastWriteTime;
+            var newest = ss2.FirstOrDefault();
+            if (newest != null) { retInfo.LatestServiceUpdate[regDir.Name] = newest.LastWriteTime; }
           }  // directory exists
         }  // directory is from list
 
@@ -607,16 +607,16 @@ public static class WebMain
   public static string BuildJsonResponse(bool status, string? user, List<string> retText)
   {
     StringBuilder sb = new StringBuilder("{ \"status\": ");
-    sb.Append(status.ToString());
+    sb.Append(status ? "true" : "false");
     sb.Append(", \"user\": \"");
-    sb.Append(user);
+    sb.Append(jsonEscape(user));
     sb.Append("\", \"info\": [");
 
     int top = retText.Count - 1;
     for (int i = 0; i < retText.Count; i++)
     {
       sb.Append("\"");
-      sb.Append(retText[i]);
+      sb.Append(jsonEscape(retText[i]));
       sb.Append("\"");
       if (i < top)
       {
@@ -631,6 +631,11 @@ public static class WebMain
     Console.WriteLine(ret);
     return ret;
   }
+  private static string jsonEscape(string? s)
+  {
+    return s == null ? "" : System.Text.Json.JsonEncodedText.Encode(s).ToString();
+  }
+
   public static List<string>[] ListVirtualDirectories(string serverName, int siteId)
   {
     List<string> nameList = new List<string>();

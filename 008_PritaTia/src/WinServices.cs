@@ -40,7 +40,11 @@ namespace PritaTia
       var service = GetService(serviceName);
       if (service == null) return;
       service.Start();
-      service.WaitForStatus(ServiceControllerStatus.Running);
+      do
+      {
+        Thread.Sleep(100);
+        service.Refresh();
+      } while (service.Status != ServiceControllerStatus.Running && service.Status != ServiceControllerStatus.Stopped);
     }
 
     public static void StopService(string serviceName)

@@ -378,7 +378,7 @@ namespace SelroRel
               if (bu != null) {
                 switch (realm) {
                   case Realm.Outline: entity = bu.ApplicationWithName(args.Name); break;
-                  case Realm.Realization: entity = bu.Applications.Find(a => a.Version.Equals(args.Parameters[AgentFindArgs.p_Version])); break;
+                  case Realm.Realization: entity = bu.Applications.Find(a => a.Name.Equals(args.Name) && a.Version.Equals(args.Parameters[AgentFindArgs.p_Version])); break;
                   case Realm.Deployment:
                     ServiceDomainEntity dom = SoaBrowser.GetServiceDomain(args.Parameters[AgentFindArgs.p_Domain]);
                     if (dom != null) { entity = bu.DeployedAppsInDomain(dom, Realm.Deployment).Find(a => a.Name.Equals(args.Name) && a.Alias.Equals(args.Parameters[SoaEntity.AliasProp])&&

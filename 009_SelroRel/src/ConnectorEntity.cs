@@ -229,12 +229,9 @@ namespace SelroRel
                 }
                 SoaBrowser.DeleteConnector(this);
             } else {
-                // If a deployed connector has no connected apps, it returns here and does not
-                // reach DeleteDeployedConnector or the reset of the domain.
+                // If a deployed connector has no connected apps, there is nothing to detach, but
+                // it still reaches DeleteDeployedConnector and the reset of the domain.
                 var connected = GetAllConnectedApps();
-                if (connected.Count == 0)
-                    return;
-
                 foreach (var t in connected) {
                     t.Item1.RemoveConnector(this);
                 }
@@ -421,6 +418,8 @@ namespace SelroRel
                             err = errorConfigured;
                         break;
                 }
+                if (err.Length > 0)
+                    return false;
                 apps.Add(app);
                 if (EntityRealm == Realm.Deployment) {
                     app.AddConnector(this);

@@ -401,8 +401,8 @@ namespace SelroRel
 			reason = "";
 			EndpointEntity ret = null;
 
-			// The intermediary must exist by exact name, but the lookup below does not filter by
-			// it, so a matching id or path in another gateway's endpoint is still returned.
+			// The intermediary must exist by exact name, and the lookup below only considers
+			// endpoints of that gateway.
 			if (null == SoaBrowser.AllIntermediaries.Find(i => i.Name.Equals(tp.Item1)))
 			{
 				reason = $"Intermediary with the name {tp.Item1} does not exist!";
@@ -410,9 +410,9 @@ namespace SelroRel
 			}
 			// Match by gateway id first; the resolution path is only a fallback when no id
 			// matches.
-			ret = epsInDomain.Find(ep => ep.IntermediaryGivenId.Equals(tp.Item2));
+			ret = epsInDomain.Find(ep => tp.Item1.Equals(ep.Intermediary?.Name) && ep.IntermediaryGivenId.Equals(tp.Item2));
 			if (ret == null)
-				ret = epsInDomain.Find(ep => ep.ResolutionPath.Equals(tp.Item3));
+				ret = epsInDomain.Find(ep => tp.Item1.Equals(ep.Intermediary?.Name) && ep.ResolutionPath.Equals(tp.Item3));
 		
 			return ret;
 		}
@@ -794,8 +794,12 @@ namespace SelroRel
 
 		private bool checkCascadeAllowed(EndpointEntity anEndpoint)
 		{
-			if (anEndpoint == this || anEndpoint.CascadedTo == this)
-				return false;
+			HashSet<EndpointEntity> visited = new HashSet<EndpointEntity>();
+			for (EndpointEntity ep = anEndpoint; ep != null && visited.Add(ep); ep = ep.CascadedTo)
+			{
+				if (ep == this)
+					return false;
+			}
 			return true;
 		}
 

@@ -614,6 +614,19 @@ namespace SelroRel
             // The combined registered list is the policy result followed by the log result.
             m_registeredUse.AddRange(m_registeredUsePol);
             m_registeredUse.AddRange(m_registeredUseLog);
+            m_unregisteredUse.AddRange(m_unregisteredUsePol);
+            foreach (ApplEntity appl in m_unregisteredUseLog)
+            {
+                if (!m_unregisteredUse.Exists(ua => ua.Application == appl))
+                    m_unregisteredUse.Add(new UnregisteredApp() { Application = appl, PolicySource = SourcePolicy.None });
+            }
+            m_undefinedUseIp.AddRange(m_undefinedUseIpPol);
+            foreach (HostEntity host in m_undefinedUseLog)
+            {
+                if (!m_undefinedUseIp.Contains(host))
+                    m_undefinedUseIp.Add(host);
+            }
+            m_undefinedUseKey.AddRange(m_undefinedUseKeyPol);
         }
 
         /// <summary>

@@ -26,6 +26,11 @@ namespace SelroRel
         /// </summary>
         private const int c_indexOfName = 2;
         private const int c_indexOfDesc = 3;
+        /// <summary>
+        /// Row indexes of the name and description in the own grid, in the order of ownGridSetup.
+        /// </summary>
+        private const int c_ownRowOfName = 0;
+        private const int c_ownRowOfDesc = 3;
 
 
 
@@ -734,11 +739,18 @@ namespace SelroRel
                 return false;
             }
 
-            // HostingEnv may be null when the host was never attached, in which case building this
-            // message throws.
+            if (m_serviceDomain != otherHost.ServiceDomain)
+            {
+                warning = warning + "'" + e_name + "' is in service domain " + m_serviceDomain?.Name + ", while '" + otherHost.Name
+                         + "' is in service domain " + otherHost.ServiceDomain?.Name;
+                return false;
+            }
+
+            // HostingEnv may be null when the host was never attached, in which case its name is
+            // left empty in this message.
             if (HostingEnv != otherHost.HostingEnv)
-                warning += e_name + " is hosted in " + HostingEnv.Name + ", while the host: " + otherHost.Name
-                         + " is/was hosted in " + otherHost.HostingEnv.Name;
+                warning += e_name + " is hosted in " + HostingEnv?.Name + ", while the host: " + otherHost.Name
+                         + " is/was hosted in " + otherHost.HostingEnv?.Name;
 
 
             if (m_isInfrastructureHost != otherHost.IsInfrastructureHost)
@@ -782,6 +794,8 @@ namespace SelroRel
                         OutputLog.LOG("Hosts: " + Name + ", " + otherHost.Name + " joined for Intermediary " + ie.Name, OutputLog.LOG_TYPE.ERROR);
                     }
                 }
+                // the other host no longer hosts any intermediary
+                otherHost.IsInfrastructureHost = false;
             }
             else
             {
@@ -1225,7 +1239,10 @@ namespace SelroRel
             // description columns are saved; every other column returns false.
             string thisValue = cell.Value == null ? "" : (string)(cell.Value);
 
-            switch (columnIndex)
+            int fieldIndex = !ownGrid ? columnIndex
+                : rowIndex == c_ownRowOfName ? c_indexOfName
+                : rowIndex == c_ownRowOfDesc ? c_indexOfDesc : -1;
+            switch (fieldIndex)
             {
                 case c_indexOfName:
                     e_name = thisValue;

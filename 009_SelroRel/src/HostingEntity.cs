@@ -117,7 +117,7 @@ namespace SelroRel
             }
             // Hosts are moved before the re-entry guard, so a second call still moves any hosts
             // still attached.
-            if (m_children.Count > 0)
+            if (m_children != null && m_children.Count > 0)
             {
                 // move hosts that belong here to default
                 List<HostEntity> hosts = m_children.Cast<HostEntity>().ToList();

@@ -470,9 +470,9 @@ namespace SelroRel
             if (m_deleting)
                 return;
             m_deleting = true;
-            // m_registry is null for intermediaries built without a registry, so this call needs
-            // one to be set.
-            m_registry.RemoveIntermediary(this);
+            // m_registry is null for intermediaries built without a registry, so the registry
+            // link is removed only when one is set.
+            m_registry?.RemoveIntermediary(this);
             m_serviceDomain.RemoveIntermediary(this);
             m_registry = null;
             m_serviceDomain = null;

@@ -247,7 +247,7 @@ namespace SelroRel
       {
         if (h.Applications.Count == 0)
         {
-          m_undefinedUseWLP.Add(h);
+          m_undefinedUseLog.Add(h);
         }
 
         foreach (var appl in h.Applications)
@@ -260,14 +260,14 @@ namespace SelroRel
           if (usedApplications.Contains(appl))
           {
             LinkEntity linkUse = m_endpoint.ConsumedBy.Find(l => l.Consumer == appl);
-            m_registeredUseWLP.Add(linkUse);
+            m_registeredUseLog.Add(linkUse);
             usedApplications.Remove(appl);
           }
           else
           {
-            if (!m_unregisteredUseWLP.Contains(appl))
+            if (!m_unregisteredUseLog.Contains(appl))
             {
-              m_unregisteredUseWLP.Add(appl);
+              m_unregisteredUseLog.Add(appl);
             }
           }
         }

@@ -78,6 +78,7 @@ namespace SelroRel {
         public override int CompareTo(object obj) {
             if (obj == null)
                 return 1;
+            if (ReferenceEquals(obj, this)) return 0;
             // The home organization sorts before everything, even another home instance;
             // non-organizations sort after.
             if (IsHomeOrganization) return -1;

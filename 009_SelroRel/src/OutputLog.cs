@@ -42,6 +42,8 @@ namespace SelroRel
 
         private static StreamWriter c_traceStream = null;
         private static string c_tracePath = "";
+        private static StreamWriter c_savedTraceStream = null;
+        private static string c_savedTracePath = "";
 
         private static string c_logFileDir = @"c:\Temp";
 
@@ -93,8 +95,10 @@ namespace SelroRel
                 FileInfo textFile = new FileInfo(destPath);
                 StreamWriter traceStream = textFile.CreateText();
 
-                // Opening work output replaces the trace stream fields, so TRACE writes go to this
-                // file until CLOSE_WORK or CLOSE_TRACE.
+                // Opening work output keeps the open trace aside, so TRACE writes go to this file
+                // until CLOSE_WORK puts the trace back.
+                c_savedTraceStream = c_traceStream;
+                c_savedTracePath = c_tracePath;
                 c_tracePath = destPath;
                 c_traceStream = traceStream;
 
@@ -251,10 +255,13 @@ namespace SelroRel
             catch (Exception ex)
             {
                 processOwnException(ex, c_logPath, "Could not create the log file!");
-                // After a failed open, log writes are no-ops until a new log is opened
+                // After a failed log open, log writes are no-ops until a new log is opened
                 // successfully, because writeToFile skips a null stream.
-                c_logStream = null;
-                c_logPath = "";
+                if (!trace)
+                {
+                    c_logStream = null;
+                    c_logPath = "";
+                }
                 return false;
             }
         }
@@ -762,9 +769,13 @@ namespace SelroRel
         //-------------
         public static void CLOSE_WORK()
         {
-            // Work output shares the trace stream, so closing work is the same as closing the
-            // trace.
+            // Work output shares the trace stream: closing work closes it and puts the trace
+            // kept aside by OPEN_WORK back.
             CLOSE_TRACE();
+            c_traceStream = c_savedTraceStream;
+            c_tracePath = c_savedTracePath;
+            c_savedTraceStream = null;
+            c_savedTracePath = "";
         }
 
         //-------------

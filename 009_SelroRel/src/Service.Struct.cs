@@ -410,7 +410,7 @@ namespace SelroRel
 
             if (Application.BusinessUnit.ServicesWithName(newName).Count > 0)
                 OutputLog.LOG("Rename WARNING! The owning BusinessUnit " + Application.BusinessUnit.Name + " already has a Service with the name " + newName , OutputLog.LOG_TYPE.ERROR);
-            else if (Application.Services.Find(s => s.Name.Equals(newName))                                        != null)      {
+            if (Application.Services.Find(s => s != this && s.Name.Equals(newName))                                != null)      {
                 m_lastError = "The owning Application " + Application.Name + " already owns a Service with the name " + newName;
                 return false;
             }

@@ -164,7 +164,7 @@ namespace SelroRel
         public bool SaveToSummaryDbRow(DataRow row)
         {
             saveToRow(row);
-            row["startTime"] = e_startTime.ToString("yyyy-MM-ddTHH:mm:ss.fff");
+            row["startTime"] = e_startTime.ToString("yyyy-MM-ddTHH:mm:ss.fff", CultureInfo.InvariantCulture);
   
             return true;
 
@@ -172,7 +172,7 @@ namespace SelroRel
         public bool SaveToDbRow(DataRow row)
         {
             saveToRow(row);
-            row["startTime"] = e_startTime.ToString("yyyy-MM-ddTHH:mm:ss.fff");
+            row["startTime"] = e_startTime.ToString("yyyy-MM-ddTHH:mm:ss.fff", CultureInfo.InvariantCulture);
 
             return true;
         }

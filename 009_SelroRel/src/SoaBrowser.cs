@@ -202,8 +202,8 @@ namespace SelroRel
             c_runtimeLinks = new List<LinkEntity>();
 
 
-            // Starting each counter at -1 makes the first id handed out for an empty model 0. The
-            // counters that are not reset here keep their earlier value.
+            // Starting each counter at -1 makes the first id handed out for an empty model 0. Every
+            // counter is reset here.
             c_lastServiceDomainId = -1;
             c_lastOrganizationId = -1;
             c_lastRegistryId = -1;
@@ -232,6 +232,10 @@ namespace SelroRel
             c_lastAppl2PolicyKeyId = -1;
             c_lastDeployedApp2HostId = -1;
             c_lastIntermediary2HostId = -1;
+            c_lastDeployedAppl2PolicyKeyId = -1;
+            c_lastAppl2CompositeId = -1;
+            c_lastApplVersion2ConnectorId = -1;
+            c_lastDeployedApp2ConnectorId = -1;
 
         }
 
@@ -2580,9 +2584,9 @@ namespace SelroRel
                 string msg1 = lnk.ConsumedEndpoint == null ? " Missing Endpoint!" : " Endpoint OK ";
                 string msg2 = lnk.Consumer == null ? "-- Missing Consuming Application!" : "-- Consumer OK ";
                 message.Add("Orphaned Runtime use Link; db Id=" + lnk.IdDB + msg1 + msg2);
+                lks.Remove(lnk);
                 if (tryCorrect)
                 {
-                    lks.Remove(lnk);
                     corrected = true;
                 }
             }
@@ -2750,9 +2754,9 @@ namespace SelroRel
                 string msg1 = lnk.ConsumedService == null ? " Missing Service!" : " Service OK ";
                 string msg2 = lnk.Consumer == null ? "-- Missing Consuming Application!" : "-- Consumer OK ";
                 message.Add("Orphaned Design time use Link; db Id=" + lnk.IdDB + msg1 + msg2);
+                lks.Remove(lnk);
                 if (tryCorrect)
                 {
-                    lks.Remove(lnk);
                     corrected = true;
                 }
             }

@@ -1433,7 +1433,7 @@ namespace SelroRel
 
     private static bool saveApplPropertiesSchema(UtilDB dbUtil, string schemaString)
     {
-      var query = @"SELECT * FROM Housekeeping ";
+      var query = @"SELECT * FROM Housekeeping WHERE name <> 'Lock'";
 
       if (!dbUtil.Load(query, "id"))
       {

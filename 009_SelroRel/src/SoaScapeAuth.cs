@@ -62,13 +62,14 @@ namespace SelroRel {
             return new SoaScapeAuth(Name).copyFrom(this);
         }
         /// <summary>
-        /// IntegratedAuth is copied instead of AuthenticationType, so any type other than
-        /// WindowsIntegrated becomes Basic in the clone; PreAuthenticate is not copied.
+        /// AuthenticationType and PreAuthenticate are copied as they are, so the clone keeps the
+        /// original authentication type.
         /// </summary>
         private SoaScapeAuth copyFrom(SoaScapeAuth other) {
 
             Name = other.Name;
-            IntegratedAuth = other.IntegratedAuth;
+            AuthenticationType = other.AuthenticationType;
+            PreAuthenticate = other.PreAuthenticate;
             Kerberos = other.Kerberos;
             Domain = other.Domain;
             UserId = other.UserId;
@@ -105,11 +106,12 @@ namespace SelroRel {
             return m_certificate;
         }
         /// <summary>
-        /// The in-memory certificate stays set, so UseCertificate still reports true after this
+        /// The in-memory certificate is cleared as well, so UseCertificate reports false after this
         /// call.
         /// </summary>
         public void ClearCertificate() {
             NetUtil.ClearRegistryCertificate();
+            m_certificate = null;
             m_thumbprint = string.Empty;
         }
         public CredentialCache? GetCredentialCache(string url, out bool ok) {

@@ -301,6 +301,7 @@ namespace SelroRel {
             }
 
             try {
+                m_connection = m_dataAdapter.SelectCommand.Connection;
                 m_connection.Open();
 
                 SQLiteTransaction sqlTran = m_connection.BeginTransaction();

@@ -44,13 +44,13 @@ namespace SelroRel
             // (delete char from s, add char to s, change char in s)
             if (n == 0)
             {
-                // With one string empty, the raw length of the other is returned rather than a
-                // percentage; the percentage scale starts only after this point.
-                return m;
+                // With one string empty, the strings differ completely (100 percent) unless both
+                // are empty.
+                return m == 0 ? 0 : 100;
             }
             if (m == 0)
             {
-                return n;
+                return 100;
             }
             // Needs (n+1)*(m+1) ints, so memory grows with the product of both lengths.
             d = new int[n + 1, m + 1];
@@ -122,10 +122,10 @@ namespace SelroRel
                 int dist = LevenshteinDistance(bucket[i], toFind);
                 dists.Add(new Tuple<int, int>( i, dist));
             }
-            // Sorts descending by distance, so the first entries are the least similar.
-            dists.Sort((x, y) => y.Item2.CompareTo(x.Item2));
-            // Throws ArgumentException when outputCnt exceeds the bucket size.
-            return dists.GetRange(0, outputCnt);
+            // Sorts ascending by distance, so the first entries are the most similar.
+            dists.Sort((x, y) => x.Item2.CompareTo(y.Item2));
+            // Returns all entries when outputCnt exceeds the bucket size.
+            return dists.GetRange(0, Math.Min(outputCnt, dists.Count));
         }
         public static List<Tuple<int, int>> GetSimilarLevenshtein(string toFind, string[] bucket, int outputCnt)
         {
@@ -135,8 +135,8 @@ namespace SelroRel
                 int dist = LevenshteinDistance(bucket[i], toFind);
                 dists.Add(new Tuple<int, int>(i, dist));
             }
-            dists.Sort((x, y) => y.Item2.CompareTo(x.Item2));
-            return dists.GetRange(0, outputCnt);
+            dists.Sort((x, y) => x.Item2.CompareTo(y.Item2));
+            return dists.GetRange(0, Math.Min(outputCnt, dists.Count));
         }
         /// <summary>
         /// Sorts ascending, so this overload returns the closest matches first, capped at

@@ -69,6 +69,10 @@ namespace SelroRel
             {
                 return false;
             }
+            catch (UnauthorizedAccessException)
+            {
+                return false;
+            }
             return true;
         }
         private static bool addFile(ZipFile f, string file, string dir, List<string> messages)

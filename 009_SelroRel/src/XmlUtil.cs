@@ -18,7 +18,7 @@ public class XmlUtil
         // The UTF-8 byte order mark is decoded to a string so a leading BOM character can be
         // stripped before parsing; XmlSchema.Read rejects text starting with it.
         string preamble = System.Text.Encoding.UTF8.GetString(System.Text.Encoding.UTF8.GetPreamble());
-        if (schemaString.StartsWith(preamble))
+        if (schemaString.StartsWith(preamble, StringComparison.Ordinal))
         {
             schemaString = schemaString.Remove(0, preamble.Length);
         }

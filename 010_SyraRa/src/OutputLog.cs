@@ -56,6 +56,10 @@ namespace SyraRa
 
 		private static string c_tracePath = "";
 
+		private static StreamWriter c_savedTraceStream = null;
+
+		private static string c_savedTracePath = "";
+
 		public static bool Mute { get => c_mute; set => c_mute = value; }
 
 		public static bool AllowMessageBox { get => c_allowMessageBox; set => c_allowMessageBox = value; }
@@ -102,6 +106,8 @@ namespace SyraRa
 			{
 				FileInfo t = new FileInfo(destPath);
 				StreamWriter writer = t.CreateText();
+				c_savedTraceStream = c_traceStream;
+				c_savedTracePath = c_tracePath;
 				c_tracePath = destPath;
 				c_traceStream = writer;
 				if (c_textBoxOutput != null && !mute) c_textBoxOutput.Show("Output file opened: " + destPath, null, 0);
@@ -283,11 +289,14 @@ namespace SyraRa
 			}
 			catch (Exception e)
 			{
-				// The catch clears the log fields in both modes, so a failed open leaves no log
-				// file active.
+				// The catch clears the log fields when opening a log, so a failed log open leaves no
+				// log file active.
 				processOwnException(e, c_logPath, "Could not create the log file!");
-				c_logStream = null;
-				c_logPath = "";
+				if (!trace)
+				{
+					c_logStream = null;
+					c_logPath = "";
+				}
 				return false;
 			}
 		}
@@ -728,6 +737,10 @@ namespace SyraRa
 		public static void CLOSE_WORK()
 		{
 			CLOSE_TRACE();
+			c_traceStream = c_savedTraceStream;
+			c_tracePath = c_savedTracePath;
+			c_savedTraceStream = null;
+			c_savedTracePath = "";
 		}
 
 		/// <summary>

@@ -55,9 +55,20 @@ public class ArchiMateExchangeTests
         // the merged export keeps the identifiers of the file and adds the new application
         string merged = Path.Combine(dir, "merged.xml");
         Assert.True(ArchiReconciler.SaveXML(merged, def), ArchiReconciler.LastError);
-        OutputLog.CLOSE_LOG();
         Assert.Equal(exported["Billing"].Single(), elements(merged)["Billing"].Single());
         Assert.Single(elements(merged)["Ledger"]);
+        // a second export of the same merge writes the new application once
+        Assert.True(ArchiReconciler.SaveXML(merged, def), ArchiReconciler.LastError);
+        Assert.Single(elements(merged)["Ledger"]);
+
+        // views are optional in a file
+        var noViews = XDocument.Load(xml);
+        noViews.Root.Elements().Where(e => e.Name.LocalName == "views").Remove();
+        string plain = Path.Combine(dir, "noviews.xml");
+        noViews.Save(plain);
+        Assert.True(ArchiReconciler.LoadXml(plain), ArchiReconciler.LastError);
+        Assert.True(ArchiReconciler.ProcessModelFromXml(plain, true, true), ArchiReconciler.LastError);
+        OutputLog.CLOSE_LOG();
 
         Assert.False(ArchiReconciler.LoadXml(Path.Combine(dir, "none.xml")));
         Assert.StartsWith("File does not exist", ArchiReconciler.LastError);

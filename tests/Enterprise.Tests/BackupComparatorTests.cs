@@ -20,11 +20,13 @@ public class BackupComparatorTests
         {
             var customer = SoaBrowser.AddServiceVersion(SoaBrowser.AddService(m.Provider, "Customer"), m.ProviderVer, "1");
             SoaBrowser.AddRuntimeUse(m.ConsumerDep, SoaBrowser.AllDirectEndpointsDB.Single(e => e.Parent.OriginService == customer), SourcePolicy.User, SourceLog.None);
+            SoaBrowser.GetOrCreatePolicyKey(new ApiUseInfo.IpRangeRestriction { IpRange = "10.9.0.0/16" }, SoaBrowser.AddServiceDomain("TEST"));
         });
         string first = SavedSampleDb.DbFile(dir), second = Path.Combine(dir, "second.db");
         File.Copy(first, second);
-        // the second database: one application more, one renamed, one runtime use less
+        // the second database: one application more, one renamed, one runtime use less, a domain renamed
         Assert.True(SoaBrowser.LoadDB(second));
+        SoaBrowser.AllServiceDomains.Single(d => d.Name == "TEST").Rename("QA");
         SoaBrowser.AddApplication(SoaBrowser.AllBusinessUnits.First(b => b.Name == "Sales"), "Extra");
         SoaBrowser.AllRuntimeLinks.Single(l => l.Consumed.Parent.Name == "Customer").Delete();
         Assert.True(SoaBrowser.AllApplications.Single(a => a.Name == "Shop").Rename("WebShop"));
@@ -48,6 +50,7 @@ public class BackupComparatorTests
         Assert.Contains(">> Names different: Shop != WebShop", report);
         Assert.Contains("Hosts not different", report);
         Assert.Contains("Runtime API use -- found only in the first DB (1)", report);
+        Assert.Contains("Ip Address Ranges in \"TEST\" -- found only in the first DB (1)", report);
         string log = Directory.GetFiles(dir, "DbComparison*").Single();
         Assert.Contains("Extra", File.ReadAllText(log));
     }

@@ -195,6 +195,10 @@ public class ReconcileTests
         Assert.All(policy.UnregisteredUse, u => Assert.True(u.PolicySource.HasFlag(SourcePolicy.PolicyAlgorithm)));
         Assert.Equal("10.0.0.99", Assert.Single(policy.UndefinedUseIp).Addresses.Single().Address);
         Assert.Empty(policy.RegisteredUse);
+        // log results come on top of the policy's: an empty log keeps them
+        policy.ProcessLogRecords(new List<ServiceConsumeRecord>());
+        Assert.Equal(3, policy.UnregisteredUse.Count);
+        Assert.Single(policy.UndefinedUseIp);
 
         foreach (var unregistered in policy.UnregisteredUse.ToList())
             Assert.NotNull(reconciler.AddNewUse(invoice, unregistered.Application, unregistered.PolicySource));

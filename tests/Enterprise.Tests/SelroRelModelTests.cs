@@ -70,6 +70,11 @@ public class SelroRelModelTests
         Assert.Same(m.Host, m.ProviderDep.Host);
         Assert.Contains(m.ConsumerVer, m.Queue.SinkApps);
         Assert.Contains(m.Queue, m.ProviderVer.Connectors);
+
+        // a deployed connector that no application uses is deleted as well
+        var idle = SoaBrowser.AddDeployedConnector(SoaBrowser.AddConnector("Spare", ConnType.QUEUE), m.Dom);
+        idle.Delete();
+        Assert.DoesNotContain(idle, SoaBrowser.AllDeployedConnectors);
     }
 
     [Fact]

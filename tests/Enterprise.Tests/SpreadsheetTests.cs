@@ -10,7 +10,7 @@ using SyraRa;
 using Xunit;
 
 /// <summary>
-/// SelroRel's spreadsheet jobs (UtilExcel, ExcelReconciler, the add-on properties of ApplEntity)
+/// SelroRel's spreadsheet work (UtilExcel, ExcelReconciler, the add-on properties of ApplEntity)
 /// through the Excel stand-in, on databases saved by SelroRel.
 /// </summary>
 public class SpreadsheetTests : System.IDisposable

@@ -6,7 +6,7 @@ using static Web.Tests.WebFixture;
 
 namespace Web.Tests;
 
-/// <summary>Job 6 (upload): POST api/control/Manage; #dbPublish replaces the database.</summary>
+/// <summary>Upload: POST api/control/Manage; #dbPublish replaces the database.</summary>
 public class DatabaseUploadTests(WebFixture fx) : IClassFixture<WebFixture>
 {
 	private static MultipartFormDataContent Package(byte[] file, string param) => new()

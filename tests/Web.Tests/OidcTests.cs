@@ -41,7 +41,7 @@ public class OidcFixture : IAsyncLifetime
 	}
 }
 
-/// <summary>The OIDC mode's jobs 1 to 4, against the stand-in: 008 with Basic off and OIDC on.</summary>
+/// <summary>The OIDC mode against the stand-in: 008 with Basic off and OIDC on.</summary>
 public class OidcTests(WebFixture fx, OidcFixture idp) : IClassFixture<WebFixture>, IClassFixture<OidcFixture>
 {
 	private const string c_keycloakAud = "soascape-web";

@@ -8,7 +8,7 @@ using static Web.Tests.WebFixture;
 
 namespace Web.Tests;
 
-/// <summary>Jobs 2, 3, 4 and 6 (commands): the registry, the DCAT catalogue, reports, Manage commands.</summary>
+/// <summary>The registry, the DCAT catalogue, reports, Manage commands.</summary>
 public class RegistryTests(WebFixture fx) : IClassFixture<WebFixture>
 {
 	private string Zip(string gw) => Path.Combine(fx.RegistryRoot, "data", gw + ".zip");

@@ -6,7 +6,7 @@ using static Web.Tests.WebFixture;
 
 namespace Web.Tests;
 
-/// <summary>Jobs 1, 5, 7 and 8: server info, files, roles, the weather forecast.</summary>
+/// <summary>Server info, files, roles, the weather forecast.</summary>
 public class ServerTests(WebFixture fx) : IClassFixture<WebFixture>
 {
 	[Fact]

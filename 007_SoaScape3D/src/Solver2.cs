@@ -255,7 +255,7 @@ namespace SoaScape3D
             //DO SPHERES
             foreach (var link in m_LinkList)
             {
-                var pos = link.ConsumingNode;
+                var consumer = link.ConsumingNode;
                 switch (link.SubNode.Kind)
                 {
                     //No Sphere    
@@ -264,12 +264,12 @@ namespace SoaScape3D
                     //Place on small sphere
                     default:
                         float distance = m_subNodeDistanceConn;
-                        link.SubNode.CumulatePosOntoSphere(pos.X, pos.Y, pos.Z, distance);
+                        link.SubNode.CumulatePosOntoSphere(consumer.X, consumer.Y, consumer.Z, distance);
                         break;
                     //Place on large sphere
                     case SUBNODE_TYPE.AGENT_LINK_SUBNODE:
                         distance = m_subNodeDistance;
-                        link.SubNode.CumulatePosOntoSphere(pos.X, pos.Y, pos.Z, distance);
+                        link.SubNode.CumulatePosOntoSphere(consumer.X, consumer.Y, consumer.Z, distance);
                         break;
                 }
             }
@@ -340,44 +340,44 @@ namespace SoaScape3D
         }
 
         /// <summary>
-        /// maxX, maxY and maxZ actually collect the minimum coordinates and minX, minY and minZ the
-        /// maximum ones. Example: X in [20,70] gives move -20 and resize 100/50=2, mapping X onto
+        /// minX, minY and minZ collect the minimum coordinates and maxX, maxY and maxZ the maximum
+        /// ones. Example: X in [20,70] gives move -20 and resize 100/50=2, mapping X onto
         /// 0..100. A flat axis is divided by 100 instead.
         /// </summary>
         private bool getMoveToPos(out NodePosition2 move, out NodePosition2 resize)
         {
-            float maxX = 100000, maxY = 100000, maxZ = 100000;
-            float minX = -100000, minY = -100000, minZ = -100000;
+            float minX = 100000, minY = 100000, minZ = 100000;
+            float maxX = -100000, maxY = -100000, maxZ = -100000;
             for (var i = 0; i < m_nodesCount; i++)
             {
                 var pos = m_nodes[i].P;
-                if (pos.X < maxX)
-                {
-                    maxX = pos.X;
-                }
-                if (pos.Y < maxY)
-                {
-                    maxY = pos.Y;
-                }
-                if (pos.Z < maxZ)
-                {
-                    maxZ = pos.Z;
-                }
-                if (pos.X > minX)
+                if (pos.X < minX)
                 {
                     minX = pos.X;
                 }
-                if (pos.Y > minY)
+                if (pos.Y < minY)
                 {
                     minY = pos.Y;
                 }
-                if (pos.Z > minZ)
+                if (pos.Z < minZ)
                 {
                     minZ = pos.Z;
                 }
+                if (pos.X > maxX)
+                {
+                    maxX = pos.X;
+                }
+                if (pos.Y > maxY)
+                {
+                    maxY = pos.Y;
+                }
+                if (pos.Z > maxZ)
+                {
+                    maxZ = pos.Z;
+                }
             }
-            move = new NodePosition2(-maxX, -maxY, -maxZ);
-            resize = new NodePosition2(100.0f / ((minX == maxX) ? 100 : (minX - maxX)), 100.0f / ((minY == maxY) ? 100 : (minY - maxY)), 100.0f / ((minZ == maxZ) ? 100 : (minZ - maxZ)));
+            move = new NodePosition2(-minX, -minY, -minZ);
+            resize = new NodePosition2(100.0f / ((maxX == minX) ? 100 : (maxX - minX)), 100.0f / ((maxY == minY) ? 100 : (maxY - minY)), 100.0f / ((maxZ == minZ) ? 100 : (maxZ - minZ)));
             return true;
         }
 

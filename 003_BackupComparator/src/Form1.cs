@@ -130,7 +130,7 @@ namespace BackupComparator
                 IEnumerable<ApplEntity> BA1 = SoaBrowser.AllDeployedApplications;
                 IEnumerable<ApplEntity> AA1 = SoaBrowser.AllApplications;
                 IEnumerable<ServiceEntity> SE = SoaBrowser.AllServices;
-                List<HostEntity> Hosts = SoaBrowser.AllHosts;
+                List<HostEntity> Hosts1 = SoaBrowser.AllHosts;
 
                 HashSet<ConnectorEntity> BC1 = new HashSet<ConnectorEntity>(SoaBrowser.AllDeployedConnectors);
 
@@ -152,8 +152,8 @@ namespace BackupComparator
                 // Now open the new database and compare its lists to the cache
 
                 #region Compare
-                bool success1 = SoaBrowser.LoadDB(m_path2);
-                if (!success1)
+                bool success2 = SoaBrowser.LoadDB(m_path2);
+                if (!success2)
                 {
                     return false;
                 }
@@ -181,10 +181,10 @@ namespace BackupComparator
                 // Each pair of lists is sorted by the same key so both are handed over in the same
                 // order. A null ServiceDomain or Name throws, and the catch below ends the whole
                 // comparison with false.
-                Hosts.Sort((a, b) => a.ServiceDomain.Name.CompareTo(b.ServiceDomain.Name));
-                List<HostEntity> Hosts1 = SoaBrowser.AllHosts;
                 Hosts1.Sort((a, b) => a.ServiceDomain.Name.CompareTo(b.ServiceDomain.Name));
-                allTheSame &= compareEntities(Hosts, Hosts1, "Hosts");
+                List<HostEntity> Hosts2 = SoaBrowser.AllHosts;
+                Hosts2.Sort((a, b) => a.ServiceDomain.Name.CompareTo(b.ServiceDomain.Name));
+                allTheSame &= compareEntities(Hosts1, Hosts2, "Hosts");
                 // Endpoints are paired up the same way, by Intermediary.Name.
                 epDB1.Sort((a, b) => a.Intermediary.Name.CompareTo(b.Intermediary.Name));
                 List<EndpointDB> epDB2 = SoaBrowser.AllMediatedEndpointsDB;

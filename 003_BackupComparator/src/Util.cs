@@ -98,9 +98,9 @@ namespace BackupComparator
 				{
 					var finfo = new System.IO.FileInfo(ff);
 					var fname = finfo.Name;
-					// The length check runs first, so Substring(0, 7) never sees a name shorter
+					// The length check runs first, so the prefix Substring never sees a name shorter
 					// than the prefix.
-					if ((fname.Length != fnamelen) || (fname.Substring(0, 7).Equals(BackupPrefix, StringComparison.OrdinalIgnoreCase) == false))
+					if ((fname.Length != fnamelen) || (fname.Substring(0, BackupPrefix.Length).Equals(BackupPrefix, StringComparison.OrdinalIgnoreCase) == false))
 					{
 						foreignFiles.Add(new BackupFile(ff, fname, finfo.Length));
 						continue;

@@ -156,8 +156,7 @@ out List<string> different, out int commonCnt)
                 {
                     // Example: a DisplayName of "A", with SourcesString "x" in the first backup
                     // and "y" in the second, gives ">>A >> Relationship source: x != y".
-                    string out1 = ">>" + existing.DisplayName+ " >> Relationship source: " + existing.SourcesString + " != " + dev.SourcesString;
-                    different.Add(out1);
+                    different.Add(">>" + existing.DisplayName+ " >> Relationship source: " + existing.SourcesString + " != " + dev.SourcesString);
                 }
             }
         }

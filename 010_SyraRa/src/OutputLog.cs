@@ -250,9 +250,7 @@ namespace SyraRa
 			//Make unique name for file
 			string countId = (DateTime.Now.ToFileTime() - new DateTime(2014, 4, 8, 0, 0, 0, 0).ToFileTime()) / 100000L + "";
 
-			string outputFilename = Path.Combine(logDir.FullName, filePrefix + countId + ".txt");
-
-			return outputFilename;
+			return Path.Combine(logDir.FullName, filePrefix + countId + ".txt");
 		}
 
 		/// <summary>
@@ -314,14 +312,14 @@ namespace SyraRa
 			// Only types above INFO (WARNING, ERROR, CRITICAL, FATAL_ERROR and DEBUG) are echoed
 			// to the output pane. TEST, LOG and INFO go to the file only. The default type is
 			// ERROR, so a bare LOG call is always shown on screen.
-			writeToFile((int)type > 3, c_logStream, toLog);
+			writeToFile((int)type > (int)LOG_TYPE.INFO, c_logStream, toLog);
 		}
 
 		public static void LOG_TIME(string toLog, LOG_TYPE type = LOG_TYPE.ERROR)
 		{
 			if (type == LOG_TYPE.DEBUG && !c_debugging) return;
 
-			writeToFile((int)type > 3, c_logStream, DateTime.Now.ToString() + ": " + toLog);
+			writeToFile((int)type > (int)LOG_TYPE.INFO, c_logStream, DateTime.Now.ToString() + ": " + toLog);
 		}
 
 		public static void LOG_NOTIFY(string toLog, LOG_TYPE type = LOG_TYPE.ERROR, object? owner = null)
@@ -374,7 +372,7 @@ namespace SyraRa
 					}
 				}
 
-				if ((int)type > 3 && c_textBoxOutput != null)
+				if ((int)type > (int)LOG_TYPE.INFO && c_textBoxOutput != null)
 				{
 
 					c_textBoxOutput.AppendLine(context);
@@ -557,16 +555,16 @@ namespace SyraRa
 		/// <param name="ex"></param>
 		public static string? PROCESS_EXCEPTION(string context, Exception ex, bool addTime = false)
 		{
-			String ctxt = " EXCEPTION: " + ex.Message;
+			String exceptionText = " EXCEPTION: " + ex.Message;
 			if (ex.InnerException != null)
 			{
-				ctxt += " -> " + ex.InnerException.Message;
+				exceptionText += " -> " + ex.InnerException.Message;
 			}
 
 			OutputLog.LOG((addTime ? "-- " + DateTime.Now.ToString() + context : context));
 
 			String gap = ">>   ";
-			OutputLog.LOG(gap + ctxt, LOG_TYPE.ERROR);
+			OutputLog.LOG(gap + exceptionText, LOG_TYPE.ERROR);
 			StackTrace stacktrace = new StackTrace(ex, true);
 
 			for (int i = 0; i < stacktrace.FrameCount; i++)
@@ -577,7 +575,7 @@ namespace SyraRa
 				gap += "  ";
 			}
 
-			return ctxt;
+			return exceptionText;
 		}
 
 		/// <summary>
@@ -692,29 +690,29 @@ namespace SyraRa
 				return PROCESS_EXCEPTION(context, ex, true);
 			}
 
-			String ctxt = " EXCEPTION: " + ex.GetType().Name + " HTTP status: " + rsp.StatusCode.ToString() + " Description: " + rsp.StatusDescription +
+			String exceptionText = " EXCEPTION: " + ex.GetType().Name + " HTTP status: " + rsp.StatusCode.ToString() + " Description: " + rsp.StatusDescription +
 				"\r\n    " + ex.Message;
 
 			if (ex.InnerException != null)
 			{
-				ctxt += " -> " + ex.InnerException.Message;
+				exceptionText += " -> " + ex.InnerException.Message;
 			}
 
 			OutputLog.LOG("-- " + DateTime.Now.ToString() + context, LOG_TYPE.ERROR);
-			OutputLog.LOG(ctxt); // this is actually the exception text
+			OutputLog.LOG(exceptionText);
 
-			return ctxt;
+			return exceptionText;
 
 		}
 
 		public static string? PROCESS_EXCEPTION_NOTIFY(string context, Exception ex)
 		{
-			string? ctxt = PROCESS_EXCEPTION(context, ex);
+			string? exceptionText = PROCESS_EXCEPTION(context, ex);
 
 			if (c_textBoxOutput != null)
-				c_textBoxOutput.Show(ctxt, null, 1);
+				c_textBoxOutput.Show(exceptionText, null, 1);
 
-			return ctxt;
+			return exceptionText;
 
 		}
 

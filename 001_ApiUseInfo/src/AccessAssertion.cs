@@ -67,10 +67,10 @@ namespace ApiUseInfo
 
     public static AccessAssertion NewMatchingCondition(MatchingCode code)
     {
-      AccessAssertion matchingCode = new AccessAssertion();
-      matchingCode.Kind = Operator.Leaf;
-      matchingCode.LeafCode = code;
-      return matchingCode;
+      AccessAssertion assertion = new AccessAssertion();
+      assertion.Kind = Operator.Leaf;
+      assertion.LeafCode = code;
+      return assertion;
     }
 
     /// <summary>
@@ -79,18 +79,18 @@ namespace ApiUseInfo
     /// </summary>
     public static AccessAssertion NewAllMatching()
     {
-      AccessAssertion matchingCode = new AccessAssertion();
-      matchingCode.Kind = Operator.AND;
-      matchingCode.Branches = new List<AccessAssertion>();
-      return matchingCode;
+      AccessAssertion assertion = new AccessAssertion();
+      assertion.Kind = Operator.AND;
+      assertion.Branches = new List<AccessAssertion>();
+      return assertion;
     }
 
     public static AccessAssertion NewAnyMatching()
     {
-      AccessAssertion matchingCode = new AccessAssertion();
-      matchingCode.Kind = Operator.OR;
-      matchingCode.Branches = new List<AccessAssertion>();
-      return matchingCode;
+      AccessAssertion assertion = new AccessAssertion();
+      assertion.Kind = Operator.OR;
+      assertion.Branches = new List<AccessAssertion>();
+      return assertion;
     }
 
     public bool IsCorrect(out string error)

@@ -25,7 +25,7 @@ namespace PritaTia;
 
 public static class WebMain
 {
-  private const string c_err1 = "{Claim 'Name' missing}";
+  private const string c_nameClaimMissing = "{Claim 'Name' missing}";
   private static string c_regPW = generatedPW("<password-seed>");
   public static string RegistryPassword { get { return c_regPW; } }
 
@@ -106,9 +106,9 @@ public static class WebMain
           DirectoryInfo? webDir = regDir.EnumerateDirectories("web").FirstOrDefault();
           if (webDir != null)
           {
-            var ss = webDir.EnumerateDirectories();
-            var ss2 = ss.OrderByDescending(d => d.LastWriteTime);
-            var newest = ss2.FirstOrDefault();
+            var subDirs = webDir.EnumerateDirectories();
+            var newestFirst = subDirs.OrderByDescending(d => d.LastWriteTime);
+            var newest = newestFirst.FirstOrDefault();
             if (newest != null) { retInfo.LatestServiceUpdate[regDir.Name] = newest.LastWriteTime; }
           }  // directory exists
         }  // directory is from list
@@ -158,8 +158,8 @@ public static class WebMain
       if (name != null) { serverInfo.User.Name = name.Value; }
       else
       {
-        serverInfo.User.Name = c_err1;
-        serverInfo.ServerErrors.Add(c_err1);
+        serverInfo.User.Name = c_nameClaimMissing;
+        serverInfo.ServerErrors.Add(c_nameClaimMissing);
       }
 
 
@@ -181,10 +181,9 @@ public static class WebMain
   static List<string> getCleanRoles(this ClaimsPrincipal user)
 {
   // Extract all roles from the claims, allow both format ("...claims/role") and simple format ("role")
-  var out_roles = user.FindAll(ClaimTypes.Role).Select(c => c.Value)
+  return user.FindAll(ClaimTypes.Role).Select(c => c.Value)
             .Select(v => v.Contains(':') ? v.Split(':').Last() : v)
             .Distinct().ToList();
-  return out_roles;
   }
 
   public static bool InsertConfig(IConfiguration configuration, ServerSideInfo returnObject)

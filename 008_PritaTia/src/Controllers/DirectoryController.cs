@@ -29,7 +29,7 @@ public class DirectoryController : ControllerBase
 	public IActionResult GetDirectory( [FromQuery] string pathBase64 )
 		{
 
-		string filePath = "";
+		string dirPath = "";
 
 		if ( string.IsNullOrEmpty( pathBase64 ) )
 			{
@@ -39,12 +39,12 @@ public class DirectoryController : ControllerBase
 		try
 			{
 			var base64EncodedBytes = System.Convert.FromBase64String( pathBase64 );
-			filePath = System.Text.Encoding.UTF8.GetString( base64EncodedBytes );
-			if ( !Directory.Exists( filePath ) )
+			dirPath = System.Text.Encoding.UTF8.GetString( base64EncodedBytes );
+			if ( !Directory.Exists( dirPath ) )
 				{
-				return BadRequest( "Directory does not exist: " + filePath );
+				return BadRequest( "Directory does not exist: " + dirPath );
 				}
-			bool canEnum = enumerateDirectory( new DirectoryInfo( filePath ), out var files );
+			bool canEnum = enumerateDirectory( new DirectoryInfo( dirPath ), out var files );
 
 			if ( canEnum )
 				{
@@ -52,7 +52,7 @@ public class DirectoryController : ControllerBase
 				}
 			else
 				{
-				return BadRequest( "Directory not readable: " + filePath );
+				return BadRequest( "Directory not readable: " + dirPath );
 				}
 			}
 		catch ( Exception ex )

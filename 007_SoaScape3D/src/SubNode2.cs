@@ -40,8 +40,7 @@ namespace SoaScape3D
 
         public void CumulatePosOntoSphere(float pX, float pY, float pZ, float radius)
         {
-            SpherePosition sp2 = ProjectOntoSphere(pX, pY, pZ, radius);
-            m_sphereForces.Add(sp2);
+            m_sphereForces.Add(ProjectOntoSphere(pX, pY, pZ, radius));
         }
 
         /// <summary>

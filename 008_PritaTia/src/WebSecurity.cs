@@ -17,8 +17,7 @@ public static class WebSecurity
   /// <returns>JWT token, as a string</returns>
   public static async Task<string> GetToken(HttpContext context)
   {
-    var accessToken = await AuthenticationHttpContextExtensions.GetTokenAsync(context, "access_token");
-    return accessToken;
+    return await AuthenticationHttpContextExtensions.GetTokenAsync(context, "access_token");
   }
 
 

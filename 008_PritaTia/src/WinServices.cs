@@ -7,8 +7,7 @@ namespace PritaTia
     public static ServiceController? GetService(string serviceName)
     {
       var services = ServiceController.GetServices();
-      var service = services.FirstOrDefault(s => s.ServiceName.Equals(serviceName));
-      return service;
+      return services.FirstOrDefault(s => s.ServiceName.Equals(serviceName));
     }
 
     public static bool IsServiceRunning(string serviceName)

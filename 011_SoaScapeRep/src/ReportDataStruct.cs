@@ -217,7 +217,7 @@ namespace SoaScapeRep
             foreach (var service in services)
             {
                 // The label names the service and, in braces, the application that provides it.
-                string txt = service.Name + " --{" + ((SoaEntity)service).Application.VerboseName2InDomain + '}';
+                string txt = service.Name + " --{" + service.Application.VerboseName2InDomain + '}';
                 addExchangeObject(service, parent, WebExchangeObject.ChildRelation.ServedBy, textToShow: txt);
             }
         }

@@ -70,7 +70,7 @@ namespace ArchiMateExchange
             SelroRel.ApplEntity apple = component as SelroRel.ApplEntity;
             // The entity is attached as given, but descriptions and add-on properties are merged
             // from its Application entity.
-            doAttach(apple, ((SelroRel.SoaEntity)apple).Application, orderedPropKeys4SoaScape);
+            doAttach(apple, apple.Application, orderedPropKeys4SoaScape);
         }
 
         public ArchiComposite ToComposite()

@@ -81,8 +81,8 @@ namespace ArchiMateExchange
             if (orderedPropKeys4SoaScape != null) mergeExternProperties(infoSource, orderedPropKeys4SoaScape);
             // Indexed by the Concept's integer value; a null entry means this concept has no
             // exportable built-in properties.
-            var i = ArchiReconciler.ExportablePropertiesInfo[(int)Concept];
-            if(i != null) mergeInternProperties(entity, i);
+            var propInfo = ArchiReconciler.ExportablePropertiesInfo[(int)Concept];
+            if(propInfo != null) mergeInternProperties(entity, propInfo);
         }
 
         /// <summary>
@@ -323,11 +323,11 @@ namespace ArchiMateExchange
         /// <returns></returns>
         public XmlElement AsXmlNode(XmlDocument doc, XmlNamespaceManager nsMgr, ArchiProperty indicatorProp, ArchiProperty uuidProp)
         {
-            XmlElement applEltNode = asXmlNode("element", doc, nsMgr);
+            XmlElement eltNode = asXmlNode("element", doc, nsMgr);
             // <element identifier="ac-1" xsi:type="ArchimateElement">
             XmlAttribute attr = doc.CreateAttribute("xsi:type", "http://www.w3.org/2001/XMLSchema-instance");
             attr.Value = ArchiReconciler.ArchiEltNameFor(this);
-            applEltNode.Attributes.Append(attr);
+            eltNode.Attributes.Append(attr);
             // <element identifier="ac-1" xsi:type="ArchimateElement">
             //         <name xml:lang="en">Application </name>
             XmlElement nameNode = doc.CreateElement("", ArchiReconciler.NameNode, doc.DocumentElement.NamespaceURI);
@@ -337,15 +337,15 @@ namespace ArchiMateExchange
             nameNode.InnerText = m_archiName.Trim();
             // Inserting after null puts the name first, before documentation, as the exchange
             // schema orders them.
-            applEltNode.InsertAfter(nameNode, null);
+            eltNode.InsertAfter(nameNode, null);
             //         <property propertyDefinitionRef="pd-55">
             //            <value xml:lang="en">open</value>
             //         </property>
             //      <properties>
-            addPropertiesToXmlNode(doc, applEltNode, indicatorProp, Enum.GetName(typeof(EntityType),Concept), uuidProp, UuidValue);
+            addPropertiesToXmlNode(doc, eltNode, indicatorProp, Enum.GetName(typeof(EntityType),Concept), uuidProp, UuidValue);
             //  </element>
 
-            return applEltNode;
+            return eltNode;
         }
 
         public override bool SetExchangeValues(bool tagSoaScape, Dictionary<string, string> properties, EntityType parsedConcept, string uuId)

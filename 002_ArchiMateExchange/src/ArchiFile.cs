@@ -11,8 +11,8 @@ namespace ArchiMateExchange
 {
     public class ArchiRepDef
     {
-        bool c_runtime = false;
-        bool c_infraIncluded = false;
+        bool m_runtime = false;
+        bool m_infraIncluded = false;
         private bool m_ignoreTags = false;
         private bool m_ignoreUuid = false;
         private bool m_surrogate = false;
@@ -21,13 +21,13 @@ namespace ArchiMateExchange
         public String DateCreated { get; private set; } = null;
         public string DateTimeDB { get; private set; }
         public string SoaScapeVersion { get; private set; } = null;
-        public bool Runtime { get { return c_runtime; } set { c_runtime = value; } }
+        public bool Runtime { get { return m_runtime; } set { m_runtime = value; } }
         public bool InfraIncluded
         {
-            get { return c_infraIncluded; }
+            get { return m_infraIncluded; }
             set
             {
-                c_infraIncluded = value;
+                m_infraIncluded = value;
                 // Setting InfraIncluded always overwrites IntermediariesIncluded with the same
                 // value. To get infra without intermediaries, IntermediariesIncluded must be set
                 // after InfraIncluded. JSON serialization writes InfraIncluded first, in
@@ -116,7 +116,7 @@ namespace ArchiMateExchange
             m_ignoreUuid = true;
             m_ignoreTags = true;
             m_surrogate = true;
-            c_runtime = false;
+            m_runtime = false;
             ServiceDomain = "";
         }
         public void SetIgnoreTags(bool ignore)

@@ -96,11 +96,11 @@ namespace ArchiMateExchange
         /// <returns></returns>
         protected XmlElement asXmlNode(string itemType, XmlDocument doc, XmlNamespaceManager nsMgr)
         {
-            XmlElement appNode = doc.CreateElement("", itemType, doc.DocumentElement.NamespaceURI);
+            XmlElement itemNode = doc.CreateElement("", itemType, doc.DocumentElement.NamespaceURI);
             // <element identifier="ac-1" xsi:type="ArchimateElement">
             XmlAttribute attr = doc.CreateAttribute("identifier");
             attr.Value = m_archiID;
-            appNode.Attributes.Append(attr);
+            itemNode.Attributes.Append(attr);
             // documentation
             //      <documentation xml:lang="en">SoaCommerce</documentation>
             if (!string.IsNullOrWhiteSpace(m_documentation))
@@ -110,9 +110,9 @@ namespace ArchiMateExchange
                 attr.Value = "en";
                 docNode.Attributes.Append(attr);
                 docNode.InnerText = m_documentation;
-                appNode.AppendChild(docNode);
+                itemNode.AppendChild(docNode);
             }
-            return appNode;
+            return itemNode;
         }
 
         protected void addPropertiesToXmlNode(XmlDocument doc, XmlElement eltNode, ArchiProperty indicatorProp, string propValue, ArchiProperty? uuidProp = null, string? uuidValue = null)

@@ -816,7 +816,7 @@ namespace ArchiMateExchange
             {
                 c_invalidatedServices.AddRange(c_matchedServices);
                 foreach(var matched in c_matchedServices)
-                    (matched as ArchiService)!.Flags |= MergeFlags.Representation_Change;
+                    matched.Flags |= MergeFlags.Representation_Change;
 
                 c_matchedServices = new List<ArchiElement>();
                 //
@@ -904,7 +904,7 @@ namespace ArchiMateExchange
                 if (found.Count == 0)
                 {
                     // no match, is disabled
-                    c_invalidatedServices.Add((ArchiService)archiSrv);
+                    c_invalidatedServices.Add(archiSrv);
                     archiSrv.Flags = archiSrv.Flags | MergeFlags.Not_Matched_By_Remerge;
 
                 }
@@ -916,7 +916,7 @@ namespace ArchiMateExchange
                         //
                         // re-evaluate tentative...
                         //
-                        c_invalidatedServices.Add((ArchiService)archiSrv);
+                        c_invalidatedServices.Add(archiSrv);
                         archiSrv.Flags = archiSrv.Flags | MergeFlags.Multiple_Instances_Remerge;
                         tentative.Add(found[0]);
                     }
@@ -930,7 +930,7 @@ namespace ArchiMateExchange
                 }
                 else
                 {
-                    c_invalidatedServices.Add((ArchiService)archiSrv);
+                    c_invalidatedServices.Add(archiSrv);
                     archiSrv.Flags = archiSrv.Flags | MergeFlags.Multiple_Instances_Remerge;
                     tentative.AddRange(found);
                 }
@@ -1122,9 +1122,9 @@ namespace ArchiMateExchange
                     var propOut = new SortedDictionary<string, ArchiProperty>(c_importResidueProperties);
                     c_mergedProperties.ToList().ForEach(x => propOut.Add(x.Key, x.Value));
 
-                    foreach (var import2xml in propOut.Values)
+                    foreach (var propDef in propOut.Values)
                     {
-                        props.AppendChild(import2xml.AsXmlNode(xmlDoc, nsmgr));
+                        props.AppendChild(propDef.AsXmlNode(xmlDoc, nsmgr));
                     }
                 }
 
@@ -1939,8 +1939,8 @@ namespace ArchiMateExchange
                     // This is NOT the best refactoring as it is question if higher level of naming precision mst be adpated?
                     // Export/import things related to realization ALSO has to be refactored to UUID semantics...
                     //
-                    var uuidMismatches = new Dictionary<ArchiApplication, CompositeApplEntity>();
-                    var uuidMatches = new Dictionary<ArchiComposite, ApplEntity>();
+                    var appsFoundAsComposites = new Dictionary<ArchiApplication, CompositeApplEntity>();
+                    var compositesFoundAsApps = new Dictionary<ArchiComposite, ApplEntity>();
 
                     // Each archi composite whose name matches a SoaScape application becomes an
                     // application. The new application made for that same name is then dropped so
@@ -1950,28 +1950,28 @@ namespace ArchiMateExchange
                         var soaScapeApp = c_soascapeApps.Find(a => a.Name.Equals(archiComp.Name));
                         if (soaScapeApp != null)
                         {
-                            uuidMatches.Add(archiComp, soaScapeApp);
+                            compositesFoundAsApps.Add(archiComp, soaScapeApp);
                         }
                     }
                     // Pairs are collected first and converted afterwards, because converting
                     // removes items from c_unmatchedComposites, and removing from a list inside
                     // its own foreach throws.
-                    foreach (var pair in uuidMatches)
+                    foreach (var pair in compositesFoundAsApps)
                     {
-                        var newArchiComp = pair.Key.ToApplication();
-                        newArchiComp.ModifiedByMerge = true;
-                        newArchiComp.Attach(pair.Value, c_propKeysOrdered);
+                        var newArchiApp = pair.Key.ToApplication();
+                        newArchiApp.ModifiedByMerge = true;
+                        newArchiApp.Attach(pair.Value, c_propKeysOrdered);
                         c_unmatchedComposites.Remove(pair.Key);
-                        c_matchedApplications.Add(newArchiComp);
+                        c_matchedApplications.Add(newArchiApp);
                         OutputLog.LOG("ApplicationComponent initially recognized as a SoaScape Composite is identified to be an Application", OutputLog.LOG_TYPE.APPEND);
 
-                        var removeArchiComp = c_newApplications.Find(a => a.Name.Equals(newArchiComp.Name));
-                        if (removeArchiComp != null)
+                        var removeArchiApp = c_newApplications.Find(a => a.Name.Equals(newArchiApp.Name));
+                        if (removeArchiApp != null)
                         {
-                            c_newApplications.Remove(removeArchiComp);
+                            c_newApplications.Remove(removeArchiApp);
                         }
 
-                        rerouteRelations(pair.Key, newArchiComp);
+                        rerouteRelations(pair.Key, newArchiApp);
                     }
 
                     // This is the reverse case: an imported application whose name matches a
@@ -1982,10 +1982,10 @@ namespace ArchiMateExchange
                         var soaScapeComp = c_soascapeComposites.Find(c => c.Name.Equals(archiApp.Name));
                         if (soaScapeComp != null)
                         {
-                            uuidMismatches.Add(archiApp, soaScapeComp);
+                            appsFoundAsComposites.Add(archiApp, soaScapeComp);
                         }
                     }
-                    foreach (var pair in uuidMismatches)
+                    foreach (var pair in appsFoundAsComposites)
                     {   
                         var newArchiComp = pair.Key.ToComposite();
                         newArchiComp.ModifiedByMerge = true;
@@ -3475,35 +3475,35 @@ namespace ArchiMateExchange
         {
             foreach (ArchiElement elt in c_newBusinessUnits)
             {
-                (elt as ArchiBusinessUnit)!.ID = getNextUniqueId();
+                elt.ID = getNextUniqueId();
             }
             foreach (ArchiElement elt in c_newApplications)
             {
-                (elt as ArchiApplication)!.ID = getNextUniqueId();
+                elt.ID = getNextUniqueId();
             }
             foreach (ArchiElement elt in c_newComposites)
             {
-                (elt as ArchiComposite)!.ID = getNextUniqueId();
+                elt.ID = getNextUniqueId();
             }
             foreach (ArchiElement elt in c_newServices)
             {
-                (elt as ArchiService)!.ID = getNextUniqueId();
+                elt.ID = getNextUniqueId();
             }
             foreach (ArchiElement elt in c_newEndpoints)
             {
-                (elt as ArchiEndpoint)!.ID = getNextUniqueId();
+                elt.ID = getNextUniqueId();
             }
             foreach (ArchiElement elt in c_newIntermediaries)
             {
-                (elt as ArchiIntermediary)!.ID = getNextUniqueId();
+                elt.ID = getNextUniqueId();
             }
             foreach (ArchiElement elt in c_newConnectors)
             {
-                (elt as ArchiConnector)!.ID = getNextUniqueId();
+                elt.ID = getNextUniqueId();
             }
             foreach (ArchiElement elt in c_newHosts)
             {
-                (elt as ArchiHost)!.ID = getNextUniqueId();
+                elt.ID = getNextUniqueId();
             }
             // Relations get ids from the same counter as elements, so no element id equals a
             // relation id in one export.
@@ -3728,72 +3728,72 @@ namespace ArchiMateExchange
 
                 foreach (var elt in c_matchedBusinessUnits)
                 {
-                    strmWriter.WriteLine((elt as ArchiBusinessUnit)!.exportLine());
+                    strmWriter.WriteLine(elt.exportLine());
                 }
                 foreach (var elt in c_newBusinessUnits)
                 {
-                    strmWriter.WriteLine((elt as ArchiBusinessUnit)!.exportLine());
+                    strmWriter.WriteLine(elt.exportLine());
                 }
 
                 foreach (var elt in c_matchedApplications)
                 {
-                    strmWriter.WriteLine((elt as ArchiApplication)!.exportLine()); // archi version...
+                    strmWriter.WriteLine(elt.exportLine()); // archi version...
                 }
                 foreach (var elt in c_newApplications)
                 {
-                    strmWriter.WriteLine((elt as ArchiApplication)!.exportLine());  // archi version...
+                    strmWriter.WriteLine(elt.exportLine());  // archi version...
                 }
                 foreach (var elt in c_matchedComposites)
                 {
-                    strmWriter.WriteLine((elt as ArchiComposite)!.exportLine());
+                    strmWriter.WriteLine(elt.exportLine());
                 }
                 foreach (var elt in c_newComposites)
                 {
-                    strmWriter.WriteLine((elt as ArchiComposite)!.exportLine());
+                    strmWriter.WriteLine(elt.exportLine());
                 }
                 if (!ActiveChoices!.ExportApplicationsOnly())
                 {
                     foreach (var elt in c_matchedServices)
                     {
-                        strmWriter.WriteLine((elt as ArchiService)!.exportLine());
+                        strmWriter.WriteLine(elt.exportLine());
                     }
                     foreach (var elt in c_newServices)
                     {
-                            strmWriter.WriteLine((elt as ArchiService)!.exportLine());
+                            strmWriter.WriteLine(elt.exportLine());
                     }
                     foreach (var elt in c_matchedEndpoints)
                     {
-                        strmWriter.WriteLine((elt as ArchiEndpoint)!.exportLine());
+                        strmWriter.WriteLine(elt.exportLine());
                     }
                     foreach (var elt in c_newEndpoints)
                     {
-                        strmWriter.WriteLine((elt as ArchiEndpoint)!.exportLine());
+                        strmWriter.WriteLine(elt.exportLine());
                     }
                     foreach (var connector in c_matchedConnectors)
                     {
-                        strmWriter.WriteLine((connector as ArchiConnector)!.exportLine());
+                        strmWriter.WriteLine(connector.exportLine());
                     }
                     foreach (var connector in c_newConnectors)
                     {
-                        strmWriter.WriteLine((connector as ArchiConnector)!.exportLine());
+                        strmWriter.WriteLine(connector.exportLine());
                     }
                     // dont use here-> if (HostIncluded)...
                     //
                     foreach (var im in c_matchedIntermediaries)
                     {
-                        strmWriter.WriteLine((im as ArchiIntermediary)!.exportLine());
+                        strmWriter.WriteLine(im.exportLine());
                     }
                     foreach (var im in c_newIntermediaries)
                     {
-                        strmWriter.WriteLine((im as ArchiIntermediary)!.exportLine());
+                        strmWriter.WriteLine(im.exportLine());
                     }
                     foreach (var host in c_matchedHosts)
                     {
-                        strmWriter.WriteLine((host as ArchiHost)!.exportLine());
+                        strmWriter.WriteLine(host.exportLine());
                     }
                     foreach (var host in c_newHosts)
                     {
-                        strmWriter.WriteLine((host as ArchiHost)!.exportLine());
+                        strmWriter.WriteLine(host.exportLine());
                     }
                 }
             }
@@ -3852,7 +3852,7 @@ namespace ArchiMateExchange
                 {
                     return false;
                 }
-                strmWriter.WriteLine("\"ID\";\"Key\";\"Value\"");
+                strmWriter.WriteLine(c_csvPropHeader);
                 if (!exportDef.NoExport())
                 {
                     // no need to use old ids since no matched elts exist to which properties could be allocated...
@@ -3862,75 +3862,75 @@ namespace ArchiMateExchange
 
                 foreach (var elt in c_matchedBusinessUnits)
                 {
-                    (elt as ArchiBusinessUnit)!.exportPropertyLines(strmWriter, indicatorProperty, Enum.GetName(typeof(EntityType), elt.Concept), uuidProperty, elt.UuidValue);
+                    elt.exportPropertyLines(strmWriter, indicatorProperty, Enum.GetName(typeof(EntityType), elt.Concept), uuidProperty, elt.UuidValue);
                 }
                 foreach (var elt in c_newBusinessUnits)
                 {
-                    (elt as ArchiBusinessUnit)!.exportPropertyLines(strmWriter, indicatorProperty, Enum.GetName(typeof(EntityType), elt.Concept), uuidProperty, elt.UuidValue);
+                    elt.exportPropertyLines(strmWriter, indicatorProperty, Enum.GetName(typeof(EntityType), elt.Concept), uuidProperty, elt.UuidValue);
                 }
 
                 foreach (var elt in c_matchedApplications)
                 {
-                    (elt as ArchiApplication)!.exportPropertyLines(strmWriter, indicatorProperty, Enum.GetName(typeof(EntityType), elt.Concept), uuidProperty, elt.UuidValue);
+                    elt.exportPropertyLines(strmWriter, indicatorProperty, Enum.GetName(typeof(EntityType), elt.Concept), uuidProperty, elt.UuidValue);
                 }
                 foreach (var elt in c_newApplications)
                 {
-                    (elt as ArchiApplication)!.exportPropertyLines(strmWriter, indicatorProperty, Enum.GetName(typeof(EntityType), elt.Concept), uuidProperty, elt.UuidValue);
+                    elt.exportPropertyLines(strmWriter, indicatorProperty, Enum.GetName(typeof(EntityType), elt.Concept), uuidProperty, elt.UuidValue);
                 }
 
                 foreach (var elt in c_matchedComposites)
                 {
-                    (elt as ArchiComposite)!.exportPropertyLines(strmWriter, indicatorProperty, Enum.GetName(typeof(EntityType), elt.Concept), uuidProperty, elt.UuidValue);
+                    elt.exportPropertyLines(strmWriter, indicatorProperty, Enum.GetName(typeof(EntityType), elt.Concept), uuidProperty, elt.UuidValue);
                 }
                 foreach (var elt in c_newComposites)
                 {
-                    (elt as ArchiComposite)!.exportPropertyLines(strmWriter, indicatorProperty, Enum.GetName(typeof(EntityType), elt.Concept), uuidProperty, elt.UuidValue);
+                    elt.exportPropertyLines(strmWriter, indicatorProperty, Enum.GetName(typeof(EntityType), elt.Concept), uuidProperty, elt.UuidValue);
                 }
                 
                 if (!ActiveChoices!.ExportApplicationsOnly())
                 {
                     foreach (var elt in c_matchedServices)
                     {
-                        (elt as ArchiService)!.exportPropertyLines(strmWriter, indicatorProperty, Enum.GetName(typeof(EntityType), elt.Concept), uuidProperty, elt.UuidValue);
+                        elt.exportPropertyLines(strmWriter, indicatorProperty, Enum.GetName(typeof(EntityType), elt.Concept), uuidProperty, elt.UuidValue);
                     }
                     foreach (var elt in c_newServices)
                     {
-                        (elt as ArchiService)!.exportPropertyLines(strmWriter, indicatorProperty, Enum.GetName(typeof(EntityType), elt.Concept), uuidProperty, elt.UuidValue);
+                        elt.exportPropertyLines(strmWriter, indicatorProperty, Enum.GetName(typeof(EntityType), elt.Concept), uuidProperty, elt.UuidValue);
                     }
                     foreach (var elt in c_matchedEndpoints)
                     {
-                        (elt as ArchiEndpoint)!.exportPropertyLines(strmWriter, indicatorProperty, Enum.GetName(typeof(EntityType), elt.Concept), uuidProperty, elt.UuidValue);
+                        elt.exportPropertyLines(strmWriter, indicatorProperty, Enum.GetName(typeof(EntityType), elt.Concept), uuidProperty, elt.UuidValue);
                     }
                     foreach (var elt in c_newEndpoints)
                     {
-                        (elt as ArchiEndpoint)!.exportPropertyLines(strmWriter, indicatorProperty, Enum.GetName(typeof(EntityType), elt.Concept), uuidProperty, elt.UuidValue);
+                        elt.exportPropertyLines(strmWriter, indicatorProperty, Enum.GetName(typeof(EntityType), elt.Concept), uuidProperty, elt.UuidValue);
                     }
 
                     foreach (var elt in c_matchedConnectors)
                     {
-                        (elt as ArchiConnector)!.exportPropertyLines(strmWriter, indicatorProperty, Enum.GetName(typeof(EntityType), elt.Concept), uuidProperty, elt.UuidValue);
+                        elt.exportPropertyLines(strmWriter, indicatorProperty, Enum.GetName(typeof(EntityType), elt.Concept), uuidProperty, elt.UuidValue);
                     }
                     foreach (var elt in c_newConnectors)
                     {
-                        (elt as ArchiConnector)!.exportPropertyLines(strmWriter, indicatorProperty, Enum.GetName(typeof(EntityType), elt.Concept), uuidProperty, elt.UuidValue);
+                        elt.exportPropertyLines(strmWriter, indicatorProperty, Enum.GetName(typeof(EntityType), elt.Concept), uuidProperty, elt.UuidValue);
                     }
 
                     foreach (var elt in c_matchedIntermediaries)
                     {
-                        (elt as ArchiIntermediary)!.exportPropertyLines(strmWriter, indicatorProperty, Enum.GetName(typeof(EntityType), elt.Concept), uuidProperty, elt.UuidValue);
+                        elt.exportPropertyLines(strmWriter, indicatorProperty, Enum.GetName(typeof(EntityType), elt.Concept), uuidProperty, elt.UuidValue);
                     }
                     foreach (var elt in c_newIntermediaries)
                     {
-                        (elt as ArchiIntermediary)!.exportPropertyLines(strmWriter, indicatorProperty, Enum.GetName(typeof(EntityType), elt.Concept), uuidProperty, elt.UuidValue);
+                        elt.exportPropertyLines(strmWriter, indicatorProperty, Enum.GetName(typeof(EntityType), elt.Concept), uuidProperty, elt.UuidValue);
                     }
 
                     foreach (var elt in c_matchedHosts)
                     {
-                        (elt as ArchiHost)!.exportPropertyLines(strmWriter, indicatorProperty, Enum.GetName(typeof(EntityType), elt.Concept), uuidProperty, elt.UuidValue);
+                        elt.exportPropertyLines(strmWriter, indicatorProperty, Enum.GetName(typeof(EntityType), elt.Concept), uuidProperty, elt.UuidValue);
                     }
                     foreach (var elt in c_newHosts)
                     {
-                        (elt as ArchiHost)!.exportPropertyLines(strmWriter, indicatorProperty, Enum.GetName(typeof(EntityType), elt.Concept), uuidProperty, elt.UuidValue);
+                        elt.exportPropertyLines(strmWriter, indicatorProperty, Enum.GetName(typeof(EntityType), elt.Concept), uuidProperty, elt.UuidValue);
                     }
                 }
                 foreach (var rel in c_matchedRelations)

@@ -8,8 +8,8 @@ namespace ArchiMateExchange
     /// </summary>
     public class ArchiRepAPI : ArchiRepresentation
     {
-        private static List<ArchiElt> c_elementChoice1 = [ArchiRepresentation.ApplicationService, ArchiRepresentation.ApplicationInterface];
-        private static List<ArchiElt> c_elementChoice2 = [ArchiRepresentation.ApplicationInterface, ArchiRepresentation.TechnologyService];
+        private static List<ArchiElt> c_apiElementChoice = [ArchiRepresentation.ApplicationService, ArchiRepresentation.ApplicationInterface];
+        private static List<ArchiElt> c_endpointElementChoice = [ArchiRepresentation.ApplicationInterface, ArchiRepresentation.TechnologyService];
         private static List<ArchiRel> c_relChoice = [ArchiRepresentation.Serving, ArchiRepresentation.Triggering];
         private static List<ArchiRel> c_relChoiceApi = [ArchiRepresentation.Serving, ArchiRepresentation.Triggering];
         private ArchiEltType m_repTypeApi = ArchiEltType.ApplicationService;
@@ -23,7 +23,7 @@ namespace ArchiMateExchange
             {
                 // Only types in the allowed list are accepted. Any other value throws, and nothing
                 // is changed.
-                if (c_elementChoice1.Find(v => v.Type == value) == null) throw new Exception("Type not allowed");
+                if (c_apiElementChoice.Find(v => v.Type == value) == null) throw new Exception("Type not allowed");
                 m_repTypeApi = value;
                 // Choosing ApplicationInterface for the API also moves endpoints to
                 // TechnologyService, and through that setter the endpoint-consuming relation
@@ -36,7 +36,7 @@ namespace ArchiMateExchange
         {
             set
             {
-                if (c_elementChoice2.Find(v => v.Type == value) == null) throw new Exception("Type not allowed");
+                if (c_endpointElementChoice.Find(v => v.Type == value) == null) throw new Exception("Type not allowed");
                 m_repTypeEndpoint = value;
                 if (value == ArchiEltType.TechnologyService) EndpointConsumingRel = ArchiRelType.Triggering;
                 // This writes the field directly rather than the property, so the API setter does
@@ -63,11 +63,11 @@ namespace ArchiMateExchange
 
         public static List<ArchiElt> ApiElementChoice()
         {
-            return c_elementChoice1;
+            return c_apiElementChoice;
         }
         public static List<ArchiElt> EndpointElementChoice()
         {
-            return c_elementChoice2;
+            return c_endpointElementChoice;
         }
         public static List<ArchiRel> EndpointConsumerRelChoice()
         {

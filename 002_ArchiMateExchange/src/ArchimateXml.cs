@@ -440,13 +440,13 @@ namespace ArchiMateExchange
                 {
                     foreach (var r in relNode.ChildNodes)
                     {
-                        // The variable names are swapped relative to the attributes they read, but
-                        // the test below checks both ends, so the result is the same. A
+                        // srcStr reads the source attribute and tarStr the target one. The test
+                        // below checks both ends, so either end matching idRef is enough. A
                         // relationship child without source, target or identifier attributes would
                         // throw here.
-                        string tarStr = ((XmlNode)r).Attributes["source"].Value;
-                        string srcStr = ((XmlNode)r).Attributes["target"].Value;
-                        if (string.Equals(idRef, tarStr) || string.Equals(idRef, srcStr))
+                        string srcStr = ((XmlNode)r).Attributes["source"].Value;
+                        string tarStr = ((XmlNode)r).Attributes["target"].Value;
+                        if (string.Equals(idRef, srcStr) || string.Equals(idRef, tarStr))
                         {
                             toDel.Add(((XmlNode)r).Attributes["identifier"].Value);
                         }
@@ -623,10 +623,10 @@ namespace ArchiMateExchange
 
                 if (ArchiReconciler.VER3)
                 {
-                    var refNode = prop.SelectSingleNode("ns:name", nsMgr);
-                    if (refNode == null)
+                    var nameNode = prop.SelectSingleNode("ns:name", nsMgr);
+                    if (nameNode == null)
                         throw new Exception("Missing property name in " + xpathPath + ", identifier= " + idPropstr);
-                    propName = refNode.InnerText;
+                    propName = nameNode.InnerText;
                 }
                 else
                 {

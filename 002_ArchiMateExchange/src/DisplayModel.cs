@@ -384,14 +384,14 @@ namespace ArchiMateExchange
             // Positions are read back by Id. This works because Ids equal solver indices under the
             // ordering checked above.
             foreach (var subnode in m_serviceSubnodes)
-                getNodePosition(subnode, solver.GetSubNodePosition(subnode.Id), swapYZ);
+                setNodePosition(subnode, solver.GetSubNodePosition(subnode.Id), swapYZ);
             foreach (var subnode in m_connectorSubnodes)
-                getNodePosition(subnode, solver.GetSubNodePosition(subnode.Id), swapYZ);
+                setNodePosition(subnode, solver.GetSubNodePosition(subnode.Id), swapYZ);
             foreach (var node in m_agentNodes)
-                getNodePosition(node, solver.GetNodePosition(node.Id), swapYZ);
+                setNodePosition(node, solver.GetNodePosition(node.Id), swapYZ);
             foreach (var node in m_connectorNodes)
             {
-                getNodePosition(node, solver.GetNodePosition(node.Id), swapYZ);
+                setNodePosition(node, solver.GetNodePosition(node.Id), swapYZ);
                 // Port display parameters copy subnode coordinates, so they are built only after
                 // the subnodes have their final positions.
                 node.BuildDisplayParameters();
@@ -406,7 +406,7 @@ namespace ArchiMateExchange
         /// With swapYZ, the solver's Z becomes the display Y, which is the vertical axis used by
         /// ResizePosition. For example, solver (1,2,3) becomes (1,3,2).
         /// </summary>
-        private void getNodePosition(ProtoNode node, NodePosition2 p, bool swapYZ)
+        private void setNodePosition(ProtoNode node, NodePosition2 p, bool swapYZ)
         {
             node.X = p.X;
             if (swapYZ)
@@ -607,8 +607,8 @@ namespace ArchiMateExchange
                 }
                 // Keeps only the nodes whose agent is not exactly an ApplEntity. These nodes are
                 // searched for containment when a service's parent has no node of its own.
-                List<AgentNode> applicationNodes = m_agentNodes.FindAll(a => a.GetAgent().GetType() != typeof(ApplEntity)).ToList(); // NOTE: Applications are agents
-                List<AgentEntity> displayApplications = applicationNodes.Count == 0 ? new List<AgentEntity>() : applicationNodes.ConvertAll(n => n.GetAgent() as AgentEntity);
+                List<AgentNode> aggregateNodes = m_agentNodes.FindAll(a => a.GetAgent().GetType() != typeof(ApplEntity)).ToList(); // NOTE: Applications are agents
+                List<AgentEntity> displayAggregates = aggregateNodes.Count == 0 ? new List<AgentEntity>() : aggregateNodes.ConvertAll(n => n.GetAgent());
 
                 // Isolate external services
                 foreach (var subnode in m_serviceSubnodes)
@@ -621,11 +621,11 @@ namespace ArchiMateExchange
                     {   // Includes RUN-TIME, Application Groups (returned by ApplEntity as providers)
                         if (m_realm == Realm.Deployment)
                         {
-                            node = applicationNodes.Find(a => a.GetAgent().ApplicationsInDomain(m_runtimeDomain).Contains(service.Parent));
+                            node = aggregateNodes.Find(a => a.GetAgent().ApplicationsInDomain(m_runtimeDomain).Contains(service.Parent));
                         }
                         else
                         {
-                            node = applicationNodes.Find(a => a.GetAgent().Applications.Contains(service.Parent));
+                            node = aggregateNodes.Find(a => a.GetAgent().Applications.Contains(service.Parent));
                         }
                         if (node == null)
                         {
@@ -636,7 +636,7 @@ namespace ArchiMateExchange
                         }
                         // Only nodes found or created for an undisplayed parent are marked
                         // external.
-                        if ((service.Parent as SoaEntity).IsExternal)
+                        if (service.Parent.IsExternal)
                         {
                             node.SetExternal(true);
                         }
@@ -644,13 +644,13 @@ namespace ArchiMateExchange
                     // The provider must be attached before links are built, because each link
                     // copies subnode.ProviderId.
                     subnode.AttachProviderNode(node);
-                    addServiceConsumingLinks(subnode, displayApplications);
+                    addServiceConsumingLinks(subnode, displayAggregates);
                 }
 
                 // Link connectors
                 foreach (var subnode in m_connectorSubnodes)
                 {
-                    addConnectorLinks(subnode, displayApplications);
+                    addConnectorLinks(subnode, displayAggregates);
                 }
             }
             catch (Exception x)

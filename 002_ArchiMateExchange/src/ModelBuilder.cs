@@ -336,10 +336,10 @@ namespace ArchiMateExchange
             AllConnectors[1] = new List<ConnectorEntity>();
             AllConnectors[2] = new List<ConnectorEntity>();
 
-            var applAnchors = Anchors.ToList();
-            // Despite its name, this list keeps only the anchors that are not ApplEntity; it is
+            var aggregateAnchors = Anchors.ToList();
+            // This list keeps only the anchors that are not ApplEntity (the aggregates); it is
             // what the aggregate and connector filters below use.
-            applAnchors.RemoveAll((a) => a.GetType() == typeof(ApplEntity));
+            aggregateAnchors.RemoveAll((a) => a.GetType() == typeof(ApplEntity));
 
 
             foreach (var anchor in Anchors)
@@ -365,7 +365,7 @@ namespace ArchiMateExchange
                 var connectorsToRemove = new List<ConnectorEntity>();
                 foreach (var conn in connectorsUp)
                 {
-                    var allAnchorsConsumingConnector = conn.ConsumedByAgents(applAnchors, Realm);
+                    var allAnchorsConsumingConnector = conn.ConsumedByAgents(aggregateAnchors, Realm);
 
                     // A connector stays only if more than one of those anchors consume it; those
                     // consumers are then shown alongside. Any other connector is dropped from this
@@ -388,7 +388,7 @@ namespace ArchiMateExchange
                         // minus applications already covered by an aggregate anchor. How
                         // membership is tested depends on the realm.
                         var applsToShow = dependentServices.ConvertAll((s) => s.Parent);
-                        foreach (var aggregate in applAnchors)
+                        foreach (var aggregate in aggregateAnchors)
                         {
 
                             if (Realm == Realm.Deployment)
@@ -411,7 +411,7 @@ namespace ArchiMateExchange
                     }
                     else
                     {
-                        anchor.BuildDependencyLists(applAnchors, out dependentAgents, out dependentServices, hideCircular, doNotPropagate);
+                        anchor.BuildDependencyLists(aggregateAnchors, out dependentAgents, out dependentServices, hideCircular, doNotPropagate);
                     }
                     AllServices[0].AddRange(dependentServices);
                     AllAgents[0].AddRange(dependentAgents);
@@ -436,7 +436,7 @@ namespace ArchiMateExchange
                     {
                         foreach (var svc in dependsOnServices)
                         {
-                            dependOn.AddRange(svc.ConsumingAgents(applAnchors));
+                            dependOn.AddRange(svc.ConsumingAgents(aggregateAnchors));
                         }
                     }
                     else
@@ -444,7 +444,7 @@ namespace ArchiMateExchange
                         // In deep mode the services from this out parameter are appended to
                         // AllServices[1]; the services found here are appended afterwards.
                         List<ServiceEntity> upstreamServices;
-                        anchor.BuildDependOnThisLists(applAnchors, out dependOn, out upstreamServices, hideCircular, doNotPropagate);
+                        anchor.BuildDependOnThisLists(aggregateAnchors, out dependOn, out upstreamServices, hideCircular, doNotPropagate);
                         AllServices[1].AddRange(upstreamServices);
                     }
 
@@ -467,10 +467,10 @@ namespace ArchiMateExchange
             // no downstream or upstream model, but the combined view is still built.
             if (AllServices[0].Count > 0)
             {
-                completeDependencies(0);
+                completeDependencies((int)DEP_DIRECTION.DEP_DOWNSTREAM);
                 if (buildDisplayModel)
                 {
-                    if (!BuildModelAndJson(0))
+                    if (!BuildModelAndJson((int)DEP_DIRECTION.DEP_DOWNSTREAM))
                     {
                         return false;
                     }
@@ -478,10 +478,10 @@ namespace ArchiMateExchange
             }
             if (AllServices[1].Count > 0)
             {
-                completeDependencies(1);
+                completeDependencies((int)DEP_DIRECTION.DEP_UPSTREAM);
                 if (buildDisplayModel)
                 {
-                    if (!BuildModelAndJson(1))
+                    if (!BuildModelAndJson((int)DEP_DIRECTION.DEP_UPSTREAM))
                     {
                         return false;
                     }

@@ -70,7 +70,7 @@ namespace ArchiMateExchange
                 {
                     // For served-by services N names the owning application's file rather than the
                     // service's own file, so the link leads to the host application.
-                    data.N = (service.Parent as SoaEntity).UniqueFileName;
+                    data.N = service.Parent.UniqueFileName;
                     // A served-by service node is shown as the application that hosts it, so TYPE
                     // is overwritten with "A" after N was taken from the parent.
                     data.TYPE = "A"; // this is the type that is referenced!!

@@ -23,10 +23,9 @@ namespace SelroRel
     protected AgentEntity() : base() { }
     public virtual AgentEntity BusinessOwner {
       get {
-        Type t = GetType();
         // Subclasses must override this. The base members below rely on these properties and throw
         // if they are not overridden.
-        throw new Exception("Missing implementation in the subclass " + t?.ToString());
+        throw new Exception("Missing implementation in the subclass " + GetType()?.ToString());
       }
     }
 
@@ -55,11 +54,11 @@ namespace SelroRel
         List<ApplEntity> allApps = Applications;
         // Distinct relies on LinkEntity equality. A link reached through more than one application
         // appears once.
-        return consumersPartOne(allApps).Distinct().ToList();
+        return externalConsumerLinks(allApps).Distinct().ToList();
       }
     }
 
-    private List<LinkEntity> consumersPartOne(List<ApplEntity> allApps) {
+    private List<LinkEntity> externalConsumerLinks(List<ApplEntity> allApps) {
       List<LinkEntity> links = new List<LinkEntity>();
       foreach (ApplEntity appl in allApps) {
         foreach (LinkEntity link in appl.ConsumedBy) {
@@ -315,7 +314,7 @@ namespace SelroRel
       }
       if (connector == null || applications.Count == 0) { return connected; }
       foreach (ApplEntity app in applications) {
-        if (app.Connectors.Contains(connector)) { connected.AddRange(app.GetAllNonApiConnected(connector, out List<ApplRole> appl, realm, dom)); }
+        if (app.Connectors.Contains(connector)) { connected.AddRange(app.GetAllNonApiConnected(connector, out List<ApplRole> roles, realm, dom)); }
       }
       List<Tuple<ApplEntity, ApplRole>> clean = new List<Tuple<ApplEntity, ApplRole>>();
       foreach(Tuple<ApplEntity,ApplRole> entry in connected) { 

@@ -87,10 +87,10 @@ namespace SelroRel {
         }
         public void Anonymize(int idx) {
             // The infrastructure unit keeps its '~' name, which marks it when the model is loaded.
-            string t = Infrastructure ? e_name : "Business Unit " + idx.ToString("0000");
-            OutputLog.TRACE(e_name + "\t" + t);
-            e_name = t;
-            m_alias = t;
+            string anon = Infrastructure ? e_name : "Business Unit " + idx.ToString("0000");
+            OutputLog.TRACE(e_name + "\t" + anon);
+            e_name = anon;
+            m_alias = anon;
             e_xml = "";
             e_sourceURL = "";
             e_description = "...";

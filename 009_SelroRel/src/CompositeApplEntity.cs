@@ -104,7 +104,7 @@ namespace SelroRel
       // Members of any other realm are redirected to their outline origin, so the list only ever
       // holds outline applications; a non-outline origin recurses again.
       if (applEntity.EntityRealm != Realm.Outline) // always connect to outline
-        return Attach((ApplEntity)applEntity.OriginAppl);
+        return Attach(applEntity.OriginAppl);
       // A composite with no business unit yet accepts the first application from any unit; after
       // that every member must share the composite's unit.
       if (BusinessUnit != null && BusinessUnit != applEntity.BusinessUnit)
@@ -160,26 +160,26 @@ namespace SelroRel
     #region SPREADSHEET
     public override List<string> PropertyNamesExt(Realm realm = Realm.Outline)
     {
-      var y = PropertyNamesDef;
+      var names = PropertyNamesDef;
       if (ApplEntity.DisplayAddOnProperties)
       {
         // Copies the shared default list before appending, so PropertyNamesDef itself is never
         // extended with add-on headers.
-        y = [.. y];
-        y.AddRange(ApplEntity.AddOnPropHeadersPurged);
+        names = [.. names];
+        names.AddRange(ApplEntity.AddOnPropHeadersPurged);
       }
-      return y;
+      return names;
     }
     public override List<string> PropertyListExt(Realm realm = Realm.Outline, string delimiter = ", ", string ownership = ":")
     {
-      List<string> y = [Name, BusinessUnit.Name, Description];
-      if (!ApplEntity.DisplayAddOnProperties) return y;
-      var op = addOnPropertiesArray();
-      if (op != null)
-        y.AddRange(op);
+      List<string> values = [Name, BusinessUnit.Name, Description];
+      if (!ApplEntity.DisplayAddOnProperties) return values;
+      var addOns = addOnPropertiesArray();
+      if (addOns != null)
+        values.AddRange(addOns);
       else
-        y.AddRange([.. Enumerable.Repeat("", ApplEntity.AddOnPropHeadersPurged.Count)]);
-      return y;
+        values.AddRange([.. Enumerable.Repeat("", ApplEntity.AddOnPropHeadersPurged.Count)]);
+      return values;
     }
     #endregion
     #region OWNGRID
@@ -194,12 +194,12 @@ namespace SelroRel
         row.Cells[colNo++].Value = Description;
         if (ApplEntity.DisplayAddOnProperties)
         {
-          string[] op = addOnPropertiesArray();
+          string[] addOns = addOnPropertiesArray();
           // Missing add-on values leave those cells untouched and still count as success.
-          if (op == null) return true;
+          if (addOns == null) return true;
           int aoStart = colNo;
-          for (int j = 0; j < op.Length; ++j)
-            row.Cells[aoStart + j].Value = op[j];
+          for (int j = 0; j < addOns.Length; ++j)
+            row.Cells[aoStart + j].Value = addOns[j];
         }
         return true;
       }

@@ -56,8 +56,8 @@ namespace SelroRel
 
         private static int getConnTypeBase()
         {
-            var aconns = Enum.GetValues(typeof(ConnType)).Cast<ConnType>().ToList();
-            c_connTypeBase = (int)aconns.Min();
+            var connTypes = Enum.GetValues(typeof(ConnType)).Cast<ConnType>().ToList();
+            c_connTypeBase = (int)connTypes.Min();
             return c_connTypeBase;
         }
 
@@ -122,15 +122,15 @@ namespace SelroRel
                 throw new Exception(NOT_ALLOWED);
 
             m_realm = realm;
-            initInstance1();
+            clearTextFields();
         }
         public ConnectorEntity(ConnType typeConnector, string name)
         {
             e_name = name;
             m_realm = Realm.Realization;
             Type = typeConnector;
-            initInstance1();
-            initInstance2();
+            clearTextFields();
+            buildRoleMap();
         }
         /// <summary>
         /// Only the type is taken from origin here. The origin link itself is made by
@@ -142,10 +142,10 @@ namespace SelroRel
             Intermediary = intermediary;
             m_realm = Realm.Deployment;
             Type = origin.Type;
-            initInstance1();
-            initInstance2();
+            clearTextFields();
+            buildRoleMap();
         }
-        private void initInstance1()
+        private void clearTextFields()
         {
             e_description = "";
             e_sourceURL = "";
@@ -156,7 +156,7 @@ namespace SelroRel
         /// take PUBLISHER/SUBSCRIBER, and every other type, NONE included, takes the four
         /// file-style roles.
         /// </summary>
-        private void initInstance2()
+        private void buildRoleMap()
         {
             m_role2list = new Dictionary<ApplRole, List<ApplEntity>>();
             if (ConnType.TOPIC == Type) {
@@ -211,7 +211,7 @@ namespace SelroRel
             if (EntityRealm != Realm.Deployment)
                 throw new Exception(NOT_ALLOWED);
             Type = Connector.Type;
-            initInstance2();
+            buildRoleMap();
         }
 
         /// <summary>
@@ -631,7 +631,7 @@ namespace SelroRel
                     ok = false;
                 }
                 Type = t;
-                initInstance2();
+                buildRoleMap();
             }
             return ok;
         }

@@ -136,8 +136,6 @@ namespace SelroRel
       // config key propagates to the caller.
       ServerSideInfo info = JsonSerializer.Deserialize<ServerSideInfo>(text, options);
 
-      bool statusReady = true;
-
       ServerDbName = info.Config["DbFileName"];
       ServerDbVirtualDir = info.Config.TryGetValue("dbVirtualDir", out string virtualDir) ? virtualDir : "";
       ServerDbDate = info.DbHousekeeping.LastSaveTimeDate;
@@ -149,7 +147,7 @@ namespace SelroRel
         return false;
       }
 
-      return statusReady;
+      return true;
     }
 
     private bool getDbInfo(string address, SoaScapeAuth auth, bool priviledged, out string text)
@@ -198,9 +196,9 @@ namespace SelroRel
       try
       {
         // The upload marker is "#dbPublish" in Base64: the web API then replaces its database.
-        string dom = Convert.ToBase64String(Encoding.UTF8.GetBytes("#dbPublish"));
+        string uploadMarker = Convert.ToBase64String(Encoding.UTF8.GetBytes("#dbPublish"));
         AsyncStatus status = new AsyncStatus();
-        if (!NetUtil.UploadFileAPI(Path.Combine(soaScapeWebUrl, "control/Manage"), sourceFilePath, auth,  status, dom))
+        if (!NetUtil.UploadFileAPI(Path.Combine(soaScapeWebUrl, "control/Manage"), sourceFilePath, auth,  status, uploadMarker))
         {
           OutputLog.LOG_NET_STATUS("Database publishing failed. ", status);
           return false;
@@ -313,23 +311,23 @@ namespace SelroRel
 
         var fileCounter = fileInfos.Count();
         var count = fileCounter;
-        int numDel = 0;
+        int fileIdx = 0;
 
         DateTime oldDate = DateTime.Now - TimeSpan.FromDays(15);
         // Keeps at least three copies; with 5 copies of which 4 are older than 15 days, the two
         // oldest are deleted and the loop stops at 3 remaining.
-        while (fileCounter > 3 && numDel < count)
+        while (fileCounter > 3 && fileIdx < count)
         {
-          if (fileInfos[numDel].CreationTime < oldDate)
+          if (fileInfos[fileIdx].CreationTime < oldDate)
           {
-            fileInfos[numDel].Delete();
+            fileInfos[fileIdx].Delete();
             // FullName and CreationTime are still readable after Delete because FileInfo keeps its
             // cached values.
-            OutputLog.LOG("Database backup file " + fileInfos[numDel].FullName + " created " +
-                          fileInfos[numDel].CreationTime.ToString() + " has been deleted.", OutputLog.LOG_TYPE.ERROR);
+            OutputLog.LOG("Database backup file " + fileInfos[fileIdx].FullName + " created " +
+                          fileInfos[fileIdx].CreationTime.ToString() + " has been deleted.", OutputLog.LOG_TYPE.ERROR);
             fileCounter -= 1;
           }
-          numDel += 1;
+          fileIdx += 1;
         }
       }
       catch (Exception ex)

@@ -140,7 +140,7 @@ namespace SelroRel
 
           // Snapshot the sibling mediated endpoints before this endpoint is removed from the
           // parent.
-          mediatedByDependent = parentService.MediatedEndptsDB.Cast<EndpointDB>().ToList();
+          mediatedByDependent = parentService.MediatedEndptsDB;
           mediatedByDependent.Remove(this);
         }
         else if(infra)

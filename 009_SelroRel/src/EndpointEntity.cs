@@ -425,14 +425,14 @@ namespace SelroRel
 			if (obj == null)
 				return 1;
 
-			EndpointEntity otherAppl = obj as EndpointEntity;
-			if (otherAppl != null)
+			EndpointEntity otherEndpoint = obj as EndpointEntity;
+			if (otherEndpoint != null)
 			{
 				// Sorting is by gateway name and then by service name; either being null throws.
-				int ret = Intermediary.Name.CompareTo(otherAppl.Intermediary.Name);
+				int ret = Intermediary.Name.CompareTo(otherEndpoint.Intermediary.Name);
 				if (ret != 0)
 					return ret;
-                return ServiceName.CompareTo(otherAppl.ServiceName);
+                return ServiceName.CompareTo(otherEndpoint.ServiceName);
 			}
 			else
 				throw new ArgumentException("Sorting: another object to comapare is not a EndpointEntity");
@@ -556,8 +556,7 @@ namespace SelroRel
 			e_xml = "";
 			e_sourceURL = "";
 			e_intermediaryGivenName = newName;
-			Guid newGuid = Guid.NewGuid();
-			e_intermediaryGivenId = newGuid.ToString();
+			e_intermediaryGivenId = Guid.NewGuid().ToString();
 			e_resolutionPath = "gateway/VirtualService" + idx;
 			e_urlWSDL = "";
 			e_serviceNameByUser = "";
@@ -679,11 +678,11 @@ namespace SelroRel
 		public void MarkAsMissing()
 		{
 			string strMiss = "(---) ";
-			// The prefix check needs at least seven characters before Substring(0, 6) runs; a
+			// The prefix check needs at least seven characters before the prefix Substring runs; a
 			// shorter name is always prefixed, so marking twice never doubles the "(---) " tag
 			// once the name is long enough.
-			if (e_intermediaryGivenName.Length < strMiss.Length+1 || !e_intermediaryGivenName.Substring(0, 6).Equals(strMiss))
-				e_intermediaryGivenName = "(---) " + e_intermediaryGivenName;
+			if (e_intermediaryGivenName.Length < strMiss.Length+1 || !e_intermediaryGivenName.Substring(0, strMiss.Length).Equals(strMiss))
+				e_intermediaryGivenName = strMiss + e_intermediaryGivenName;
 			e_urlRegistryFolder = "";
 		}
 

@@ -452,8 +452,6 @@ namespace SelroRel
         /// </summary>
         private void resolveMessagePush(List<ApplEntity> appsRuntimeUseDB)
 		{
-            SourcePolicy newSource = SourcePolicy.MessagePush;
-
             ApplEntity msgBus = m_endpoint.Intermediary.InfraComponent;
 
             if (msgBus == null)
@@ -462,7 +460,7 @@ namespace SelroRel
                 return;
             }
 
-            resolveRestriction2_NEW(msgBus, newSource, true, false);
+            resolveRestriction2_NEW(msgBus, SourcePolicy.MessagePush, true, false);
 		}
 
 		private void doAddresses(List<AccessRestriction> whiteList, List<string> addressesToIgnore, List<HostEntity> allowedHosts)
@@ -934,9 +932,9 @@ namespace SelroRel
                 }
 
                 sb.AppendLine(restrictionLine(ar));
-                restrictionLinesBut(sb, m_accessInfo.IpList.Cast<AccessRestriction>().ToList(), ar);
+                restrictionLinesBut(sb, m_accessInfo.IpList, ar);
                 restrictionLines(sb, m_accessInfo.CertKeyList);
-                restrictionLines(sb, m_accessInfo.IpRangeList.Cast<AccessRestriction>().ToList());
+                restrictionLines(sb, m_accessInfo.IpRangeList);
             }
             else
             {
@@ -958,8 +956,8 @@ namespace SelroRel
 
                     sb.AppendLine(restrictionLine(ar));
                     restrictionLinesBut(sb, m_accessInfo.CertKeyList, ar);
-                    restrictionLines(sb, m_accessInfo.IpRangeList.Cast<AccessRestriction>().ToList());
-                    restrictionLines(sb, m_accessInfo.IpList.Cast<AccessRestriction>().ToList());
+                    restrictionLines(sb, m_accessInfo.IpRangeList);
+                    restrictionLines(sb, m_accessInfo.IpList);
                 }
                 else
                 {
@@ -971,9 +969,9 @@ namespace SelroRel
                     }
 
                     sb.AppendLine(restrictionLine(ar));
-                    restrictionLinesBut(sb, m_accessInfo.IpRangeList.Cast<AccessRestriction>().ToList(), ar);
+                    restrictionLinesBut(sb, m_accessInfo.IpRangeList, ar);
                     restrictionLines(sb, m_accessInfo.CertKeyList);
-                    restrictionLines(sb, m_accessInfo.IpList.Cast<AccessRestriction>().ToList());
+                    restrictionLines(sb, m_accessInfo.IpList);
                 }
             }
 

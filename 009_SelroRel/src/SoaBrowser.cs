@@ -53,7 +53,7 @@ namespace SelroRel
 
         public static HostingEntity GetHostingEnv(string hostingName)
         {
-            return c_hostingEnvs.Find(delegate (HostingEntity org) { return org.Name.Equals(hostingName); });
+            return c_hostingEnvs.Find(delegate (HostingEntity env) { return env.Name.Equals(hostingName); });
         }
 
         public static OrgEntity HomeOrganization
@@ -887,7 +887,7 @@ namespace SelroRel
                 if (addr.Address.Equals(addrString))
                     return addr;
 
-            AddressEntity newAddr = new AddressEntity (dom, addrString, (string)null);
+            AddressEntity newAddr = new AddressEntity (dom, addrString, null);
             c_addresses.Add(newAddr);
             return newAddr;
         }
@@ -1617,10 +1617,10 @@ namespace SelroRel
         {
             foreach (HostEntity entity in c_hosts)
             {
-                int hostEnvName = entity.LinksDB["InfrastructureDomain"];
+                int hostEnvIdDB = entity.LinksDB["InfrastructureDomain"];
                 foreach (HostingEntity hostEnv in c_hostingEnvs)
                 {
-                    if (hostEnv.IdDB == hostEnvName)
+                    if (hostEnv.IdDB == hostEnvIdDB)
                     {
                         hostEnv.AddHost(entity);
                         break;
@@ -2272,19 +2272,19 @@ namespace SelroRel
             result.AddRange(VerifyServiceNamesUnique());
             result.AddRange(VerifyApplNamesUnique());
             result.AddRange(VerifyDeployedApplsUnique());
-            bool hologramAttempt;
-            result.AddRange(VerifyHostEnvs(out hologramAttempt));
-            recoveryAttempted |= hologramAttempt; 
-            result.AddRange(VerifyConnectors(out hologramAttempt));
-            recoveryAttempted |= hologramAttempt; 
-            result.AddRange(VerifyCompositesRemoveObsolete(tryCorrect, out hologramAttempt));
-            recoveryAttempted |= hologramAttempt; 
-            result.AddRange(VerifyRuntimeLinksAndRemoveIllegal(tryCorrect, out hologramAttempt));
-            recoveryAttempted |= hologramAttempt; 
-            result.AddRange(VerifyDesignLinksAndRemoveIllegal(tryCorrect, out hologramAttempt));
-            recoveryAttempted |= hologramAttempt;
-            result.AddRange(VerifyDesignTimeLinksComplete(out hologramAttempt));
-            recoveryAttempted |= hologramAttempt;
+            bool corrected;
+            result.AddRange(VerifyHostEnvs(out corrected));
+            recoveryAttempted |= corrected; 
+            result.AddRange(VerifyConnectors(out corrected));
+            recoveryAttempted |= corrected; 
+            result.AddRange(VerifyCompositesRemoveObsolete(tryCorrect, out corrected));
+            recoveryAttempted |= corrected; 
+            result.AddRange(VerifyRuntimeLinksAndRemoveIllegal(tryCorrect, out corrected));
+            recoveryAttempted |= corrected; 
+            result.AddRange(VerifyDesignLinksAndRemoveIllegal(tryCorrect, out corrected));
+            recoveryAttempted |= corrected;
+            result.AddRange(VerifyDesignTimeLinksComplete(out corrected));
+            recoveryAttempted |= corrected;
             result.AddRange(VerifyDeployedAppsHosts());
             bool hasErrorsInHostsAddrs;
             List<AddressEntity> erroneusAddrs = new List<AddressEntity>();
@@ -2319,10 +2319,10 @@ namespace SelroRel
             List<PolicyKey> certificates = c_policyKeys.FindAll(delegate (PolicyKey c) { return c.Kind == RestrictionType.Certificate; });
             List<PolicyKey> networks = c_policyKeys.FindAll(delegate (PolicyKey c) { return c.Kind == RestrictionType.IpRange; });
 
-            List<string> certDupes = getDuplicateVerboseNames(certificates.Cast<Entity>());
+            List<string> certDupes = getDuplicateVerboseNames(certificates);
             if (certDupes.Count > 0) result.Add("Certificate name(s) not unique: " + String.Join(", ", certDupes));
 
-            List<string> netsDupes = getDuplicateVerboseNames(networks.Cast<Entity>());
+            List<string> netsDupes = getDuplicateVerboseNames(networks);
             if (netsDupes.Count > 0) result.Add("Network address-range(s) not unique: " + String.Join(", ", netsDupes));
 
             return result;
@@ -2474,8 +2474,8 @@ namespace SelroRel
                     }
                 }
             }
-            List<string> ss = getDuplicateVerboseNames(c_addresses.Cast<Entity>());
-            if (ss.Count > 0) res.Add("Network address(es) not unique: " + String.Join(", ", ss));
+            List<string> addrDupes = getDuplicateVerboseNames(c_addresses);
+            if (addrDupes.Count > 0) res.Add("Network address(es) not unique: " + String.Join(", ", addrDupes));
             return res;
         }
 
@@ -2971,7 +2971,7 @@ namespace SelroRel
 
         public static List<PolicyKey> GetPolicyKeysFor(ServiceDomainEntity dom)
         {
-            return c_policyKeys.FindAll(delegate (PolicyKey addr) { return addr.ServiceDomain == dom; });
+            return c_policyKeys.FindAll(delegate (PolicyKey key) { return key.ServiceDomain == dom; });
         }
 
         /// <summary>
@@ -3492,7 +3492,7 @@ namespace SelroRel
             foreach (EndpointPolicy policy in PoliciesDictionary[domain])
             {
                 if (policy.NotifyConsumingRelDeleted(appl))
-                    res.Add((EndpointEntity)policy.Endpoint);
+                    res.Add(policy.Endpoint);
             }
 
             return res;

@@ -528,7 +528,7 @@ namespace SelroRel
                 // Overwrites any existing annotation on the element with the merge-field template.
                 if (depth == 2)
                 {
-                    getUserInput(schema, element, merge);
+                    applyMergeFieldNames(schema, element, merge);
                     // Returning here stops depth 2 elements from being checked at depth 4 at the
                     // same call.
                     return;         // Special case (weird..?)
@@ -611,7 +611,7 @@ namespace SelroRel
         /// Writes the chosen column names into the template; reads every mapped key, so a missing
         /// Name or Description mapping throws.
         /// </summary>
-        private static bool getUserInput(XmlSchema schema, XmlSchemaElement portfolioElement, Dictionary<string,string>merge)
+        private static bool applyMergeFieldNames(XmlSchema schema, XmlSchemaElement portfolioElement, Dictionary<string,string>merge)
         {
             XmlElement body = buildSchema4Merge(schema, portfolioElement);
             foreach (XmlNode node in body.ChildNodes)
@@ -647,16 +647,16 @@ namespace SelroRel
             String date = DateTime.Now.ToString("dd-MM-yyyy HH:mm:ss");
             body.SetAttribute("Created", date);
 
-            XmlElement nameElement = (XmlElement)doc.CreateElement("soascape:Name", ns);
+            XmlElement nameElement = doc.CreateElement("soascape:Name", ns);
             nameElement.InnerText = "?";
-            XmlElement descriptionElement = (XmlElement)doc.CreateElement("soascape:Description", ns);
+            XmlElement descriptionElement = doc.CreateElement("soascape:Description", ns);
             descriptionElement.InnerText = "?";
-            XmlElement businessElement = (XmlElement)doc.CreateElement("soascape:BusinessUnit", ns);
+            XmlElement businessElement = doc.CreateElement("soascape:BusinessUnit", ns);
             businessElement.InnerText = "?";
 
             body.AppendChild(nameElement);
             // The business-unit element is always written, even when units are not identified;
-            // getUserInput leaves it as "?".
+            // applyMergeFieldNames leaves it as "?".
             body.AppendChild(businessElement);
             body.AppendChild(descriptionElement);
 

@@ -1008,8 +1008,8 @@ namespace SelroRel
             HashSet<AdministratorEntity> adms = new HashSet<AdministratorEntity>();
             foreach (EndpointDB ep in EndpointsDB)
             {
-                foreach (AdministratorEntity appl in ep.ProvidingApplication.Administrators)
-                    adms.Add(appl);
+                foreach (AdministratorEntity adm in ep.ProvidingApplication.Administrators)
+                    adms.Add(adm);
             }
             return adms.ToList<AdministratorEntity>();
         }
@@ -1021,8 +1021,8 @@ namespace SelroRel
             {
                 foreach (ApplEntity a in ep.ConsumedByApplications)
                 {
-                    foreach (AdministratorEntity appl in a.Administrators)
-                        adms.Add(appl);
+                    foreach (AdministratorEntity adm in a.Administrators)
+                        adms.Add(adm);
                 }
             }
             return adms.ToList<AdministratorEntity>();
@@ -1134,8 +1134,8 @@ namespace SelroRel
             // The same constant fills RuntimeRegistry when there is no registry and always fills
             // InfrastructureDomain, so loading code that reads these columns must treat this value
             // as "none" rather than as a row id.
-            row["RuntimeRegistry"] = m_registry == null ? -13021980 : m_registry.IdDB;
-            row["InfrastructureDomain"] = -13021980;
+            row["RuntimeRegistry"] = m_registry == null ? SoaBrowser.DEF_NUM : m_registry.IdDB;
+            row["InfrastructureDomain"] = SoaBrowser.DEF_NUM;
             row["uuidExt"] = e_uuid;
             if (row.Table.Columns.Contains("product"))
                 row["product"] = e_product;

@@ -116,7 +116,7 @@ namespace SelroRel
     /// </summary>
     public void ProcessWhiteList()
     {
-      List<HostEntity> ipSources = new List<HostEntity>();
+      List<HostEntity> sourceHosts = new List<HostEntity>();
       m_allowedApplications.Clear();
       m_deletedUse.Clear();
       m_registeredUse.Clear();
@@ -141,9 +141,9 @@ namespace SelroRel
           h.IsRequiredByPolicy = true;
           // Two lines that resolve to the same host count once. This keeps that host's
           // applications from being classified twice.
-          if (!ipSources.Contains(h))
+          if (!sourceHosts.Contains(h))
           {
-            ipSources.Add(h);
+            sourceHosts.Add(h);
           }
         }
       }
@@ -151,7 +151,7 @@ namespace SelroRel
       // This starts as every registered consumer and shrinks as listed hosts account for them.
       // What is left are consumers that no whitelisted address covers.
       usedApplications.AddRange(m_endpoint.ConsumedByApplications);
-      foreach (var h in ipSources)
+      foreach (var h in sourceHosts)
       {
         if (h.Applications.Count == 0)
         {
@@ -217,7 +217,7 @@ namespace SelroRel
     }
     public void ProcessLogRecords(List<ServiceConsumeRecord> records)
     {
-      List<HostEntity> ipSources = new List<HostEntity>();
+      List<HostEntity> sourceHosts = new List<HostEntity>();
       m_registeredUse.Clear();
       m_unregisteredUse.Clear();
       m_undefinedUse.Clear();
@@ -229,21 +229,21 @@ namespace SelroRel
       List<ApplEntity> deployedApplications = m_serviceDomain.DeployedApplications;
       List<ApplEntity> usedApplications = new List<ApplEntity>();
 
-      // Every record is resolved, duplicates included. The ipSources check below collapses
+      // Every record is resolved, duplicates included. The sourceHosts check below collapses
       // repeated invoker addresses to one host.
       foreach (var rec in records)
       {
         var h = SoaBrowser.GetOrCreateHost(m_serviceDomain,
           rec.InvokerAddress, " new ip address in LogDB", out _, null);
         h.IsRequiredByPolicy = true;
-        if (!ipSources.Contains(h))
+        if (!sourceHosts.Contains(h))
         {
-          ipSources.Add(h);
+          sourceHosts.Add(h);
         }
       }
 
       usedApplications.AddRange(m_endpoint.ConsumedByApplications);
-      foreach (var h in ipSources)
+      foreach (var h in sourceHosts)
       {
         if (h.Applications.Count == 0)
         {

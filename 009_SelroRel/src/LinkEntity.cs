@@ -337,7 +337,6 @@ namespace SelroRel {
 
         public override bool PopulateDataGridRow(DataGridViewRow row, int startColumn = 0) {
             int i = startColumn;
-            var a = Consumer;
             try {
                 row.Tag = this;
                 ((DataGridViewTextBoxCell)(row.Cells[i++])).Value = " ";
@@ -345,7 +344,7 @@ namespace SelroRel {
                 ((DataGridViewTextBoxCell)(row.Cells[i++])).Value = " ";
                 // The first three cells are blanked, and the consumer fills the columns after
                 // them.
-                return a.PopulateDataGridRow(row, startColumn + 3);
+                return Consumer.PopulateDataGridRow(row, startColumn + 3);
             }
             catch (Exception x) {
                 OutputLog.PROCESS_EXCEPTION("--Internal Error in AddressEntity.PopulateDataGridRow, row: " + row.DataGridView.Name, x, false);

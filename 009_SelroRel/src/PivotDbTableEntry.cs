@@ -238,15 +238,15 @@ namespace SelroRel
             try
             {
                 int                   appId = m_DBlinks["ApplicationVersion"];
-                int                   compId = m_DBlinks["Connector"];
+                int                   connId = m_DBlinks["Connector"];
                 ApplEntity            application = applVersions.Find(delegate (ApplEntity a) { return a.IdDB == appId; });
-                ConnectorEntity       connector = connectors.Find(delegate (ConnectorEntity c) { return c.IdDB == compId; });
+                ConnectorEntity       connector = connectors.Find(delegate (ConnectorEntity c) { return c.IdDB == connId; });
 
                 if (application == null || connector == null)
                 {
                     string appS = application == null ? "NOT FOUND!" : application.VerboseName + "(id=" + appId + ")";
-                    string compS = connector == null ? "NOT FOUND!" : connector.Name + "(id=" + compId + ")";
-                    PROCESS_ERROR($"Broken DB link Application to ApplComposite! Application: {appS} -- CompositeApplEntity: {compS}.", true);
+                    string connS = connector == null ? "NOT FOUND!" : connector.Name + "(id=" + connId + ")";
+                    PROCESS_ERROR($"Broken DB link Application to ApplComposite! Application: {appS} -- CompositeApplEntity: {connS}.", true);
                     return true;
                 }
                 bool retVal = connector.TryConnectApplication (application, role, out string msg);
@@ -262,7 +262,7 @@ namespace SelroRel
         }
 
 
-        public bool AssociateDeplAppl2Connector (List<ApplEntity> applVersions, List<ConnectorEntity> connectors, ApplRole role)
+        public bool AssociateDeplAppl2Connector (List<ApplEntity> deplApplications, List<ConnectorEntity> connectors, ApplRole role)
         {
             // These are declared outside the try block so the catch handler can name whichever
             // ends were found before the failure.
@@ -272,15 +272,15 @@ namespace SelroRel
             try
             {
                 int                   appId   = m_DBlinks["DeployedApplication"];
-                int                   compId  = m_DBlinks["DeployedConnector"];
-                         application = applVersions.Find(delegate (ApplEntity a) { return a.IdDB == appId; });
-                         connector   = connectors.Find(delegate (ConnectorEntity c) { return c.IdDB == compId; });
+                int                   connId  = m_DBlinks["DeployedConnector"];
+                         application = deplApplications.Find(delegate (ApplEntity a) { return a.IdDB == appId; });
+                         connector   = connectors.Find(delegate (ConnectorEntity c) { return c.IdDB == connId; });
 
                 if (application == null || connector == null)
                 {
                     string appS = application == null ? "NOT FOUND!" : application.VerboseName + "(id=" + appId + ")";
-                    string compS = connector == null ? "NOT FOUND!" : connector.Name + "(id=" + compId + ")";
-                    PROCESS_ERROR($"Broken DB link Application to ApplComposite! Application: {appS} -- CompositeApplEntity: {compS}.", true);
+                    string connS = connector == null ? "NOT FOUND!" : connector.Name + "(id=" + connId + ")";
+                    PROCESS_ERROR($"Broken DB link Application to ApplComposite! Application: {appS} -- CompositeApplEntity: {connS}.", true);
                     return true;
                 }
                 bool retVal = connector.TryConnectApplication (application, role, out string msg);
@@ -293,8 +293,8 @@ namespace SelroRel
                 // Either end may still be null if the exception came from the dictionary lookup or
                 // from Find.
                 string appS = application == null ? "<no application>" : application.VerboseName;
-                string compS = connector == null ? "<no connector>" : connector.Name;
-                OutputLog.PROCESS_EXCEPTION("Internal Error in AssociateDeplAppl2Connector " + appS + " -- " + compS, ex, false);
+                string connS = connector == null ? "<no connector>" : connector.Name;
+                OutputLog.PROCESS_EXCEPTION("Internal Error in AssociateDeplAppl2Connector " + appS + " -- " + connS, ex, false);
                 return false;
             }
         }

@@ -293,13 +293,13 @@ namespace SelroRel
 				}
 			}
 
-			e_id = (int)row.Field<int>("id");
+			e_id = row.Field<int>("id");
 			e_name = row.Field<String>(NameProp).Trim();
 			e_restrictionTypeName = row.Field<String>("typeName");
 			e_restrictionType = (RestrictionType)row.Field<int>("restrictionType");
 			e_realm = (Realm)row.Field<int>("realmScope");
 			m_description = row.Field<String>("description");
-			e_serviceDomainDB = (int)row.Field<int>("ServiceDomain");
+			e_serviceDomainDB = row.Field<int>("ServiceDomain");
 			e_xml = row.Field<String>("xml");
 
 			return true;
@@ -382,9 +382,9 @@ namespace SelroRel
 
 			// The kind difference comes first in the result, then the identification difference,
 			// joined by " >> ".
-			bool len = !string.IsNullOrEmpty(desc);
+			bool kindDiffers = !string.IsNullOrEmpty(desc);
 
-			if (desc2.Count > 0 | len)
+			if (desc2.Count > 0 | kindDiffers)
 			{
 				different = desc2.Count == 0 ? desc : desc + " >> " + string.Join(", ", desc2);
 				return false;

@@ -327,8 +327,7 @@ namespace SelroRel {
         }
 
         public string RationaleForNewUse() {
-            string rationale = "";
-            return rationale;
+            return "";
         }
 
         public string RationaleForUpdate(bool saving = false) {
@@ -486,14 +485,14 @@ namespace SelroRel {
         }
 
         // Finds out matchig applications from in-registry, out-registry and model
-        public void FindMatchingApps(RegistryReconciler myConflate) {
+        public void FindMatchingApps(RegistryReconciler myReconciler) {
             // Findings are rebuilt from scratch on each call; the lookup order sets the order in
             // which the sections appear in the rationale.
             m_findings = new List<string>();
 
             Dictionary<ApplEntity, List<string>> hintsDict = new Dictionary<ApplEntity, List<string>>();
             m_findingWeights = new Dictionary<ApplEntity, int>();
-            lookupMatchingEndpoints(myConflate, hintsDict);
+            lookupMatchingEndpoints(myReconciler, hintsDict);
             lookupMatchingServices(hintsDict);
             // m_appCandidates is not cleared here, so calling this twice for the same command
             // makes Dictionary.Add throw on repeated applications.
@@ -548,23 +547,23 @@ namespace SelroRel {
             }
         }
 
-        private void lookupMatchingEndpoints(RegistryReconciler myConflate, Dictionary<ApplEntity, List<string>> hintsDict) {
+        private void lookupMatchingEndpoints(RegistryReconciler myReconciler, Dictionary<ApplEntity, List<string>> hintsDict) {
 
-            List<string> matches = lookupMatchingEndpoints1(myConflate, hintsDict);
+            List<string> matches = lookupMatchingEndpoints1(myReconciler, hintsDict);
             if (matches.Count > 0) {
-                m_findings.Add(">>>>This service domain (" + myConflate.ServiceDomainName + "):");
+                m_findings.Add(">>>>This service domain (" + myReconciler.ServiceDomainName + "):");
                 m_findings.AddRange(matches);
             }
 
             foreach (ServiceDomainEntity sd in SoaBrowser.AllServiceDomains) {
-                RegistryReconciler otherConflate = sd.Reconciler;
-                if (otherConflate == myConflate) {
+                RegistryReconciler otherReconciler = sd.Reconciler;
+                if (otherReconciler == myReconciler) {
                     continue;
                 }
 
-                List<string> matches2 = lookupMatchingEndpoints2(otherConflate, hintsDict);
+                List<string> matches2 = lookupMatchingEndpoints2(otherReconciler, hintsDict);
                 if (matches2.Count > 0) {
-                    m_findings.Add("\r\n>>>>Other service domain (" + otherConflate.ServiceDomainName + "):");
+                    m_findings.Add("\r\n>>>>Other service domain (" + otherReconciler.ServiceDomainName + "):");
                     m_findings.AddRange(matches2);
                 }
             }
@@ -575,7 +574,7 @@ namespace SelroRel {
             }
         }
         // search in the registry read in the beginning
-        private List<string> lookupMatchingEndpoints1(RegistryReconciler myConflate, Dictionary<ApplEntity, List<string>> hintsDict) {
+        private List<string> lookupMatchingEndpoints1(RegistryReconciler myReconciler, Dictionary<ApplEntity, List<string>> hintsDict) {
             List<string> theseMatches = new List<string>();
             string cEndPoint = m_endpoint.ProtectedEndpointHost;
             string cHost = m_endpoint.HostReference;
@@ -587,7 +586,7 @@ namespace SelroRel {
             // protected endpoint 500, same host and port 200, same host 150, same location 10.
             // Host-based checks are skipped when the host is an intermediary address, since many
             // services share it.
-            foreach (EndpointRegistry ep in myConflate.RegistryEndpoints) {
+            foreach (EndpointRegistry ep in myReconciler.RegistryEndpoints) {
                 if (ep == m_endpoint) continue;
                 List<string> findings = new List<string>();
                 int weight = 0;
@@ -622,13 +621,13 @@ namespace SelroRel {
             return theseMatches;
         }
         // search endpoints in other registries read in the beginning
-        private List<string> lookupMatchingEndpoints2(RegistryReconciler otherConflate, Dictionary<ApplEntity, List<string>> hintsDict) {
+        private List<string> lookupMatchingEndpoints2(RegistryReconciler otherReconciler, Dictionary<ApplEntity, List<string>> hintsDict) {
             List<string> theseMatches = new List<string>();
 
-            if (otherConflate.RegistryEndpoints == null || otherConflate.RegistryEndpoints.Count == 0) {
+            if (otherReconciler.RegistryEndpoints == null || otherReconciler.RegistryEndpoints.Count == 0) {
                 return theseMatches;
             }
-            foreach (EndpointRegistry rEndpoint2 in otherConflate.RegistryEndpoints) {
+            foreach (EndpointRegistry rEndpoint2 in otherReconciler.RegistryEndpoints) {
                 List<string> findings = new List<string>();
                 int weight = 0;
                 // Unlike the same-domain search, criteria here add up. Example: resolution path

@@ -183,18 +183,18 @@ namespace SelroRel
                     // Descriptions with a service element use sample1, which has its first service
                     // renamed. Descriptions without one use sample2 unchanged apart from the name
                     // and namespace below.
-                    if (((ICollection)sd1.Services).Count > 0) {
+                    if (sd1.Services.Count > 0) {
                         // If the original ws:service element.name is non-empty, substitute the sample name in the anonymized output
-                        svcName = ((System.Web.Services.Description.NamedItem)sd1.Services[0]).Name;
+                        svcName = sd1.Services[0].Name;
                         // sdSample1 is one shared object, so its service name, name and namespace
                         // are overwritten on each call before it is written.
                         sd2 = sdSample1;
-                        ((NamedItem)sd2.Services[0]).Name = svcName;
+                        sd2.Services[0].Name = svcName;
                     } else
                         // or use the sample version; the file structure of WSDLs out of soascape is not always consistent
                         sd2 = sdSample2;
 
-                ((NamedItem)sd2).Name = ((NamedItem)sd1).Name;
+                sd2.Name = sd1.Name;
                 sd2.TargetNamespace = sd1.TargetNamespace;
                 // Write replaces any existing target file.
                 sd2.Write (fullName2);
@@ -487,11 +487,8 @@ namespace SelroRel
 
         private ServiceDescription    getServiceDescriptionFile (string fileName)
         {
-            ServiceDescription          sd;
-
             XmlTextReader               reader = new XmlTextReader (fileName);
-                sd = ServiceDescription.Read (reader);
-            return sd;
+            return ServiceDescription.Read (reader);
         }
 
         #endregion

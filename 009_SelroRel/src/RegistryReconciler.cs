@@ -177,17 +177,17 @@ namespace SelroRel
         private List<ApplEntity> getAllowedNotExcluded(EndpointEntity ep)
         {
             var applsAllowed = ep.Policy.AllowedRuntimeApps;
-            var applsExcludd = new List<ApplEntity>();
+            var applsNotExcluded = new List<ApplEntity>();
 
             foreach (var appl in applsAllowed)
             {
                 if (appl.GetIgnoredConsumes().Find( t=> (t.Item1.Equals(ep.Intermediary.Name, StringComparison.OrdinalIgnoreCase) && t.Item2.Equals(ep.IntermediaryGivenId, StringComparison.OrdinalIgnoreCase) && t.Item3.Equals(ep.ResolutionPath))) == null)
                 {
-                    applsExcludd.Add(appl);
+                    applsNotExcluded.Add(appl);
                 }
             }
 
-            return applsExcludd;
+            return applsNotExcluded;
         }
 
 
@@ -342,7 +342,7 @@ namespace SelroRel
         {
             const string failedToMerge = "Failed to join hosts for application: ";
 
-            bool hasAccess = true;
+            bool succeeded = true;
             try
             {
                 ReconcileCommand command = null;
@@ -408,7 +408,7 @@ namespace SelroRel
                                   // deleted, so the hosts are not joined and this merge reports
                                   // failure.
                                   bool bStable = processRoutingChange(endpointRegistry, intermHost, appl.Host, appl);
-                                  hasAccess &= bStable;
+                                  succeeded &= bStable;
                                   if (bStable)
                                   {
                                     String sError = "";
@@ -465,7 +465,7 @@ namespace SelroRel
                   {
                     if (ep.IsAttached)
                     {
-                        anotherEpValue = (EndpointRegistry)ep;
+                        anotherEpValue = ep;
                         break;
                     }
                   }
@@ -493,9 +493,9 @@ namespace SelroRel
             catch (Exception e)
             {
                 OutputLog.PROCESS_EXCEPTION("Failed to merge endpoint: " + endpointRegistry.VerboseName, e);
-                hasAccess = false;
+                succeeded = false;
             }
-            return hasAccess;
+            return succeeded;
         }
 
 

@@ -263,10 +263,10 @@ namespace SelroRel
                     case Realm.Deployment:
                         return new List<ServiceEntity>() { this };
                     default:
-                        List<ServiceEntity> tmpAppl = new List<ServiceEntity>();
+                        List<ServiceEntity> deployed = new List<ServiceEntity>();
                         foreach (ServiceEntity avs in m_originated.Cast<ServiceEntity>())
-                            tmpAppl.AddRange(avs.DeployedServices);
-                        return tmpAppl;
+                            deployed.AddRange(avs.DeployedServices);
+                        return deployed;
                 }
             }
         }
@@ -455,11 +455,11 @@ namespace SelroRel
         /// </summary>
         public override int CompareTo(object obj) {
             if (obj == null)            return  1;
-            ServiceEntity appl = obj as ServiceEntity;
-            if (appl == null)           throw new ArgumentException("Sorting: another object to comapare is not a ServiceEntity");
-            int retValue = this.Application.CompareTo(appl.Application);
+            ServiceEntity other = obj as ServiceEntity;
+            if (other == null)          throw new ArgumentException("Sorting: another object to comapare is not a ServiceEntity");
+            int retValue = this.Application.CompareTo(other.Application);
             if (retValue != 0) return retValue;
-            return Name.CompareTo(appl.Name);
+            return Name.CompareTo(other.Name);
         }
 
         public override List<AdministratorEntity> GetOwnContacts()   { return Application.GetOwnContacts(); }
@@ -876,8 +876,8 @@ namespace SelroRel
                     row["Service"]                  = Origin.IdDB;
                     row["WSDL"]                     = m_WSDL;
                     row["ApplicationVersion"]       = Parent.IdDB;
-                    row["InterfaceVersion"]         = -13021980;
-                    row["DataDefinitionVersion"]    = -13021980;
+                    row["InterfaceVersion"]         = SoaBrowser.DEF_NUM;
+                    row["DataDefinitionVersion"]    = SoaBrowser.DEF_NUM;
                     break;
 
                 case Realm.Deployment:

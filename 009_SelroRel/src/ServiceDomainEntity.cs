@@ -76,11 +76,11 @@ namespace SelroRel
         public ServiceDomainEntity()
         {
         }
-        public RegistryReconciler Reconciler { get { return m_conflate; } }
-        private RegistryReconciler m_conflate;
+        public RegistryReconciler Reconciler { get { return m_reconciler; } }
+        private RegistryReconciler m_reconciler;
         public void AcquireNewReconciler() 
         { 
-            m_conflate = new RegistryReconciler(this); 
+            m_reconciler = new RegistryReconciler(this); 
         }
         public void ChangeName(string newName)
         {

@@ -99,7 +99,7 @@ namespace SelroRel
       }
     }
 
-    private static void processUpdateCmd(ReconcileCommand aCommand, RegistryReconciler aConflate)
+    private static void processUpdateCmd(ReconcileCommand aCommand, RegistryReconciler aReconciler)
     {
       try
       {
@@ -150,7 +150,7 @@ namespace SelroRel
       }
     }
 
-    private static void processAddToDeployedServiceCmd(ReconcileCommand cmd, RegistryReconciler aConflate)
+    private static void processAddToDeployedServiceCmd(ReconcileCommand cmd, RegistryReconciler aReconciler)
     {
       cmd.Executed = false;
 
@@ -160,7 +160,7 @@ namespace SelroRel
       cmd.Executed = true;
     }
 
-    private static void processAddToServiceCmd(ReconcileCommand cmd, RegistryReconciler aConflate)
+    private static void processAddToServiceCmd(ReconcileCommand cmd, RegistryReconciler aReconciler)
     {
       cmd.Executed = false;
 
@@ -225,7 +225,7 @@ namespace SelroRel
       SoaBrowser.AddEndpointFromRegistry((EndpointRegistry)cmd.Endpoint, deployService);
     }
 
-    private static void processAddToNewServiceCmd(ReconcileCommand cmd, RegistryReconciler aConflate)
+    private static void processAddToNewServiceCmd(ReconcileCommand cmd, RegistryReconciler aReconciler)
     {
       cmd.Executed = false;
 
@@ -259,14 +259,14 @@ namespace SelroRel
       cmd.Executed = true;
     }
 
-    private static void processDeleteCmd(ReconcileCommand cmd, RegistryReconciler aConflate)
+    private static void processDeleteCmd(ReconcileCommand cmd, RegistryReconciler aReconciler)
     {
       ((EndpointDB)cmd.Endpoint).Delete();
 
       cmd.Executed = true;
     }
 
-    private static void processDeleteUseCmd(ReconcileCommand command, RegistryReconciler aConflate)
+    private static void processDeleteUseCmd(ReconcileCommand command, RegistryReconciler aReconciler)
     {
       // A DeleteUse command may refer either to the database endpoint or to a registry endpoint.
       // In the second case the attached database endpoint is used.
@@ -286,7 +286,7 @@ namespace SelroRel
 
     }
 
-    private static void processNewUseCmd(ReconcileCommand cmd, RegistryReconciler aConflate)
+    private static void processNewUseCmd(ReconcileCommand cmd, RegistryReconciler aReconciler)
     {
       // Surplus runtime uses are marked executed without being created, so they are not reported
       // as pending again.
@@ -339,7 +339,7 @@ namespace SelroRel
 
     }
 
-    private static void processUpdateUseCmd(ReconcileCommand cmd, RegistryReconciler aConflate)
+    private static void processUpdateUseCmd(ReconcileCommand cmd, RegistryReconciler aReconciler)
     {
       cmd.Executed = false;
 
@@ -490,16 +490,16 @@ namespace SelroRel
       m_databaseLocked = false;
     }
 
-    private static bool writeLockToDB(bool toLock, bool force, out string ratio)
+    private static bool writeLockToDB(bool toLock, bool force, out string reason)
     {
       if (!SoaBrowser.IsLoaded())
       {
-        ratio = "Load the database first!";
+        reason = "Load the database first!";
         return false;
       }
 
       var retVal = false;
-      var ret = "";
+      var lockStatus = "";
 
       var isLocked = false;
 
@@ -517,7 +517,7 @@ namespace SelroRel
           // The advice depends on the schema version. For versions above 3 a missing lock record
           // cannot be recovered by saving.
           var s = Housekeeping.VersionDB[0] > 3 ? "You need to recover the database manually! Contact the SoaScape support!" : "Save the database (without locking) and restart Reconciler!";
-          ratio = "\r\nDatabase is missing the lock record! " + s;
+          reason = "\r\nDatabase is missing the lock record! " + s;
           return false;
         }
         else if (dbUtil.DataSet.Tables[0].Rows.Count != 1)
@@ -527,15 +527,15 @@ namespace SelroRel
 
         // If the lock XML cannot be interpreted, the call fails unless 'force' is set. With
         // 'force' the record is overwritten regardless of its current state or content.
-        var _isLocked = Housekeeping.IsDatabaseLocked((string)row["xml"], out isLocked, out ret);
+        var lockXmlRead = Housekeeping.IsDatabaseLocked((string)row["xml"], out isLocked, out lockStatus);
 
-        if (!_isLocked && !force)
-          throw new Exception(ret);
+        if (!lockXmlRead && !force)
+          throw new Exception(lockStatus);
 
         // Locking an already locked database, or unlocking an unlocked one, is refused unless
         // 'force' is set.
         if (toLock == isLocked && !force)
-          throw new Exception(toLock ? "Database is already locked / " + ret : "Database is not locked / " + ret);
+          throw new Exception(toLock ? "Database is already locked / " + lockStatus : "Database is not locked / " + lockStatus);
 
         var newDoc = Housekeeping.GetLockXml(toLock);
         row["xml"] = newDoc;
@@ -544,13 +544,13 @@ namespace SelroRel
           throw new Exception("ERROR on writing database lock: " + dbUtil.LastError);
 
         // On success the caller receives the status text from the lock check, not from the write.
-        ratio = ret;
+        reason = lockStatus;
 
         retVal = true;
       }
       catch (Exception ex)
       {
-        ratio = ex.Message;
+        reason = ex.Message;
       }
       finally
       {
@@ -940,13 +940,13 @@ namespace SelroRel
       // first save Housekeeping element
       DataRow newRow = dbUtil.DataSet.Tables[0].NewRow();
       dbUtil.DataSet.Tables[0].Rows.Add(newRow);
-      Housekeeping.SaveHousekeepingRecordToDbRow(newRow, out string hkGuid);
+      Housekeeping.SaveHousekeepingRecordToDbRow(newRow, out string schema);
 
       // next save the lock element
 
       DataRow newRow2 = dbUtil.DataSet.Tables[0].NewRow();
       dbUtil.DataSet.Tables[0].Rows.Add(newRow2);
-      Housekeeping.SaveLockRecordToDbRow(newRow2, hkGuid);
+      Housekeeping.SaveLockRecordToDbRow(newRow2, schema);
 
       OutputLog.LOG_TIME("Housekeeping element written.", OutputLog.LOG_TYPE.ERROR);
 
@@ -1610,7 +1610,7 @@ namespace SelroRel
       queries.Add("CREATE TABLE IF NOT EXISTS ApplicationVersionConnector (id\tINT,xml\tVARCHAR(10240),description\tVARCHAR(1024),applRole\tINT,ApplicationVersion\tINT,Connector\tINT,PRIMARY KEY(id),FOREIGN KEY(ApplicationVersion) REFERENCES ApplicationVersion(id),FOREIGN KEY(Connector) REFERENCES Connector(id))");
       queries.Add("CREATE TABLE IF NOT EXISTS DeployedApplicationConnector (id INT PRIMARY KEY, xml VARCHAR (10240), description VARCHAR (1024), applRole\tINT,DeployedApplication INT, DeployedConnector INT, FOREIGN KEY (DeployedApplication) REFERENCES DeployedApplication (id), FOREIGN KEY (DeployedConnector) REFERENCES DeployedConnector (id))");
 
-      var check4Existence = true;
+      var reportCompletion = true;
       
 
       var v = dbUtil.ExecuteScalar("SELECT * FROM sqlite_master WHERE name ='Connector' and type='table'; "); 
@@ -1623,7 +1623,7 @@ namespace SelroRel
       {
         // The flag is true when no 'Connector' table existed before the CREATE statements. In that
         // case the legacy tables are new and completion is announced.
-        check4Existence = v == null || v.ToString().Length == 0;
+        reportCompletion = v == null || v.ToString().Length == 0;
       }
 
       foreach (var query in queries)
@@ -1637,7 +1637,7 @@ namespace SelroRel
 
       }
 
-      if (check4Existence)
+      if (reportCompletion)
       {
         OutputLog.LOG_NOTIFY($"Database upgrade (legacy) completed", OutputLog.LOG_TYPE.ERROR);
       }
@@ -1909,11 +1909,11 @@ namespace SelroRel
     {
       // Single quotes in the organization name are doubled for the SQL literal. A null name
       // becomes an empty name.
-      var str1 = "INSERT INTO Organization (id, xml, description, name, sourceURL) VALUES(0,'','','" + (orgName ?? "").Replace("'", "''") + "','');";
-      var str3 = "COMMIT;";
-      var str4 = "BEGIN TRANSACTION;";
+      var insertHomeOrganization = "INSERT INTO Organization (id, xml, description, name, sourceURL) VALUES(0,'','','" + (orgName ?? "").Replace("'", "''") + "','');";
+      var commit = "COMMIT;";
+      var beginTransaction = "BEGIN TRANSACTION;";
       // The default business unit has id 0, belongs to organization 0 and is flagged generic.
-      var str5 = "INSERT INTO BusinessUnit (id, xml, description, name, Organization, sourceURL, generic) VALUES(0,'','','BU',0,'',1);";
+      var insertDefaultBusinessUnit = "INSERT INTO BusinessUnit (id, xml, description, name, Organization, sourceURL, generic) VALUES(0,'','','BU',0,'',1);";
 
       // The creation script is split on every ';'. Its statements therefore must not contain a
       // semicolon inside a literal.
@@ -1923,11 +1923,11 @@ namespace SelroRel
 
       // The home organization, with id 0, is inserted in its own transaction. The business unit
       // that follows references Organization 0.
-      statements.Add(str4);
-      statements.Add(str1);
-      statements.Add(str3);
+      statements.Add(beginTransaction);
+      statements.Add(insertHomeOrganization);
+      statements.Add(commit);
 
-      statements.Add(str5);
+      statements.Add(insertDefaultBusinessUnit);
 
 
       return UtilDB.CreateNewDB(fileName, statements);

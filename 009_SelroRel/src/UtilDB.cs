@@ -58,7 +58,7 @@ namespace SelroRel {
                 // which Save later reuses.
                 m_connection = new SQLiteConnection(m_connectionString, true);
                 m_connection.Open();
-                SQLiteCommand myCommand = (SQLiteCommand)m_connection.CreateCommand();
+                SQLiteCommand myCommand = m_connection.CreateCommand();
                 myCommand.CommandText = commandText;
                 myCommand.ExecuteNonQuery();
                 result = true;
@@ -156,7 +156,7 @@ namespace SelroRel {
             try {
                 m_connection = new SQLiteConnection(m_connectionString, true);
                 m_connection.Open();
-                SQLiteCommand myCommand = (SQLiteCommand)m_connection.CreateCommand();
+                SQLiteCommand myCommand = m_connection.CreateCommand();
                 myCommand.CommandText = commandText;
                 obj = myCommand.ExecuteScalar();
             }
@@ -189,7 +189,7 @@ namespace SelroRel {
             try {
                 m_connection = new SQLiteConnection(m_connectionString, true);
                 m_connection.Open();
-                SQLiteCommand myCommand = (SQLiteCommand)m_connection.CreateCommand();
+                SQLiteCommand myCommand = m_connection.CreateCommand();
                 myCommand.CommandText = commandText;
                 myCommand.ExecuteNonQuery();
                 result = true;
@@ -357,15 +357,15 @@ namespace SelroRel {
             if(!File.Exists(fName))
                 SQLiteConnection.CreateFile(fName);
             
-            SQLiteConnection m_dbConnection = new SQLiteConnection($"Data Source={fName};Version=3;", true);
-            m_dbConnection.Open();
+            SQLiteConnection dbConnection = new SQLiteConnection($"Data Source={fName};Version=3;", true);
+            dbConnection.Open();
 
             foreach (string command in  commands) {
-                SQLiteCommand cmd = new SQLiteCommand($"{command}", m_dbConnection);
+                SQLiteCommand cmd = new SQLiteCommand($"{command}", dbConnection);
                 cmd.ExecuteNonQuery();
             }
 
-            m_dbConnection.Close();
+            dbConnection.Close();
             return true;
         }
 

@@ -11,9 +11,9 @@ public class XmlUtil
     public static XmlSchema LoadXmlSchema(string schemaString)
     {
         // load schema
-        XmlSchemaSet settings = new XmlSchemaSet();
+        XmlSchemaSet schemaSet = new XmlSchemaSet();
         // Handler is empty, so compile warnings and errors raised through it are ignored.
-        settings.ValidationEventHandler += schemaValidationCallback;
+        schemaSet.ValidationEventHandler += schemaValidationCallback;
 
         // The UTF-8 byte order mark is decoded to a string so a leading BOM character can be
         // stripped before parsing; XmlSchema.Read rejects text starting with it.
@@ -26,8 +26,8 @@ public class XmlUtil
         // Compile() fills ElementSchemaType and ContentTypeParticle on this same schema object,
         // which the traversal below depends on.
         XmlSchema schema = XmlSchema.Read(new StringReader(schemaString), null);
-        settings.Add(schema);
-        settings.Compile();
+        schemaSet.Add(schema);
+        schemaSet.Compile();
         return schema;
     }
 

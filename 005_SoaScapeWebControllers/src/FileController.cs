@@ -32,7 +32,7 @@ namespace SoaScapeWeb.Controllers
         /// </para>
         /// </summary>
         /// <param name="formFile"><see cref="IFormFile"/> </param>
-        /// <param name="pathBase64">Base64 encoded target path including file name and extension</param>
+        /// <param name="pathBase64">Base64 encoded target path inside the registry root, including file name and extension</param>
         /// <returns>Path of the stored file</returns>
         [ApiExplorerSettings(IgnoreApi = true)]
         [HttpPost(Name = "UploadFile")]
@@ -44,6 +44,8 @@ namespace SoaScapeWeb.Controllers
             {
                 byte[] bytes = Convert.FromBase64String(pathBase64);
                 filePath = Encoding.UTF8.GetString(bytes);
+                if (!WebMain.TryGetPathInRegistryRoot(_config, filePath, out filePath))
+                    return BadRequest("Path \"" + filePath + "\" is outside the registry root");
                 DirectoryInfo? directory = new FileInfo(filePath).Directory;
                 if (directory == null || !directory.Exists)
                     return BadRequest("Directory \"" + directory + "\" does not exist");
@@ -72,7 +74,7 @@ namespace SoaScapeWeb.Controllers
         /// Download file from server
         /// </para>
         /// <para>
-        /// The path is the Base64 encoded absolute file path (with separator '/'), e.g. "/home/user/file.ext". The file extend must be included
+        /// The path is the Base64 encoded absolute file path inside the registry root (with separator '/'), e.g. "/srv/registry/data/gw1.zip". The file extend must be included
         /// </para>
         /// </summary>
         /// <param name="pathBase64">Base64 encoded absolute file path</param>
@@ -86,6 +88,8 @@ namespace SoaScapeWeb.Controllers
             {
                 var bytes = Convert.FromBase64String(pathBase64);
                 filePath = Encoding.UTF8.GetString(bytes);
+                if (!WebMain.TryGetPathInRegistryRoot(_config, filePath, out filePath))
+                    return BadRequest("Path \"" + filePath + "\" is outside the registry root");
                 if (!System.IO.File.Exists(filePath))
                     return BadRequest("File does not exist");
                 else

@@ -15,7 +15,7 @@ namespace SoaScapeWeb.Controllers
         /// </summary>
         public IFormFile File { get; set; }
         /// <summary>
-        /// base64 encoded target path, or "#db" for the database file
+        /// base64 encoded target path inside the registry root, or "#db" for the database file
         /// </summary>
         public string Param { get; set; }
     }
@@ -37,7 +37,7 @@ namespace SoaScapeWeb.Controllers
         }
 
         /// <summary>
-        /// Upload file (registry zip file) to server. This is done at start-up (transfer controller) and runtime (by application). The target file path is submitted base64 encoded as parameter;
+        /// Upload file (registry zip file) to server. This is done at start-up (transfer controller) and runtime (by application). The target file path, inside the registry root, is submitted base64 encoded as parameter;
         /// the parameter "#db" selects the database file given by configuration.
         /// </summary>
         /// <param name="package">Wrapper class with file object and option: see <see cref="FileInputPackage.Param"/></param>
@@ -72,6 +72,8 @@ namespace SoaScapeWeb.Controllers
                 }
                 else
                 {
+                    if (!WebMain.TryGetPathInRegistryRoot(_config, filePath, out filePath))
+                        return BadRequest("Path \"" + filePath + "\" is outside the registry root");
                     directory = new FileInfo(filePath).Directory;
                 }
 

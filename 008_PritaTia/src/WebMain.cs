@@ -46,6 +46,18 @@ public static class WebMain
     return Path.Combine(registryRoot, "data", gatewayDir + ".zip");
   }
 
+  /// <summary>
+  /// Gives the full form of a client's path; false when it does not lie inside the configured RegistryRoot.
+  /// </summary>
+  public static bool TryGetPathInRegistryRoot(IConfiguration configuration, string path, out string fullPath)
+  {
+    string registryRoot = configuration["SoaScape:RegistryRoot"] ?? "";
+    fullPath = Path.GetFullPath(path);
+    if (registryRoot.Length == 0) { return false; }
+    string root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(registryRoot)) + Path.DirectorySeparatorChar;
+    return (fullPath + Path.DirectorySeparatorChar).StartsWith(root, StringComparison.Ordinal);
+  }
+
   public static bool TryGetRegistryRoot(ServerSideInfo sInfo, out string registryRoot)
   {
 

@@ -45,7 +45,7 @@ public class ServerTests(WebFixture fx) : IClassFixture<WebFixture>
 	public async Task File_UploadDownload_DirectoryLists()
 	{
 		var editor = fx.Client("editor");
-		string dir = Directory.CreateDirectory(Path.Combine(fx.Root, "files")).FullName;
+		string dir = Directory.CreateDirectory(Path.Combine(fx.RegistryRoot, "files")).FullName;
 		string path = Path.Combine(dir, "note.txt");
 		byte[] content = Encoding.UTF8.GetBytes("registry note\n");
 
@@ -67,6 +67,13 @@ public class ServerTests(WebFixture fx) : IClassFixture<WebFixture>
 		var entry = listing["note.txt"]!;
 		Assert.Equal(content.Length.ToString(), (string?)entry["Length"]);
 		Assert.Equal("2025-06-30 15:04:05", (string?)entry["LastWriteTime"]);
+
+		// paths outside the registry root are refused
+		string outside = Path.Combine(dir, "..", "..", "note.txt");
+		Assert.Equal(HttpStatusCode.BadRequest, (await editor.PostAsync("api/control/File?pathBase64=" + Uri.EscapeDataString(B64(outside)), form)).StatusCode);
+		Assert.False(File.Exists(Path.Combine(fx.Root, "note.txt")));
+		Assert.Equal(HttpStatusCode.BadRequest, (await editor.GetAsync("api/control/File?pathBase64=" + Uri.EscapeDataString(B64(fx.DbFile)))).StatusCode);
+		Assert.Equal(HttpStatusCode.BadRequest, (await editor.GetAsync("api/control/Directory?pathBase64=" + Uri.EscapeDataString(B64(fx.DbDir)))).StatusCode);
 	}
 
 	[Fact]
@@ -74,7 +81,7 @@ public class ServerTests(WebFixture fx) : IClassFixture<WebFixture>
 	{
 		var reader = fx.Client("reader");
 		Assert.Equal(HttpStatusCode.OK, (await reader.GetAsync("api/Info")).StatusCode);
-		string file = "pathBase64=" + Uri.EscapeDataString(B64(fx.DbFile));
+		string file = "pathBase64=" + Uri.EscapeDataString(B64(Path.Combine(fx.RegistryRoot, "data", "gw1", "web", "gw1-api", "openapi.json")));
 		foreach (string url in new[] { "api/control/File?" + file, "api/control/Registry?gatewayDirName=gw1",
 			"api/control/RegistryCatalog?domainName=PROD", "api/control/CreateReports?idx=2",
 			"api/control/Manage?commBase64=" + Command(SelroRel.ApiCommandManage.GetZipPassword) })

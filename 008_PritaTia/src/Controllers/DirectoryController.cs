@@ -40,6 +40,10 @@ public class DirectoryController : ControllerBase
 			{
 			var base64EncodedBytes = System.Convert.FromBase64String( pathBase64 );
 			dirPath = System.Text.Encoding.UTF8.GetString( base64EncodedBytes );
+			if ( !WebMain.TryGetPathInRegistryRoot( _config, dirPath, out dirPath ) )
+				{
+				return BadRequest( "Path \"" + dirPath + "\" is outside the registry root" );
+				}
 			if ( !Directory.Exists( dirPath ) )
 				{
 				return BadRequest( "Directory does not exist: " + dirPath );

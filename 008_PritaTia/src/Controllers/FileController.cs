@@ -47,6 +47,10 @@ public class FileController : ControllerBase
 			{
 			var base64EncodedBytes = System.Convert.FromBase64String( pathBase64 );
 			filePath = System.Text.Encoding.UTF8.GetString( base64EncodedBytes );
+			if ( !WebMain.TryGetPathInRegistryRoot( _config, filePath, out filePath ) )
+				{
+				return BadRequest( "Path \"" + filePath + "\" is outside the registry root" );
+				}
 
 			DirectoryInfo? dir = ( new FileInfo( filePath ) ).Directory;
 
@@ -99,6 +103,10 @@ public class FileController : ControllerBase
 			{
 			var base64EncodedBytes = System.Convert.FromBase64String( pathBase64 );
 			filePath = System.Text.Encoding.UTF8.GetString( base64EncodedBytes );
+			if ( !WebMain.TryGetPathInRegistryRoot( _config, filePath, out filePath ) )
+				{
+				return BadRequest( "Path \"" + filePath + "\" is outside the registry root" );
+				}
 			if ( !System.IO.File.Exists( filePath ) )
 				{
 				return BadRequest( "File does not exist" );

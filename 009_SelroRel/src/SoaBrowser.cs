@@ -2924,7 +2924,7 @@ namespace SelroRel
             List<EndpointEntity> res = new List<EndpointEntity>();
             foreach (ServiceDomainEntity dom in c_serviceDomains)
             {
-                res.AddRange (EndpointsWithProtectedEP(address));
+                res.AddRange (dom.EndpointsWithProtectedEP(address));
             }
 
             return res;
@@ -2935,7 +2935,7 @@ namespace SelroRel
             List<EndpointEntity> res = new List<EndpointEntity>();
             foreach (ServiceDomainEntity dom in c_serviceDomains)
             {
-                res.AddRange(EndpointsWithServiceLocation(serviceLocation));
+                res.AddRange(dom.EndpointsWithServiceLocation(serviceLocation));
             }
 
             return res;

@@ -150,6 +150,10 @@ public class ReconcileTests
         Assert.Equal("http://10.0.0.10:8080/invoice/v2", Prod.EndpointWithId("id-3").ProtectedEndpoint);
         Assert.All(Prod.AllMediatedEndpoints, e => Assert.Same(Gateway, e.Intermediary));
         Assert.Equal(2, DeployedService("Invoice").MediatedEndpts.Count);
+        // the searches over all service domains
+        Assert.Equal(new[] { "id-3" }, SoaBrowser.EndpointsWithProtectedEP("http://10.0.0.10:8080/invoice/v2").Select(e => e.IntermediaryGivenId));
+        string location = Prod.EndpointWithId("id-3").ProtectedEndpointButHost;
+        Assert.Equal(Prod.EndpointsWithServiceLocation(location), SoaBrowser.EndpointsWithServiceLocation(location));
     }
 
     /// <summary>

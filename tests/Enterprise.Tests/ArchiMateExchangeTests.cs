@@ -26,6 +26,10 @@ public class ArchiMateExchangeTests
         string xml = Path.Combine(dir, "model.xml");
         Assert.True(ArchiReconciler.BuildCleanArchiFromSoaScape(VERSION.v3));
         Assert.True(ArchiReconciler.SaveXML(xml, def), ArchiReconciler.LastError);
+        // a second export of the clean model writes the same elements
+        string again = Path.Combine(dir, "again.xml");
+        Assert.True(ArchiReconciler.SaveXML(again, def), ArchiReconciler.LastError);
+        Assert.Equal(elements(xml).Select(g => g.Key + g.Count()).OrderBy(k => k), elements(again).Select(g => g.Key + g.Count()).OrderBy(k => k));
         Assert.True(ArchiReconciler.BuildCleanArchiFromSoaScape(VERSION.v3));
         Assert.True(ArchiReconciler.SaveCsvAll(def, dir, "m-"), ArchiReconciler.LastError);
 

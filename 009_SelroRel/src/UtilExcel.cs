@@ -103,8 +103,8 @@ namespace SelroRel
 
             // Reads A1 to the last used column of row 1 as a 2-D object array whose bounds start
             // at 1, which is why getRowValues reads GetValue(1, i). With a single used column
-            // Value returns a scalar rather than an array, and this cast fails.
-            var values = (Array)m_Sheet.get_Range("A1", lastColIndex + 1).Cells.Value;
+            // Value returns the one cell's value rather than an array.
+            object values = m_Sheet.get_Range("A1", lastColIndex + 1).Cells.Value;
             m_header = getRowValues(values, lastColumn).ToList(); // 1st Row is only considered as header...
             //load columns based on the first row of the spreadsheet
             DataTable dt = ds.Tables.Add(tableName);
@@ -118,7 +118,7 @@ namespace SelroRel
             //watch for i - you skip first row...
             for (int i = 2; i <= lastRow; i++)
             {
-                values = (Array)m_Sheet.get_Range("A" + i.ToString(), lastColIndex + i.ToString()).Cells.Value;
+                values = m_Sheet.get_Range("A" + i.ToString(), lastColIndex + i.ToString()).Cells.Value;
                 var curRow = getRowValues(values, lastColumn);
                 var row = dt.NewRow();
                 // Every cell arrives as a string, empty for blank cells, so the row has exactly as
@@ -242,12 +242,12 @@ namespace SelroRel
         /// <param name="excelRow">Excel Row to be processed.</param>
         /// <param name="lastColIndex">Index of the Last Column in the row.</param>
         /// <returns>String Array</returns>
-        private string[] getRowValues(Array excelRow, int lastColIndex)
+        private string[] getRowValues(object excelRow, int lastColIndex)
         {
             string[] rowValues = new string[lastColIndex];
             for (int i = 1; i <= lastColIndex; i++)
             {
-                object obj = excelRow.GetValue(1, i);
+                object obj = excelRow is Array row ? row.GetValue(1, i) : excelRow;
                 if (obj != null)
                 {
                     rowValues[i - 1] = obj.ToString();

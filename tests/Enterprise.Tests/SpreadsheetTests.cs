@@ -203,6 +203,11 @@ public class SpreadsheetTests : System.IDisposable
         Assert.Equal(new object[] { "Ledger", "", 750.5.ToString() }, dt.Rows[1].ItemArray);
         Assert.Equal(new object[] { "Shop", "Sales", "" }, dt.Rows[2].ItemArray);
 
+        // a sheet of one column
+        DataTable single = readSheet(writeSheet("one.xlsx", new object[] { "Application" }, new object[] { "Billing" }));
+        Assert.Equal("Application", single.Columns.Cast<DataColumn>().Single().ColumnName);
+        Assert.Equal(new object[] { "Billing" }, single.Rows.Cast<DataRow>().Single().ItemArray);
+
         // a table saved through UtilExcel reads back the same, headed by the captions
         var table = new DataTable("Costs");
         table.Columns.Add("app").Caption = "Application";

@@ -624,10 +624,10 @@ namespace SelroRel
             grid.Rows[idx++].Cells[1].Value = e_userid;
 
             grid.Rows[idx].Cells[1].ReadOnly = true;
-            grid.Rows[idx++].Cells[1].Value = m_businessUnit.Name;
+            grid.Rows[idx++].Cells[1].Value = m_businessUnit.Organization.Name;
 
             grid.Rows[idx].Cells[1].ReadOnly = true;
-            grid.Rows[idx++].Cells[1].Value = m_businessUnit.Organization.Name;
+            grid.Rows[idx++].Cells[1].Value = m_businessUnit.Name;
 
             grid.Rows[idx].Cells[1].ReadOnly = !allowEdit;
             grid.Rows[idx++].Cells[1].Value = m_email;

@@ -199,6 +199,11 @@ public class SelroRelDbTests
         var host = SoaBrowser.AllHosts.Single();
         Assert.True(host.PopulateOwnDataGrid(grid));
         Assert.Contains(grid.Rows.Cast<DataGridViewRow>(), r => (r.Cells[1].Value as string ?? "").Contains("10.0.0.5"));
+        var contact = SoaBrowser.AddAdministrator(billing.BusinessUnit, "Alice");
+        Assert.True(contact.PopulateOwnDataGrid(grid));
+        object row(string label) => grid.Rows.Cast<DataGridViewRow>().Single(r => label.Equals(r.Cells[0].Value)).Cells[1].Value;
+        Assert.Equal(billing.BusinessUnit.Organization.Name, row("Organization"));
+        Assert.Equal(billing.BusinessUnit.Name, row("Business Unit"));
     }
 
     [Fact]

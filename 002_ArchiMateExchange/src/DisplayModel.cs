@@ -137,9 +137,12 @@ namespace ArchiMateExchange
         // Construction of network
         public AgentNode AddAgent(AgentEntity appl)
         {
-            // The id comes from the counter shared with connectors. Adding an agent after any
-            // connector moves that connector's id away from its position in the combined list.
-            AgentNode newNode = new AgentNode(appl, ++m_nodeId);
+            // Agents take the ids 0..n-1 and connectors follow them, as the solvers index nodes.
+            // An agent added after connectors moves each connector, and its ports' provider, up by one.
+            AgentNode newNode = new AgentNode(appl, m_agentNodes.Count);
+            ++m_nodeId;
+            m_connectorNodes.ForEach(c => c.Id++);
+            m_connectorSubnodes.ForEach(p => p.ProviderId++);
             m_agentNodes.Add(newNode);
             // The type is compared exactly, so subclasses of these entity types fall through to
             // the generic AGENT kind.

@@ -38,6 +38,16 @@ public class DisplayModelTests
         Assert.True((float)nodes["Billing"]["Y"] <= 100f);
         Assert.All(nodes.Values, n => Assert.False(float.IsNaN((float)n["X"]) || float.IsNaN((float)n["Z"])));
 
+        // a service whose provider has no node yet gets one, also after connectors: ids stay the solver's indices
+        var direct = new DisplayModel();
+        direct.AddAgent(shop);
+        direct.AddService(SoaBrowser.AllServices.Single(s => s.Name == "Invoice"));
+        direct.AddConnector(SoaBrowser.AllConnectors.Single(c => c.Name == "Orders"));
+        Assert.True(direct.Solve(false, false), direct.LastError);
+        Assert.Equal(new[] { "Shop", "Billing", "Orders" }, direct.Nodes.Select(n => n.Name));
+        Assert.Equal(new[] { 0, 1, 2 }, direct.Nodes.Select(n => n.Id));
+        Assert.Equal(new[] { 1, 2 }, direct.Subnodes.Select(s => s.ProviderId).Distinct());
+
         var ledger = SoaBrowser.AddApplication(shop.BusinessUnit, "Ledger");
         var lone = new ModelBuilder(new List<AgentEntity> { ledger });
         Assert.False(lone.CreateModelsForAnchors(true, true, null));
